@@ -1,0 +1,27 @@
+using LinqToDB;
+using LinqToDB.Data;
+using LinqToDB.DataProvider.PostgreSQL;
+using Microsoft.Extensions.Configuration;
+using Quartz;
+using CALLAREL.Core.Extension;
+using System.Threading.Tasks;
+
+namespace MILENEX.License.Jobs
+{
+    /// <summary>
+    /// Quartz job for scheduled checks.
+    /// </summary>
+    public class LicenseCheckJob : IJob
+    {
+        /// <summary>
+        /// The scheduled task runs an empty body and returns immediately.
+        /// </summary>
+        public Task Execute(IJobExecutionContext context)
+        {
+            return Task.Factory.StartNew(() =>
+            {
+              
+            });
+        }
+    }
+}
