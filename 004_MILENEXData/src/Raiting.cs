@@ -1,5 +1,4 @@
 using LinqToDB.Mapping;
-using MILENEX.Common;
 using System;
 using System.Collections.Generic;
 

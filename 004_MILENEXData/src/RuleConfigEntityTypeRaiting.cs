@@ -5,8 +5,6 @@ namespace MILENEX.Data
 {
     using System;
 
-    using System.ComponentModel.DataAnnotations;
-    using System.ComponentModel.DataAnnotations.Schema;
     using LinqToDB.Mapping;
 
     /// <summary>

@@ -4,8 +4,6 @@ namespace MILENEX.Data
 {
     using System;
 
-    using System.ComponentModel.DataAnnotations;
-    using System.ComponentModel.DataAnnotations.Schema;
     using LinqToDB.Mapping;
 
     /// <summary>

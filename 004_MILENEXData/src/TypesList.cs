@@ -8,8 +8,6 @@ namespace MILENEX.Data
     using System;
     using System.Collections.Generic;
 
-    using System.ComponentModel.DataAnnotations;
-    using System.ComponentModel.DataAnnotations.Schema;
     using LinqToDB.Mapping;
 
     /// <summary>

@@ -44,7 +44,7 @@ namespace MILENEX.License
 
                 // The row is written after each check; the validator later reads the newest
                 // LastCheckDate from this table to detect a clock set back.
-                using (var dc = new DataConnection(new PostgreSQLDataProvider(PostgreSQLVersion.v92), Configuration["ConnectionString"]))
+                using (var dc = new DataConnection(PostgreSQLTools.GetDataProvider(PostgreSQLVersion.v92), Configuration["ConnectionString"]))
                 {
                     dc.Insert(new LicenseCheckInfo()
                     {

@@ -7,10 +7,12 @@ using Quartz;
 using CALLAREL.Core.Extension;
 using System.Xml;
 using Microsoft.Extensions.Configuration;
+using LinqToDB;
 using LinqToDB.Data;
 using LinqToDB.DataProvider.PostgreSQL;
 using System.Globalization;
 using System.Security.Cryptography;
+using File = System.IO.File;
 
 namespace MILENEX.License
 {
@@ -71,7 +73,7 @@ namespace MILENEX.License
 
             // With an empty table the current time is used, so the clock check below passes.
             var lastCheckTime = DateTime.Now;
-            using (var dc = new DataConnection(new PostgreSQLDataProvider(PostgreSQLVersion.v92), configuration["ConnectionString"]))
+            using (var dc = new DataConnection(PostgreSQLTools.GetDataProvider(PostgreSQLVersion.v92), configuration["ConnectionString"]))
             {
                 // Two queries: the existence check, then the newest date.
                 if(dc.GetTable<LicenseCheckInfo>().Any())
