@@ -14,6 +14,10 @@ namespace MILENEX.Rule
         Morphology = 3,
         Entities = 7,
         Npa = 15,
+        /// <summary>
+        /// НПА с семантическим анализом.
+        /// </summary>
+        NpaSemantic = 31,
         Full = 0xffff
     }
 }

@@ -45,11 +45,11 @@ namespace MILENEX.Rule
 			Dratalix.Npa.Doc.DocCreateResult.ManageIndents = false;
 		}
 
-		public List<IDocument> CreateDocuments(string fileName, byte[] fileContent = null, AnalysisLevel level = AnalysisLevel.Default, ProgressChangedEventHandler progress = null, bool splitFile = false) {
+		public List<IDocument> CreateDocuments(string fileName, byte[] fileContent = null, AnalysisLevel level = AnalysisLevel.Full, ProgressChangedEventHandler progress = null, bool splitFile = false) {
 			return Internal.DocHelper.CreateDocuments(fileName, fileContent, level, progress, splitFile);
 		}
 
-		public IDocument CreateDocumentFromText(string text, AnalysisLevel level = AnalysisLevel.Default, ProgressChangedEventHandler progress = null) {
+		public IDocument CreateDocumentFromText(string text, AnalysisLevel level = AnalysisLevel.Full, ProgressChangedEventHandler progress = null) {
 			return Internal.DocHelper.CreateDocumentFromText(text, level, progress);
 		}
 

@@ -135,9 +135,9 @@ namespace MILENEX.Rule
                     {
                         char l = a.Text[a.Text.Length - 1];
                         // A trailing period is added only when the text ends in a letter or digit,
-                        // and never for LINK or TECHONLY notes. For example, "check date" becomes
+                        // and never for Url or TECHONLY notes. For example, "check date" becomes
                         // "Check date."
-                        if (char.IsLetterOrDigit(l) && a.Typ != AnnotationType.LINK && a.Typ != AnnotationType.TECHONLY) a.Text += ".";
+                        if (char.IsLetterOrDigit(l) && a.Typ != AnnotationType.Url && a.Typ != AnnotationType.TECHONLY) a.Text += ".";
                         if (char.IsLetter(a.Text[0]) && char.IsLower(a.Text[0])) a.Text = string.Format("{0}{1}", char.ToUpper(a.Text[0]), a.Text.Substring(1));
                     }
                 }
@@ -169,12 +169,12 @@ namespace MILENEX.Rule
                         }
                     }
                     // An exact span match with a positive end merges notes with the same rule,
-                    // document, type and aspect. LINK notes are never merged here.
+                    // document, type and aspect. Url notes are never merged here.
                     if (a1.BeginChar == a2.BeginChar && a1.EndChar == a2.EndChar && a1.EndChar > 0)
                     {
                         if (a1.RuleTitle == a2.RuleTitle && a1.Doc == a2.Doc)
                         {
-                            if (a1.Typ == a2.Typ && a1.Typ != AnnotationType.LINK && a2.Typ != AnnotationType.LINK && a1.Aspect == a2.Aspect)
+                            if (a1.Typ == a2.Typ && a1.Typ != AnnotationType.Url && a2.Typ != AnnotationType.Url && a1.Aspect == a2.Aspect)
                             {
                                 if (a2.CorrectText != null)
                                 {

@@ -28,7 +28,7 @@ namespace Loader.Jobs
             {
                 MILENEX.Data.File file = db.GetTable<MILENEX.Data.File>().Where(x => x.ID == fileID).FirstOrDefault();
                 string f = Path.Combine(path, file.FileName);
-                List<IDocument> doc = SdkGlobal.Engine.CreateDocuments(f, null, AnalysisLevel.Recognition, null);
+                List<IDocument> doc = SdkGlobal.Engine.CreateDocuments(f, null, AnalysisLevel.OnlyText, null);
                 // Only the first document's text is saved. If no document is produced, the row is
                 // left as it is and Status is not set to "finish".
                 if(doc.Count > 0)

@@ -129,9 +129,9 @@ namespace MILENEX.Rule.Autotests
             }
             this.Sofa.EndProcess();
             List<Annotation> annos = new List<Annotation>();
-            // Hyperlink annotations take no part in the comparison.
+            // Url annotations take no part in the comparison.
             foreach (Annotation a in this.Sofa.Annotations) 
-                if (a.Typ != AnnotationType.Hyperlink) 
+                if (a.Typ != AnnotationType.Url) 
                     annos.Add(a);
             // Tag is the pairing mark: non-null means matched, and it points at the partner.
             // Etalon tags are cleared so pairs from a previous run do not carry over.

@@ -11,7 +11,7 @@ namespace MILENEX.Rule.Internal
 	static class DocHelper
 	{
 		#region FromTextNew
-		public static Document CreateDocumentFromText(string text, AnalysisLevel level = AnalysisLevel.Default, ProgressChangedEventHandler progress = null) {
+		public static Document CreateDocumentFromText(string text, AnalysisLevel level = AnalysisLevel.Full, ProgressChangedEventHandler progress = null) {
 			bool doNotUseSemantic = level < AnalysisLevel.NpaSemantic;
 			Document res = new Document();
 			Dratalix.Npa.Doc.DocCreateResult dres = new Dratalix.Npa.Doc.DocCreateResult();

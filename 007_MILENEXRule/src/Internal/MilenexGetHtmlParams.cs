@@ -71,19 +71,19 @@ namespace MILENEX.Rule.Internal
                 outNextArrows = (this.Tag as SofaGetHtmlParams).OutEntitiesPrevNextArrows;
                 outEntities = (this.Tag as SofaGetHtmlParams).OutEntities;
             }
-            // FileLink annotations get no "previous" arrow because they render as an anchor
+            // Url annotations get no "previous" arrow because they render as an anchor
             // themselves.
-            if (outNextArrows && a.Prev != null && !isHref && a.Typ != AnnotationType.FileLink) 
+            if (outNextArrows && a.Prev != null && !isHref && a.Typ != AnnotationType.Url) 
                 res.AppendFormat("<a href=\"#{0}\" title=\"Предыдущее вхождение\">&#x2191;</a>", _attrValue(a.Prev.Id));
             bool isSpan = false;
             bool isDiv = false;
             bool isHyper = false;
-            if (a.Typ == AnnotationType.Info || a.Typ == AnnotationType.Error || a.Typ == AnnotationType.Warning || a.Typ == AnnotationType.Other)
+            if (a.Typ == AnnotationType.Info || a.Typ == AnnotationType.Error || a.Typ == AnnotationType.Warning || a.Typ == AnnotationType.Manual)
             {
                 isSpan = true;
-                // Default backgrounds are Other aqua, Error lightpink, Warning yellow and Info
+                // Default backgrounds are Manual aqua, Error lightpink, Warning yellow and Info
                 // palegreen. A "color" property overrides the default.
-                string color = a.GetProperty("color") ?? (a.Typ == AnnotationType.Other ? "aqua" : (a.Typ == AnnotationType.Error ? "lightpink" : (a.Typ == AnnotationType.Warning ? "yellow" : "palegreen")));
+                string color = a.GetProperty("color") ?? (a.Typ == AnnotationType.Manual ? "aqua" : (a.Typ == AnnotationType.Error ? "lightpink" : (a.Typ == AnnotationType.Warning ? "yellow" : "palegreen")));
                 res.AppendFormat("<{0} style=\"background:{1};{2}font-variant:italic;",
                     (isSpan ? "span" : "div"), 
                     _attrValue(color), 
@@ -111,7 +111,7 @@ namespace MILENEX.Rule.Internal
                 res.AppendFormat(" id=\"{0}\" annotationid=\"{0}\"", _attrValue(a.Id));
                 res.Append(">");
             }
-            else if (a.Typ == AnnotationType.FileLink)
+            else if (a.Typ == AnnotationType.Url)
             {
                 res.AppendFormat("<a href=\"{0}\" id=\"{1}\" annotationid=\"{1}\" target=\"_blank\">", _attrValue(a.Text), _attrValue(a.Id));
                 isHyper = true;
@@ -125,7 +125,7 @@ namespace MILENEX.Rule.Internal
                 i.GetHtml(res, this);
             if (a.HtmlIconPlace > 0)
             {
-                if (a.Typ == AnnotationType.Warning || a.Typ == AnnotationType.Info || a.Typ == AnnotationType.Error || a.Typ == AnnotationType.Other) _outIcon(res, a);
+                if (a.Typ == AnnotationType.Warning || a.Typ == AnnotationType.Info || a.Typ == AnnotationType.Error || a.Typ == AnnotationType.Manual) _outIcon(res, a);
             }
             if (isSpan) res.Append("</span>");
             else if (isDiv) res.Append("</div>");
@@ -163,7 +163,7 @@ namespace MILENEX.Rule.Internal
             byte[] img = m_ErrorImage;
             if (a.Typ == AnnotationType.Warning) img = m_WarningImage;
             else if (a.Typ == AnnotationType.Info) img = m_InfoImage;
-            else if (a.Typ == AnnotationType.Other) img = m_ManualImage;
+            else if (a.Typ == AnnotationType.Manual) img = m_ManualImage;
             string str = string.Format("data:{0};base64,", "image/png") + Convert.ToBase64String(img);
             ti.AppendFormat("\r\n<img title=\"");
             MiscHelper.CorrectHtmlValue(ti, a.ToString(), true, false);
