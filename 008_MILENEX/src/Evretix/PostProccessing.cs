@@ -1,7 +1,6 @@
 using LinqToDB;
 using MILENEX.Data;
 using MILENEX.Data.Core;
-using MILENEX.Process.Entities;
 using MILENEX.Rule;
 using System;
 using System.Collections.Generic;
@@ -11,7 +10,7 @@ using System.Linq.Expressions;
 using MILENEX.Process.Core;
 using LinqToDB.Data;
 using System.Text.RegularExpressions;
-using MILENEX.Def.Core;
+using Annotation = MILENEX.Rule.Annotation;
 using Version1;
 
 namespace Evretix

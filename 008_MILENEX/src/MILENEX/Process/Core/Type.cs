@@ -9,7 +9,8 @@ using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
 using System.Diagnostics;
 using Newtonsoft.Json;
-using PR = MILENEX.Def.Process;
+using Type = System.Type;
+using Annotation = MILENEX.Rule.Annotation;
 
 namespace MILENEX.Process.Core
 {

@@ -9,6 +9,7 @@ using Newtonsoft.Json.Linq;
 using MILENEX.Data;
 using MILENEX.Process.Core;
 using MILENEX.Rule;
+using Type = System.Type;
 
 namespace MILENEX.Process.Core.Statements
 {
@@ -53,7 +54,7 @@ namespace MILENEX.Process.Core.Statements
         {
             // A disabled rule is skipped entirely, so the annotation counters in variables stay as
             // the previous step left them.
-            if (this.RuleData.Status == RuleStatus.Inactive)
+            if (this.RuleData.Status == RuleStatus.InActive)
             {
                 Console.WriteLine("Правило отключаем");
                 
@@ -126,7 +127,7 @@ namespace MILENEX.Process.Core.Statements
         private void initData()
         {
             // A new connection is opened per Init and disposed as soon as both rows are read.
-            using (DataConnection d = new DataConnection(new PostgreSQLDataProvider(PostgreSQLVersion.v92), Configuration["ConnectionString"]))
+            using (DataConnection d = new DataConnection(PostgreSQLTools.GetDataProvider(PostgreSQLVersion.v92), Configuration["ConnectionString"]))
             {
                 // Related config, type and entity rows are loaded eagerly here, since they are
                 // used after the connection is closed.
