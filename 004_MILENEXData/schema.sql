@@ -276,7 +276,7 @@ CREATE TABLE "Process"
 	"Description"        varchar(200)        NULL,
 	"DisableAutoOffRule" Boolean     NULL,
 	"NeedWorkersCount"   Int         NULL,
-	"Statement"          varchar(200)        NULL,
+	"Statement"          text        NULL,
 	"Status"             text        NULL,
 	"PostProcessingID"   uuid        NULL,
 

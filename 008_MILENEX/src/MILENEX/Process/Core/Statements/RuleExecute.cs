@@ -92,6 +92,18 @@ namespace MILENEX.Process.Core.Statements
         
         private void SetEntityType(ISourceOfAnalysis sofa)
         {
+            // The annotations not yet marked with a rule config are the ones added since the
+            // previous rule. Each is marked with this config; an aspect code that this config
+            // links becomes that link's id with its problem, as SofaManager reads them.
+            foreach (var anno in sofa.Annotations.Where(c => !c.Properties.ContainsKey("ruleConfigId")))
+            {
+                anno.SetProperty("ruleConfigId", RuleConfigData.ID.ToString());
+                var entityType = RuleConfigData.EntityTypes.FirstOrDefault(c => c.RuleEntityType.EntityTypeName == anno.Aspect);
+                if (entityType == null)
+                    continue;
+                anno.Aspect = entityType.ID.ToString();
+                anno.SetProperty("problemId", entityType.Problem?.ID.ToString());
+            }
         }
         
         public JToken GetNextStatement(ISourceOfAnalysis sofa, List<object> variables)

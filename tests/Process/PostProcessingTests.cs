@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using LinqToDB;
+using LinqToDB.Data;
+using MILENEX.Data;
+using Version1;
+using Xunit;
+
+namespace MILENEX.Tests.Process
+{
+    public class PostProcessingTests
+    {
+        static Instance NewInstance(DataConnection db)
+        {
+            var instance = new Instance { ID = Guid.NewGuid(), ProcessID = Guid.NewGuid(), Create = DateTimeOffset.UtcNow };
+            db.Insert(instance);
+            return instance;
+        }
+
+        static EntityProxy Attr(string typ, string spelling, params int[] area) => new EntityProxy
+        {
+            Typ = typ,
+            Spelling = spelling,
+            Areas = area.Length == 0 ? null : new List<EntityArea> { new EntityArea { From = area[0], To = area[1] } }
+        };
+
+        static List<InstanceResult> Results(DataConnection db, Instance instance) =>
+            db.GetTable<InstanceResult>().LoadWith(c => c.Areas).Where(c => c.InstanceID == instance.ID).ToList();
+
+        [Fact]
+        public void EvretixAfterExecuteScoresAttributesAgainstStandards()
+        {
+            Guid fileA = Guid.NewGuid(), fileB = Guid.NewGuid();
+            var sofa = new SourceOfAnalysisProxy();
+            sofa.Documents.Add(new DocumentProxy { ID = fileA, Attributes = new List<EntityProxy>
+            {
+                Attr("ИНН", "7701", 10, 20),
+                Attr("КПП", "7702", 31, 40),
+                Attr("ОГРН", ""),
+                new EntityProxy { Typ = "Спецификация", Spelling = "x", Tag = "SPECIFICATION" }
+            } });
+            sofa.Documents.Add(new DocumentProxy { ID = fileB, Attributes = new List<EntityProxy> { Attr("Адрес", "") } });
+            sofa.Documents.Add(new DocumentProxy { ID = Guid.NewGuid(), Attributes = new List<EntityProxy>() });
+
+            using (var db = TestSettings.Open())
+            {
+                var instance = NewInstance(db);
+                db.Insert(new FileStandard { ID = Guid.NewGuid(), FileID = fileA, Type = "ИНН", From = 10, To = 20 });
+                db.Insert(new FileStandard { ID = Guid.NewGuid(), FileID = fileA, Type = "КПП", From = 30, To = 40 });
+
+                // A second run replaces the results of the first.
+                new Evretix.PostProccessing().AfterExecute(db, instance, sofa, new List<string>());
+                new Evretix.PostProccessing().AfterExecute(db, instance, sofa, new List<string>());
+
+                var results = Results(db, instance);
+                Assert.Equal(new[] { "Адрес:100", "ИНН:100", "КПП:0", "ОГРН:100" }, results.Select(c => c.Type + ":" + c.Score).OrderBy(c => c));
+                Assert.Equal(new[] { 10, 20 }, results.Single(c => c.Type == "ИНН").Areas.SelectMany(c => new[] { c.From.Value, c.To.Value }));
+                Assert.Empty(results.Single(c => c.Type == "Адрес").Areas);
+                // File A scores 200 / 3 = 66, file B 100: the instance gets (66 + 100) / 2.
+                Assert.Equal(83, db.GetTable<Instance>().Single(c => c.ID == instance.ID).Score);
+            }
+        }
+
+        [Fact]
+        public void EvtezoAfterExecuteFillsEveryListedAttributeOnce()
+        {
+            var fileId = Guid.NewGuid();
+            var doc = new DocumentProxy { ID = fileId, Attributes = new List<EntityProxy> { Attr("ИНН", "7701", 5, 9), Attr("инн", "дубль") } };
+            var sofa = new SourceOfAnalysisProxy();
+            sofa.Documents.Add(doc);
+            var post = new Evtezo.PostProccessing();
+
+            using (var db = TestSettings.Open())
+            {
+                var instance = NewInstance(db);
+                db.Insert(new FileStandard { ID = Guid.NewGuid(), FileID = fileId, Type = "ИНН", From = 5, To = 9 });
+
+                post.AfterExecute(db, instance, sofa, new List<string>());
+
+                Assert.Equal(post.Attributes.OrderBy(c => c), doc.Attributes.Select(c => c.Typ).OrderBy(c => c));
+                var results = Results(db, instance);
+                Assert.Equal(post.Attributes.Length, results.Count);
+                Assert.Equal("7701", results.Single(c => c.Type == "ИНН").Value);
+                Assert.All(results, c => Assert.Equal(100, c.Score));
+                Assert.Equal(100, db.GetTable<Instance>().Single(c => c.ID == instance.ID).Score);
+            }
+        }
+    }
+}

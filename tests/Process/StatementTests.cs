@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using LinqToDB;
+using MILENEX.Data;
+using MILENEX.Process.Core.Statements;
+using MILENEX.Rule;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace MILENEX.Tests.Process
+{
+    public class StatementTests
+    {
+        /// <summary>
+        /// A minimal rule: one annotation of aspect "aspect1" per run.
+        /// </summary>
+        public class AspectRule : RuleBase
+        {
+            public override RuleConfigBase Config { get; } = new RuleConfigBase { Title = "Аспект" };
+
+            public override void Process(ISourceOfAnalysis sofa, System.ComponentModel.ProgressChangedEventHandler progress = null)
+            {
+                sofa.Annotations.Add(new MILENEX.Rule.Annotation(this, sofa.Documents[0], "aspect1"));
+            }
+        }
+
+        static JObject Node(params object[] content) => new JObject(content);
+
+        [Fact]
+        public void StartHandsOnTheNextStatementAndEndsAnEmptyChain()
+        {
+            var next = Node(new JProperty("rule", Guid.NewGuid()));
+            var start = new Start();
+            start.Init(Node(new JProperty("next", Node(new JProperty("next", next)))), TestSettings.Configuration);
+            var last = new Start();
+            last.Init(Node(new JProperty("next", Node(new JProperty("next", "")))), TestSettings.Configuration);
+
+            Assert.Same(next, start.GetNextStatement(null, new List<object>()));
+            Assert.Null(last.GetNextStatement(null, new List<object>()));
+        }
+
+        /// <summary>
+        /// Rows of a rule of type AspectRule with one config; its aspect "aspect1" is linked to a
+        /// problem. Returns the RuleExecute node.
+        /// </summary>
+        internal static JObject AddRule(RuleStatus status, out Guid ruleConfigId, out Guid aspectId, out Guid problemId)
+        {
+            var ruleType = new MILENEX.Data.Type { ID = Guid.NewGuid(), Name = "AspectRule", FullName = typeof(AspectRule).FullName };
+            var configType = new MILENEX.Data.Type { ID = Guid.NewGuid(), Name = "RuleConfigBase", FullName = typeof(RuleConfigBase).FullName };
+            var rule = new MILENEX.Data.Rule { ID = Guid.NewGuid(), Name = "Аспект", RuleTypeID = ruleType.ID, ConfigTypeID = configType.ID, Status = status };
+            var link = new RuleEntityType { ID = Guid.NewGuid(), EntityTypeName = "aspect1", RuleID = rule.ID };
+            var problem = new Problem { ID = Guid.NewGuid(), Name = "Проблема", RaitingResetDate = DateTimeOffset.UtcNow };
+            var config = new RuleConfig { ID = Guid.NewGuid(), RuleID = rule.ID, ProcessID = Guid.NewGuid(), RaitingResetDate = DateTimeOffset.UtcNow };
+            var aspect = new RuleConfigEntityType { ID = Guid.NewGuid(), RuleConfigID = config.ID, RuleEntityTypeID = link.ID, ProblemID = problem.ID };
+            using (var db = TestSettings.Open())
+            {
+                db.Insert(ruleType);
+                db.Insert(configType);
+                db.Insert(rule);
+                db.Insert(link);
+                db.Insert(problem);
+                db.Insert(config);
+                db.Insert(aspect);
+            }
+            (ruleConfigId, aspectId, problemId) = (config.ID, aspect.ID, problem.ID);
+            return Node(new JProperty("rule", rule.ID), new JProperty("config", config.ID), new JProperty("next", Node(new JProperty("next", ""))));
+        }
+
+        [Fact]
+        public void InactiveRuleIsSkipped()
+        {
+            var statement = new RuleExecute();
+            statement.Init(AddRule(RuleStatus.InActive, out _, out _, out _), TestSettings.Configuration);
+            var variables = new List<object>();
+
+            // The rule would need a sofa; a skipped one never touches it.
+            statement.ExecuteStatement(null, variables);
+
+            Assert.IsType<AspectRule>(statement.Rule);
+            Assert.Empty(variables);
+        }
+    }
+}
