@@ -3,7 +3,6 @@ using LinqToDB.Data;
 using LinqToDB.DataProvider.PostgreSQL;
 using Microsoft.Extensions.Logging;
 using MILENEX.Data;
-using MILENEX.Def.Core;
 using MILENEX.Process.Core;
 using System;
 using System.IO;
@@ -20,7 +19,7 @@ namespace Loader.Actions
             SDKFile file = null;
             string connectionString = Program.Configuration["ConnectionString"];
             string ModulePath = Program.Configuration["ModulePath"];
-            using (DataConnection db = new DataConnection(new PostgreSQLDataProvider(), connectionString))
+            using (DataConnection db = new DataConnection(PostgreSQLTools.GetDataProvider(PostgreSQLVersion.v92), connectionString))
             {
                 file = db.GetTable<SDKFile>().Where(X => X.ID == ID).FirstOrDefault();
                 // An unknown ID is only logged, and the method returns without an error.
@@ -53,7 +52,7 @@ namespace Loader.Actions
                         }
                         try
                         {
-                            Type t = assembly.GetTypes().Where(x => x.FullName == "MILENEX.Rule.Engine").FirstOrDefault();
+                            System.Type t = assembly.GetTypes().Where(x => x.FullName == "MILENEX.Rule.Engine").FirstOrDefault();
                             var o = Activator.CreateInstance(t);
                             // Any failure in the version getter is ignored, so the stored version
                             // stays unchanged.

@@ -39,7 +39,7 @@ namespace Loader.Actions
 
             var path = string.Empty;
 
-            Type tprs = null;
+            System.Type tprs = null;
 
             MILENEX.Rule.ISourceOfAnalysis sourceOfAnalysis = null;
 
@@ -70,10 +70,8 @@ namespace Loader.Actions
 
             var factory = new ConnectionFactory() { Uri = new Uri(rabbitUri) };
 
-            // Lets linq2db run the extra queries that the collection LoadWith calls below need.
-            LinqToDB.Common.Configuration.Linq.AllowMultipleQuery = true;
 
-            using (var db = new DataConnection(new PostgreSQLDataProvider(), connectionString))
+            using (var db = new DataConnection(PostgreSQLTools.GetDataProvider(PostgreSQLVersion.v92), connectionString))
             {
                 using (var connection = factory.CreateConnection())
                 {

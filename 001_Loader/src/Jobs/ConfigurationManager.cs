@@ -44,10 +44,7 @@ namespace Loader.Jobs
             var path = Program.Configuration["ModulePath"];
             _logger.LogDebug("cs " + (string.IsNullOrEmpty(cs) ? "is empty" : "is set"));
             _logger.LogDebug("path " + path);
-            // This is a process-wide linq2db switch. The chained LoadWith calls below need it to
-            // fetch nested collections.
-            Configuration.Linq.AllowMultipleQuery = true;
-            using (var db = new LinqToDB.Data.DataConnection(new PostgreSQLDataProvider(), cs))
+            using (var db = new LinqToDB.Data.DataConnection(PostgreSQLTools.GetDataProvider(PostgreSQLVersion.v92), cs))
             {
                 ruleConfig = db.GetTable<RuleConfig>().LoadWith(x => x.Rule.RuleFile).LoadWith(x => x.Rule.RuleType).LoadWith(x => x.Rule.ConfigType.Properties).LoadWith(x => x.Object.Values).LoadWith(x => x.UserConfig).Where(c => c.ID == ruleConfigID).FirstOrDefault();
                 _logger.LogDebug("ruleConfig " + JsonConvert.SerializeObject(ruleConfig));
@@ -57,7 +54,7 @@ namespace Loader.Jobs
             if (ruleConfig.Rule != null)
             {
                 _logger.LogInformation("ruleConfig.Rule is not null");
-                string[] _files = Directory.GetFiles(path);
+                string[] _files = System.IO.Directory.GetFiles(path);
                 _logger.LogDebug("_files " + JsonConvert.SerializeObject(_files));
                 // The rule assembly is expected at ModulePath/<RuleFile.ID>.dll. Only an exact
                 // path match against the directory listing counts.
@@ -73,12 +70,12 @@ namespace Loader.Jobs
                 if (_file != null)
                 {
                     _logger.LogInformation("_file is not null");
-                    using (var db = new LinqToDB.Data.DataConnection(new PostgreSQLDataProvider(), cs))
+                    using (var db = new LinqToDB.Data.DataConnection(PostgreSQLTools.GetDataProvider(PostgreSQLVersion.v92), cs))
                     {
                         // The assembly is loaded from bytes, so the file on disk is not locked.
                         // Each call loads another copy into the current AppDomain.
                         System.Reflection.Assembly assembly = AppDomain.CurrentDomain.Load(System.IO.File.ReadAllBytes(_file));
-                        Type ruleType = assembly.GetType(ruleConfig.Rule.RuleType.FullName);
+                        System.Type ruleType = assembly.GetType(ruleConfig.Rule.RuleType.FullName);
                         RuleBase r = (RuleBase)Activator.CreateInstance(ruleType);
                         XmlDocument xmlfile = new XmlDocument();
                         // With no resolver, loading the XML never fetches external DTDs or
@@ -129,7 +126,7 @@ namespace Loader.Jobs
                             _logger.LogInformation("foreach in ruleConfig.Rule.ConfigType.Properties");
                             foreach (Property field in ruleConfig.Rule.ConfigType.Properties)
                             {
-                                Type type = r.Config.GetType();
+                                System.Type type = r.Config.GetType();
                                 // Each property name must match a public field of the rule's
                                 // Config type. A property with no such field makes f null, and
                                 // GetValue then throws.
@@ -282,10 +279,9 @@ namespace Loader.Jobs
             _logger.LogInformation("ruleConfigID: " + ruleConfigID);
             JObject config=null;
             List<RuleFile> files = new List<RuleFile>();
-            LinqToDB.Common.Configuration.Linq.AllowMultipleQuery = true;
             var cs = Program.Configuration["ConnectionString"];
             var path = Program.Configuration["ModulePath"];
-            using (var db = new LinqToDB.Data.DataConnection(new PostgreSQLDataProvider(), cs))
+            using (var db = new LinqToDB.Data.DataConnection(PostgreSQLTools.GetDataProvider(PostgreSQLVersion.v92), cs))
             {
                 RuleConfig ruleConfig = db.GetTable<RuleConfig>()
                     .LoadWith(c=>c.Process)
@@ -307,7 +303,7 @@ namespace Loader.Jobs
                 // suggests restarting the process instance.
                 MILENEX.Process.Core.Lib.LoadAll(path, files);
                 _logger.LogInformation("loaded dll");
-                Type ruleType = MILENEX.Process.Core.Lib.GetTypeFromAssembly(ruleConfig.Rule.RuleType.FullName);
+                System.Type ruleType = MILENEX.Process.Core.Lib.GetTypeFromAssembly(ruleConfig.Rule.RuleType.FullName);
                 _logger.LogDebug("ruleType " + JsonConvert.SerializeObject( ruleType));
                 if(ruleType == null)
                 {

@@ -1,7 +1,6 @@
 using LinqToDB;
 using LinqToDB.Data;
 using LinqToDB.DataProvider.PostgreSQL;
-using MILENEX.Core;
 using MILENEX.Data;
 using MILENEX.Rule;
 using System;
@@ -24,7 +23,7 @@ namespace Loader.Jobs
         {
             var cs = Program.Configuration["ConnectionString"];
             var path = Program.Configuration["FilePath"];
-            using (var db = new DataConnection(new PostgreSQLDataProvider(), cs))
+            using (var db = new DataConnection(PostgreSQLTools.GetDataProvider(PostgreSQLVersion.v92), cs))
             {
                 MILENEX.Data.File file = db.GetTable<MILENEX.Data.File>().Where(x => x.ID == fileID).FirstOrDefault();
                 string f = Path.Combine(path, file.FileName);

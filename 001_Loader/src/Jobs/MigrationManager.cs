@@ -33,10 +33,7 @@ namespace Loader.Jobs
         {
             try
             {
-                // Allows LoadWith chains that cause more than one query, which the nested loads
-                // below require.
-                Configuration.Linq.AllowMultipleQuery = true;
-                using (var conn = new DataConnection(new PostgreSQLDataProvider(), Program.Configuration["ConnectionString"]))
+                using (var conn = new DataConnection(PostgreSQLTools.GetDataProvider(PostgreSQLVersion.v92), Program.Configuration["ConnectionString"]))
                 {
                     var oldRuleConfig = conn.GetTable<RuleConfig>()
                                         .LoadWith(c => c.Process)
@@ -79,11 +76,11 @@ namespace Loader.Jobs
                         {
                             switch(meta.Type)
                             {
-                                case MigrationMetaType.ADD_CONFIG : AddConfig(conn, meta, newRuleConfig.Object, newRuleConfig.Rule.ConfigType.Properties); break;
-                                case MigrationMetaType.DELETE_CONFIG : DeleteConfig(conn, meta, newRuleConfig.Object, oldRuleConfig.Rule.ConfigType.Properties); break;
-                                case MigrationMetaType.MODIFY_CONFIG : break;
-                                case MigrationMetaType.RENAME_CONFIG : RenameConfig(conn, meta, oldRuleConfig.Object, newRuleConfig.Object, oldRuleConfig.Rule.ConfigType.Properties, newRuleConfig.Rule.ConfigType.Properties); break;
-                                case MigrationMetaType.ADD_SOURCE : AddSource(conn, meta, newRuleConfig.Object, newRuleConfig.Rule.ConfigType.Properties); break;
+                                case MigrationMetaType.Add : AddConfig(conn, meta, newRuleConfig.Object, newRuleConfig.Rule.ConfigType.Properties); break;
+                                case MigrationMetaType.Delete : DeleteConfig(conn, meta, newRuleConfig.Object, oldRuleConfig.Rule.ConfigType.Properties); break;
+                                case MigrationMetaType.ChangeType : break;
+                                case MigrationMetaType.Rename : RenameConfig(conn, meta, oldRuleConfig.Object, newRuleConfig.Object, oldRuleConfig.Rule.ConfigType.Properties, newRuleConfig.Rule.ConfigType.Properties); break;
+                                case MigrationMetaType.AddSource : AddSource(conn, meta, newRuleConfig.Object, newRuleConfig.Rule.ConfigType.Properties); break;
                             };
                         }
                     }
@@ -101,15 +98,14 @@ namespace Loader.Jobs
             BlockerTask blockerTask = null;
             try
             {
-                Configuration.Linq.AllowMultipleQuery = true;
-                using (var conn = new DataConnection(new PostgreSQLDataProvider(), Program.Configuration["ConnectionString"]))
+                using (var conn = new DataConnection(PostgreSQLTools.GetDataProvider(PostgreSQLVersion.v92), Program.Configuration["ConnectionString"]))
                 {
                     // The blocker task is optional. When no row matches, the migration still runs
                     // and no progress is recorded.
                     blockerTask = conn.GetTable<BlockerTask>().FirstOrDefault(x => x.ID == blockerTaskID);
                     if(blockerTask != null)
                     {
-                        blockerTask.State = BlockerTaskState.DONE;
+                        blockerTask.State = BlockerTaskState.Success;
                         conn.Update(blockerTask);
                     }
 
@@ -141,7 +137,7 @@ namespace Loader.Jobs
                     // Loads the rule module from its bytes so that GetMigrations, which only
                     // searches assemblies already loaded, can find the migration types. The file
                     // name is the rule file ID with ".dll" added.
-                    var updatedModule = System.AppDomain.CurrentDomain.Load(File.ReadAllBytes(modulePath));
+                    var updatedModule = System.AppDomain.CurrentDomain.Load(System.IO.File.ReadAllBytes(modulePath));
                     
                     var moduleId = newRuleConfig.Rule.RuleFile.FileName;
                     var ruleName = newRuleConfig.Rule.RuleType.FullName;
@@ -173,11 +169,11 @@ namespace Loader.Jobs
                         {
                             switch(meta.Type)
                             {
-                                case MigrationMetaType.ADD_CONFIG : AddConfig(conn, meta, newRuleConfig.Object, newRuleConfig.Rule.ConfigType.Properties); break;
-                                case MigrationMetaType.DELETE_CONFIG : DeleteConfig(conn, meta, newRuleConfig.Object, oldRuleConfig.Rule.ConfigType.Properties); break;
-                                case MigrationMetaType.MODIFY_CONFIG : break;
-                                case MigrationMetaType.RENAME_CONFIG : RenameConfig(conn, meta, oldRuleConfig.Object, newRuleConfig.Object, oldRuleConfig.Rule.ConfigType.Properties, newRuleConfig.Rule.ConfigType.Properties); break;
-                                case MigrationMetaType.ADD_SOURCE : AddSource(conn, meta, newRuleConfig.Object, newRuleConfig.Rule.ConfigType.Properties); break;
+                                case MigrationMetaType.Add : AddConfig(conn, meta, newRuleConfig.Object, newRuleConfig.Rule.ConfigType.Properties); break;
+                                case MigrationMetaType.Delete : DeleteConfig(conn, meta, newRuleConfig.Object, oldRuleConfig.Rule.ConfigType.Properties); break;
+                                case MigrationMetaType.ChangeType : break;
+                                case MigrationMetaType.Rename : RenameConfig(conn, meta, oldRuleConfig.Object, newRuleConfig.Object, oldRuleConfig.Rule.ConfigType.Properties, newRuleConfig.Rule.ConfigType.Properties); break;
+                                case MigrationMetaType.AddSource : AddSource(conn, meta, newRuleConfig.Object, newRuleConfig.Rule.ConfigType.Properties); break;
                             };
                         }
                     }
@@ -197,7 +193,7 @@ namespace Loader.Jobs
 
                     if(blockerTask != null)
                     {
-                        blockerTask.State = BlockerTaskState.SUCCESS;
+                        blockerTask.State = BlockerTaskState.Success;
                         conn.Update(blockerTask);
                     }
                 }
@@ -206,10 +202,9 @@ namespace Loader.Jobs
             {
                 if(blockerTask != null)
                 {
-                    Configuration.Linq.AllowMultipleQuery = true;
-                    using (var conn = new DataConnection(new PostgreSQLDataProvider(), Program.Configuration["ConnectionString"]))
+                    using (var conn = new DataConnection(PostgreSQLTools.GetDataProvider(PostgreSQLVersion.v92), Program.Configuration["ConnectionString"]))
                     {
-                        blockerTask.State = BlockerTaskState.SUCCESS;
+                        blockerTask.State = BlockerTaskState.Success;
                         blockerTask.Error = e.Message;
                         conn.Update(blockerTask);
                     }
@@ -224,7 +219,7 @@ namespace Loader.Jobs
         /// </summary>
         public static void SaveMeta(string moduleId, string ruleName, Guid ruleId)
         {
-            using (var conn = new DataConnection(new PostgreSQLDataProvider(), Program.Configuration["ConnectionString"]))
+            using (var conn = new DataConnection(PostgreSQLTools.GetDataProvider(PostgreSQLVersion.v92), Program.Configuration["ConnectionString"]))
             {
                 // Finds the highest stored version for this rule. Rules without history give 0.
                 long maxVersion = conn.GetTable<MigrationMetaHistory>()
@@ -248,8 +243,8 @@ namespace Loader.Jobs
                         var historyProp = new MigrationMetaHistory
                         {
                             ID = x.ID,
-                            Type = x.Type,
-                            ActionType = ActionType.APPLY,
+                            Type = (MetaType)x.Type,
+                            ActionType = ActionType.Apply,
                             RuleFullName = ruleName,
                             SourceName = x.SourceName,
                             Version = migration.GetVersion(),
@@ -267,8 +262,8 @@ namespace Loader.Jobs
                         var historyProp = new MigrationMetaHistory
                         {
                             ID = x.ID,
-                            Type = x.Type,
-                            ActionType = ActionType.REVERT,
+                            Type = (MetaType)x.Type,
+                            ActionType = ActionType.Revert,
                             RuleFullName = ruleName,
                             SourceName = x.SourceName,
                             Version = migration.GetVersion(),
@@ -500,7 +495,7 @@ namespace Loader.Jobs
                 SourceName = meta.SourceName
             };
             var oldPropertyValue = GetPropertyValue(conn, tempMeta, oldObj, oldProps);
-            var propertyValue = GetPropertyValue(conn, meta, newObj, oldProps);
+            var propertyValue = GetPropertyValue(conn, meta, newObj, newProps);
 
             if(oldPropertyValue == null)
             {
@@ -525,7 +520,7 @@ namespace Loader.Jobs
                         ID = Guid.NewGuid(),
                         ObjectID = newObj.ID,
                         PropertyID = propertyValue.Property.ID,
-                        Value = JsonConvert.SerializeObject(oldPropertyValue.Value.Value)
+                        Value = oldPropertyValue.Value.Value
                     };
                     conn.Insert(newObjValue);
                 }

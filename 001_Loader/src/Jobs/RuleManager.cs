@@ -22,10 +22,10 @@ namespace Loader.Jobs
             var path = Path.Combine(modulePath, $"{fileID}.dll");
             RuleFile file = null;
 
-            var assembly = AppDomain.CurrentDomain.Load(File.ReadAllBytes(path));
+            var assembly = AppDomain.CurrentDomain.Load(System.IO.File.ReadAllBytes(path));
 
             // Получим все используемые типы в файле
-            var types = new List<Type>();
+            var types = new List<System.Type>();
             try
             {
                 // Matches only direct subclasses of RuleBase or subclasses one level further down;
@@ -54,7 +54,7 @@ namespace Loader.Jobs
             // Пост процессинги
             var types1 = assembly.GetTypes().Where(c => (c.BaseType != null && c.BaseType.GetInterfaces().Where(k => k.IsGenericType).Where(g => g.GetGenericTypeDefinition() == typeof(IPostProcessing<>)).Count() > 0) ||
                                                         (c.BaseType != null && c.BaseType.BaseType !=null && c.BaseType.BaseType.GetInterfaces().Where(k => k.IsGenericType).Where(g => g.GetGenericTypeDefinition() == typeof(IPostProcessing<>)).Count() > 0)).ToList();
-            using (var db = new DataConnection(new PostgreSQLDataProvider(), connectionString))
+            using (var db = new DataConnection(PostgreSQLTools.GetDataProvider(PostgreSQLVersion.v92), connectionString))
             {
                 // If no RuleFile row has this ID, file stays null and the first insert below
                 // throws on file.ID.
