@@ -75,7 +75,7 @@ namespace Dratalix.Goods.Internal
             }
             return tmp.ToString().Trim();
         }
-        public static void Process(GoodItem r, AtomsCash cash, AtomsCash globalCash, string baseNoun)
+        public static void Process(GoodItem r, AtomsCash cash, AtomsCash globalCash, string baseNoun = null)
         {
             // Fills r.Molecule with atoms according to the field type. When cash is given, each
             // atom is replaced by the cached instance that cash.Add returns.

@@ -87,7 +87,7 @@ namespace Dratalix.Npa.Constructor
             return tmp.ToString();
         }
 
-        internal virtual void Print(StringBuilder tmp, Dratalix.Npa.Doc.DocPart parent, List<ChangeBase> additional, Npa.Constructor.Internal.PrintParams pars)
+        internal virtual void Print(StringBuilder tmp, Dratalix.Npa.Doc.DocPart parent = null, List<ChangeBase> additional = null, Npa.Constructor.Internal.PrintParams pars = null)
         {
             tmp.Append("???");
         }
@@ -239,7 +239,7 @@ namespace Dratalix.Npa.Constructor
             get { return NewText == null ? 0 : NewText.Length; }
         }
 
-        internal override void Print(StringBuilder res, Dratalix.Npa.Doc.DocPart parent, List<ChangeBase> additional, Npa.Constructor.Internal.PrintParams pars)
+        internal override void Print(StringBuilder res, Dratalix.Npa.Doc.DocPart parent, List<ChangeBase> additional = null, Npa.Constructor.Internal.PrintParams pars = null)
         {
             if (pars != null && pars.OutOnlyPureChange) { }
             else if (Target != null)

@@ -121,12 +121,12 @@ namespace Dratalix.Npa.Doc
                             repls.AppendFormat("{0} ", name);
                         else if (hasРедакция)
                         {
-                            Dratalix.Ner.AnalysisResult ar = m_Proc.Process(new Dratalix.Ner.SourceOfAnalysis(name));
+                            Dratalix.Ner.AnalysisResult ar1 = m_Proc.Process(new Dratalix.Ner.SourceOfAnalysis(name));
                             // A line is taken as a replacing document only when its first token is
                             // a decree. Other lines fall through to the checks below.
-                            if (ar != null && ar.FirstToken is Dratalix.Ner.ReferentToken && ar.FirstToken.GetReferent() is Dratalix.Ner.Decree.DecreeReferent)
+                            if (ar1 != null && ar1.FirstToken is Dratalix.Ner.ReferentToken && ar1.FirstToken.GetReferent() is Dratalix.Ner.Decree.DecreeReferent)
                             {
-                                Document doc11 = Document.CreateDocument(ar.FirstToken.GetReferent() as Dratalix.Ner.Decree.DecreeReferent, true);
+                                Document doc11 = Document.CreateDocument(ar1.FirstToken.GetReferent() as Dratalix.Ner.Decree.DecreeReferent, true);
                                 if (doc11 != null)
                                     res.Doc.ReplacesDocs.Add(doc11);
                                 continue;
@@ -279,7 +279,7 @@ namespace Dratalix.Npa.Doc
                     Dratalix.Unitext.UnitextPlaintext pl = u as Dratalix.Unitext.UnitextPlaintext;
                     if (pl == null)
                         continue;
-                    string name = pl.Text;
+                    name = pl.Text;
                     if (name.StartsWith("Документ предоставлен КонсультантПлюс", StringComparison.OrdinalIgnoreCase))
                     {
                         // Everything up to and including the banner line is removed. The plaintext

@@ -295,7 +295,7 @@ namespace Dratalix.Npa.Helpers
             {
                 // Unnumbered parts under an unnumbered parent have their text read only when the
                 // source is Unicode text. Their children are still visited.
-                if (!reg && doc.SourceFormat != UnitextSourceFormat.Unicode)
+                if (!reg && doc.SourceFormat != FileFormat.Unicode)
                     break;
                 // Only the first character of a piece is tested for the exclusion flag.
                 if ((map[pp.BeginChar] & 1) != 0)

@@ -8,6 +8,7 @@ using Dratalix.Ner;
 using Dratalix.Ner.Law;
 using Dratalix.Ner.Core;
 using Dratalix.Util;
+using MiscHelper = Dratalix.Util.MiscHelper;
 
 namespace Dratalix.Npa.LawUnits
 {

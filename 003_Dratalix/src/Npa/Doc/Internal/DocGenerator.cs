@@ -449,11 +449,11 @@ namespace Dratalix.Npa.Doc.Internal
                 }
             }
             if (ar != null) 
-                Dratalix.Npa.DocChange.Internal.DocChangesHelper.CreateChanges(ar.Entities, res.Doc.Changes);
+                Dratalix.Npa.DocChange.DocChangesHelper.CreateChanges(ar.Entities, res.Doc.Changes);
             if (irt != null) 
             {
                 if (res.Doc.Changes.Count > 0) 
-                    Dratalix.Npa.DocChange.Internal.DocChangesHelper.SetPartIds(res.Doc.Structure, res.Doc.Changes);
+                    Dratalix.Npa.DocChange.DocChangesHelper.SetPartIds(res.Doc.Structure, res.Doc.Changes);
                 if (res.Doc.Structure != null) 
                     foreach (DocPart ch in res.Doc.Structure.Children) 
                     {
