@@ -1,0 +1,9 @@
+namespace Dratalix.Npa.Documentory
+{
+    /// <summary>
+    /// Хранилище правовых предложений (реализуется DocumentoryRestClient)
+    /// </summary>
+    public interface ILawStorage
+    {
+    }
+}
