@@ -1,0 +1,29 @@
+// Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Geo: countries, regions, cities); not rebuilt here.
+// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
+// still to be written.
+using System;
+
+namespace Dratalix.Ner.Geo
+{
+    public class GeoAnalyzer : Analyzer
+    {
+        public static void Initialize() => throw new NotImplementedException();
+    }
+
+    public class GeoReferent : Referent
+    {
+        public bool IsState { get; set; }
+        /// <summary>
+        /// Two-letter country code
+        /// </summary>
+        public string Alpha2 { get; set; }
+    }
+}
+
+namespace Dratalix.Ner.Geo.Internal
+{
+    /// <summary>Keeps the namespace that 003's using lines name.</summary>
+    internal static class NamespaceHolder
+    {
+    }
+}

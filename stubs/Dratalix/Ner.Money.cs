@@ -1,0 +1,25 @@
+// Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Money: sums of money); not rebuilt here.
+// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
+// still to be written.
+using System;
+
+namespace Dratalix.Ner.Money
+{
+    public class MoneyAnalyzer : Analyzer
+    {
+        public static void Initialize() => throw new NotImplementedException();
+    }
+
+    public class MoneyReferent : Referent
+    {
+        public double RealValue { get; set; }
+    }
+}
+
+namespace Dratalix.Ner.Money.Internal
+{
+    /// <summary>Keeps the namespace that 003's using lines name.</summary>
+    internal static class NamespaceHolder
+    {
+    }
+}

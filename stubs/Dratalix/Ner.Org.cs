@@ -1,0 +1,36 @@
+// Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Org: organizations); not rebuilt here.
+// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
+// still to be written.
+using System;
+using System.Collections.Generic;
+
+namespace Dratalix.Ner.Org
+{
+    public class OrganizationAnalyzer : Analyzer
+    {
+        public static void Initialize() => throw new NotImplementedException();
+    }
+
+    public class OrganizationReferent : Referent
+    {
+        public const string ATTR_GEO = "GEO";
+
+        public List<string> Names { get; set; } = new List<string>();
+        public string Number { get; set; }
+        /// <summary>
+        /// Higher organization
+        /// </summary>
+        public OrganizationReferent Higher { get; set; }
+    }
+}
+
+namespace Dratalix.Ner.Org.Internal
+{
+    /// <summary>
+    /// Type of an organization ("министерство", "ООО" ...)
+    /// </summary>
+    public class OrgItemTypeToken : MetaToken
+    {
+        public static OrgItemTypeToken TryAttach(Token t, bool canBeFirstLetterLower) => throw new NotImplementedException();
+    }
+}
