@@ -2,6 +2,7 @@ using Dratalix.Ner;
 using Dratalix.Ner.Core;
 using Dratalix.Unitext;
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
@@ -29,6 +30,29 @@ namespace MILENEX.Rule.Internal
 			// The id is derived from the text, so the same text always gets the same id.
 			res.Id = RuleHelper.CalcTextId(text);
 			if(res.UniText != null) res.UniText.Id = res.Id;
+			return res;
+		}
+		#endregion
+
+		#region FromFile
+		public static List<IDocument> CreateDocuments(string fileName, byte[] fileContent, AnalysisLevel level, ProgressChangedEventHandler progress, bool splitFile) {
+			List<IDocument> res = new List<IDocument>();
+			Document doc = new Document { FileName = fileName };
+			res.Add(doc);
+			Dratalix.Npa.Doc.DocCreateResult dres = new Dratalix.Npa.Doc.DocCreateResult();
+			Dratalix.Npa.Doc.DocCreateResult.UseThreading = false;
+			MyProgress prog = null;
+			if(progress != null) prog = new MyProgress { Prog = progress };
+
+			// Below the Npa level the structure of the document is not needed.
+			if(!dres.Create(fileName, fileContent, level < AnalysisLevel.Npa, prog)) {
+				// As for a text: the document is returned with ErrorMessage set and no Id.
+				doc.ErrorMessage = dres.ErrDescription ?? "Ошибка формирования документа";
+				return res;
+			}
+			_manageRes(doc, dres);
+			doc.Id = RuleHelper.CalcTextId(doc.PlainText);
+			if(doc.UniText != null) doc.UniText.Id = doc.Id;
 			return res;
 		}
 		#endregion
