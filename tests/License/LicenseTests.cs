@@ -16,6 +16,7 @@ namespace MILENEX.Tests.License
     /// The check stays in force: the signatures here are made with a throwaway key that the
     /// embedded public key does not accept.
     /// </summary>
+    [Collection("LicenseCheckInfo")]
     public class LicenseTests
     {
         const string Body = "<license><licenseFrom>{0}</licenseFrom><licenseTo>01.01.2099</licenseTo><company Id=\"c\">ООО Ромашка</company></license>";

@@ -14,13 +14,13 @@ namespace MILENEX.License.Jobs
     public class LicenseCheckJob : IJob
     {
         /// <summary>
-        /// The scheduled task runs an empty body and returns immediately.
+        /// Each run checks the licence and records the check (LicenseChecker1.CheckLicense).
         /// </summary>
         public Task Execute(IJobExecutionContext context)
         {
             return Task.Factory.StartNew(() =>
             {
-              
+                LicenseChecker1.CheckLicense();
             });
         }
     }
