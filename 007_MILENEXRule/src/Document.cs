@@ -10,6 +10,7 @@ using Dratalix.Ner;
 using Dratalix.Util;
 using Dratalix.Ner.Core;
 using Dratalix.Ner.Instrument;
+using MiscHelper = Dratalix.Util.MiscHelper;
 
 namespace MILENEX.Rule
 {

@@ -450,19 +450,19 @@ namespace MILENEX.Rule
 					        for (; lev > curlev; curlev++) res.Append("\r\n<UL>");
 				        }
 				        res.AppendFormat("\r\n<LI style=\"font-size:{0}pt\"><a href=\"#{1}\">", 13 - lev, db.Id ?? "?");
-				        DocPartTyp typ = DocPartTyp.UNKNOWN;
+				        DocPartTyp typ = DocPartTyp.Undefined;
                         try
                         {
-                            // Unknown type names leave the type as UNKNOWN, and the block's
+                            // Unknown type names leave the type as Undefined, and the block's
                             // ToString is shown instead.
                             if (db.Typname != null) typ = (DocPartTyp)Enum.Parse(typeof(DocPartTyp), db.Typname, true);
                         }
                         catch
                         {
                         }
-				        if (typ != DocPartTyp.UNKNOWN)
+				        if (typ != DocPartTyp.Undefined)
 				        {
-					        if (typ != DocPartTyp.TOPDOC && typ != DocPartTyp.SECTION)
+					        if (typ != DocPartTyp.Document && typ != DocPartTyp.Section)
 					        {
 						        string str = DocPartBase.TypToRusString(typ, false);
 						        res.AppendFormat("{0} ", str ?? "?");

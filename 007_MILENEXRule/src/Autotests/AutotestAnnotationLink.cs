@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text;
-using MILENEX.AutomationText;
 
 namespace MILENEX.Rule.Autotests
 {

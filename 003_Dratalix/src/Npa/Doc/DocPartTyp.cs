@@ -9,6 +9,10 @@ namespace Dratalix.Npa.Doc
         Document,
         Subdocument,
         Name,
+        /// <summary>
+        /// Второе наименование (когда первого нет, берется оно)
+        /// </summary>
+        Name2,
         Preamble,
         Content,
         Docpart,
