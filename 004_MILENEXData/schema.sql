@@ -6,7 +6,7 @@ CREATE TABLE "Annotation"
 	"ID"           uuid        NOT NULL,
 	"RuleTitle"    varchar(400)            NULL,
 	"Aspect"       varchar(400)            NULL,
-	"Path"         varchar(400)        NOT NULL,
+	"Path"         varchar(400)            NULL,
 	"ProblemName"  varchar(400)            NULL,
 	"ProblemCode"  varchar(400)            NULL,
 	"Comment"      text            NULL,

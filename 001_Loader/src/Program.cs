@@ -54,8 +54,8 @@ namespace Loader
                 var logger = loggerFactory.CreateLogger("Loader");
                 try
                 {
-#if ENGINE
                     SdkGlobal.Engine = new MILENEX.Rule.Engine();
+#if ENGINE
                     SdkGlobal.Engine.Initialize();
 #endif
 

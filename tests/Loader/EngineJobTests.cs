@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using LinqToDB;
+using MILENEX.Data;
+using MILENEX.Rule;
+using Newtonsoft.Json.Linq;
+using RabbitMQ.Client;
+using Xunit;
+using Annotation = MILENEX.Rule.Annotation;
+using static MILENEX.Tests.Loader.LoaderRun;
+
+namespace MILENEX.Tests.Loader
+{
+    /// <summary>
+    /// The jobs that go through the engine: LoadSDK and ExecuteSofa.
+    /// </summary>
+    [Collection("Loader")]
+    public class EngineJobTests
+    {
+        static SDKFile UploadSdk()
+        {
+            var sdk = new SDKFile { ID = Guid.NewGuid(), FileName = Guid.NewGuid() + ".zip", OriginalFileName = "sdk.zip", UploadDate = DateTime.Now, Version = "" };
+            using (var zip = ZipFile.Open(Path.Combine(ModulePath, sdk.FileName), ZipArchiveMode.Create))
+                zip.CreateEntryFromFile(Path.Combine(AppContext.BaseDirectory, "MILENEX.Logic.Core.dll"), "MILENEX.Logic.Core.dll");
+            using (var db = TestSettings.Open())
+                db.Insert(sdk);
+            return sdk;
+        }
+
+        [Fact]
+        public void LoadSdkRecordsTheEngineVersionAndDropsADuplicate()
+        {
+            var version = new MILENEX.Rule.Engine().Version;
+            using (var db = TestSettings.Open())
+                db.GetTable<SDKFile>().Where(c => c.Version == version).Delete();
+            var first = UploadSdk();
+            var second = UploadSdk();
+
+            Ok("LoadSDK", first.ID.ToString());
+            Ok("LoadSDK", second.ID.ToString());
+
+            using (var db = TestSettings.Open())
+            {
+                Assert.Equal(version, db.GetTable<SDKFile>().Single(c => c.ID == first.ID).Version);
+                Assert.False(db.GetTable<SDKFile>().Any(c => c.ID == second.ID));
+            }
+        }
+
+        [Fact]
+        public void ExecuteSofaStoresAnnotationsRatingsAndANewSourceItem()
+        {
+            var itemType = new MILENEX.Data.Type { ID = Guid.NewGuid(), Name = "String", FullName = "System.String" };
+            var sourceObject = new MILENEX.Data.Object { ID = Guid.NewGuid(), TypeID = itemType.ID };
+            var source = new Source { ID = Guid.NewGuid(), Name = "Объекты", ObjectID = sourceObject.ID, RaitingResetDate = DateTimeOffset.Now };
+            using (var db = TestSettings.Open())
+            {
+                db.Insert(itemType);
+                db.Insert(sourceObject);
+                db.Insert(source);
+            }
+            var ruleConfigID = Guid.NewGuid();
+            var doc = new Document { Id = "doc" + Guid.NewGuid() };
+            var sofa = new SourceOfAnalysis();
+            sofa.Documents.Add(doc);
+            var manual = Rated(new Annotation(null, doc) { Typ = AnnotationType.Manual, Text = "склад", BeginChar = 14, EndChar = 19 }, "1");
+            manual.Properties["sourceid"] = source.ID.ToString();
+            manual.Properties["ruleConfigId"] = ruleConfigID.ToString();
+            var rated = Rated(new Annotation(null, doc) { Typ = AnnotationType.Error, Text = "аренды", BeginChar = 8, EndChar = 14 }, "-1");
+            sofa.Annotations.Add(manual);
+            sofa.Annotations.Add(rated);
+            // The rated annotation was stored when its instance ran; the manual one is new.
+            var instanceID = Guid.NewGuid();
+            using (var db = TestSettings.Open())
+                db.Insert(new MILENEX.Data.Annotation { ID = Guid.Parse(rated.Id.Replace("anno", "")), InstanceID = instanceID, Path = "", Create = DateTimeOffset.Now });
+            var name = Guid.NewGuid() + ".sofa";
+            System.IO.File.WriteAllBytes(Path.Combine(FilePath, name), sofa.SerializeBin());
+
+            var factory = new ConnectionFactory { Uri = new Uri("amqp://guest:guest@localhost:5672/") };
+            using (var connection = factory.CreateConnection())
+            using (var channel = connection.CreateModel())
+            {
+                var queue = channel.QueueDeclare().QueueName;
+                channel.QueueBind(queue, "NewSourceItems", "");
+
+                Ok("ExecuteSofa", name);
+
+                var result = JObject.Parse(System.IO.File.ReadAllText(Path.Combine(FilePath, Path.GetFileNameWithoutExtension(name) + ".result")));
+                Assert.Equal(2, (int)result["annotationsCount"]);
+                Assert.Equal(2, (int)result["annotationsCountWithPropertyRaiting"]);
+                Assert.Equal(1, (int)result["annotationsCountWithPropertySource"]);
+                Assert.Equal(1, (int)result["annotationsCountWithTypeEqualManual"]);
+
+                using (var db = TestSettings.Open())
+                {
+                    var ids = sofa.Annotations.Select(c => Guid.Parse(c.Id.Replace("anno", ""))).ToList();
+                    var stored = db.GetTable<MILENEX.Data.Annotation>().Where(c => ids.Contains(c.ID)).ToList();
+                    Assert.Equal(2, stored.Count);
+                    Assert.Equal(doc.Id, stored.Single(c => c.ID == ids[0]).DocumentID);
+                    Assert.Equal(instanceID, stored.Single(c => c.ID == ids[0]).InstanceID);
+                    Assert.Equal(new[] { -1, 1 }, db.GetTable<Raiting>().Where(c => ids.Contains(c.AnnotationID)).Select(c => c.Value).OrderBy(c => c).ToArray());
+
+                    var item = db.GetTable<ObjectValue>().Single(c => c.Object.ParentID == sourceObject.ID);
+                    Assert.Equal("\"склад\"", item.Value);
+                    Assert.Equal(item.ID, stored.Single(c => c.ID == ids[0]).SourceItemID);
+
+                    var message = channel.BasicGet(queue, true);
+                    Assert.NotNull(message);
+                    Assert.Equal(item.ID.ToString(), Encoding.UTF8.GetString((byte[])message.BasicProperties.Headers["ItemID"]));
+                    Assert.Equal(ruleConfigID.ToString(), Encoding.UTF8.GetString((byte[])message.BasicProperties.Headers["RuleConfigID"]));
+                    Assert.Null(channel.BasicGet(queue, true));
+                }
+            }
+        }
+
+        /// <summary>
+        /// An expert's rating of the annotation, with the properties the import stores with it.
+        /// </summary>
+        static Annotation Rated(Annotation annotation, string raiting)
+        {
+            annotation.Properties["raiting"] = raiting;
+            annotation.Properties["expert"] = "ivanov";
+            annotation.Properties["expertFullName"] = "Иванов И. И.";
+            annotation.Properties["commentExpert"] = "";
+            annotation.Properties["url"] = "http://localhost/";
+            annotation.Aspect = "sample";
+            return annotation;
+        }
+    }
+}
