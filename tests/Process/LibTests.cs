@@ -14,64 +14,42 @@ namespace MILENEX.Tests.Process
 {
     public class LibTests
     {
-        public class SampleConfig : RuleConfigBase
+        public class ItemsConfig : RuleConfigBase
         {
-            public int Threshold = 1;
-            public List<string> Words = new List<string>();
             public List<RuleConfigItemString> Items = new List<RuleConfigItemString>();
         }
 
-        static Property Prop(MILENEX.Data.Type owner, string name, MILENEX.Data.Type list = null) =>
-            new Property { ID = Guid.NewGuid(), TypeID = owner.ID, Name = name, DisplayName = name, IsList = list != null, PropertyTypeID = list?.ID };
-
         /// <summary>
-        /// The rows ConfigurationManager.Load writes (a JSON scalar; a list as the id of a source whose
-        /// children Editor.FillSource fills) read back into a config by Lib.SetObject.
+        /// A list of objects (the Loader's tests take a list of strings): ConfigurationManager.Load
+        /// has Editor.FillSource write each item under the list's source object, and Update reads
+        /// the items back through Lib.SetObject.
         /// </summary>
         [Fact]
-        public void FillSourceRowsReadBackThroughSetObject()
+        public void ObjectItemsWrittenByFillSourceReadBackThroughSetObject()
         {
-            var configType = new MILENEX.Data.Type { ID = Guid.NewGuid(), Name = "SampleConfig", FullName = "SampleConfig" };
-            var stringType = new MILENEX.Data.Type { ID = Guid.NewGuid(), Name = "String", FullName = "System.String", Properties = new List<Property>() };
             var itemType = new MILENEX.Data.Type { ID = Guid.NewGuid(), Name = "Item", FullName = typeof(RuleConfigItemString).FullName };
-            itemType.Properties = new List<Property> { Prop(itemType, "Value") };
-            var properties = new List<Property> { Prop(configType, "Threshold"), Prop(configType, "Words", stringType), Prop(configType, "Items", itemType) };
-            var config = new Object { ID = Guid.NewGuid(), TypeID = configType.ID, Values = new List<ObjectValue>() };
+            itemType.Properties = new List<Property> { new Property { ID = Guid.NewGuid(), TypeID = itemType.ID, Name = "Value", DisplayName = "Value" } };
+            var items = new Property { ID = Guid.NewGuid(), TypeID = Guid.NewGuid(), Name = "Items", DisplayName = "Items", IsList = true, PropertyTypeID = itemType.ID };
+            var source = new Object { ID = Guid.NewGuid(), TypeID = itemType.ID, Type = itemType };
+            var config = new Object { ID = Guid.NewGuid(), TypeID = items.TypeID, Values = new List<ObjectValue>
+            {
+                new ObjectValue { ID = Guid.NewGuid(), PropertyID = items.ID, Value = JsonConvert.SerializeObject(source.ID) }
+            } };
 
             using (var db = TestSettings.Open())
             {
                 db.Insert(itemType.Properties[0]);
-                foreach (var property in properties)
-                    db.Insert(property);
-                void Store(Property property, object value)
+                foreach (var value in new[] { "альфа", "бета" })
                 {
-                    var v = new ObjectValue { ID = Guid.NewGuid(), ObjectID = config.ID, PropertyID = property.ID, Value = JsonConvert.SerializeObject(value) };
-                    db.Insert(v);
-                    config.Values.Add(v);
+                    var child = new Object { ID = Guid.NewGuid(), TypeID = itemType.ID, ParentID = source.ID, Values = new List<ObjectValue>() };
+                    db.Insert(child);
+                    Editor.FillSource(child, JObject.FromObject(new RuleConfigItemString(value) { ItemId = "i" }), source, db, source.ID);
                 }
-                void StoreList(Property property, MILENEX.Data.Type type, params JObject[] items)
-                {
-                    var source = new Object { ID = Guid.NewGuid(), TypeID = type.ID, Type = type };
-                    db.Insert(source);
-                    Store(property, source.ID);
-                    foreach (var item in items)
-                    {
-                        var child = new Object { ID = Guid.NewGuid(), TypeID = type.ID, ParentID = source.ID, Values = new List<ObjectValue>() };
-                        db.Insert(child);
-                        Editor.FillSource(child, item, source, db, source.ID);
-                    }
-                }
-                Store(properties[0], 7);
-                stringType.Properties.Add(new Property { Name = "Value", TypeName = "System.String", DisplayName = "Значение" });
-                StoreList(properties[1], stringType, new JObject(new JProperty("Value", "альфа")), new JObject(new JProperty("Value", "бета")));
-                StoreList(properties[2], itemType, JObject.FromObject(new RuleConfigItemString("гамма") { ItemId = "i1" }));
 
-                var read = new SampleConfig();
-                Lib.SetObject(read.GetType(), db, read, config, properties);
+                var read = new ItemsConfig();
+                Lib.SetObject(read.GetType(), db, read, config, new List<Property> { items });
 
-                Assert.Equal(7, read.Threshold);
-                Assert.Equal(new[] { "альфа", "бета" }, read.Words);
-                Assert.Equal("гамма", read.Items.Single().Value);
+                Assert.Equal(new[] { "альфа", "бета" }, read.Items.Select(c => c.Value).OrderBy(c => c));
             }
         }
 

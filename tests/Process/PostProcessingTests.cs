@@ -6,9 +6,11 @@ using LinqToDB.Data;
 using MILENEX.Data;
 using Version1;
 using Xunit;
+using static MILENEX.Tests.Loader.LoaderRun;
 
 namespace MILENEX.Tests.Process
 {
+    [Collection("Loader")]
     public class PostProcessingTests
     {
         static Instance NewInstance(DataConnection db)
@@ -84,6 +86,25 @@ namespace MILENEX.Tests.Process
                 Assert.Equal("7701", results.Single(c => c.Type == "ИНН").Value);
                 Assert.All(results, c => Assert.Equal(100, c.Score));
                 Assert.Equal(100, db.GetTable<Instance>().Single(c => c.ID == instance.ID).Score);
+            }
+        }
+    
+        [Fact]
+        public void AddRuleOnEvtezoRegistersItsPostProcessing()
+        {
+            var file = new RuleFile { ID = Guid.NewGuid(), FileName = "Evtezo.dll", Create = DateTimeOffset.Now };
+            using (var db = TestSettings.Open())
+                db.Insert(file);
+            System.IO.File.Copy(System.IO.Path.Combine(AppContext.BaseDirectory, "Evtezo.dll"), System.IO.Path.Combine(ModulePath, file.ID + ".dll"));
+
+            Ok("AddRule", file.ID.ToString());
+
+            using (var db = TestSettings.Open())
+            {
+                var post = db.GetTable<PostProcessing>().LoadWith(c => c.Type).Single(c => c.RuleFileID == file.ID);
+                Assert.Equal("Evtezo.PostProccessing", post.Name);
+                Assert.Equal("Evtezo.PostProccessing", post.Type.FullName);
+                Assert.Empty(db.GetTable<MILENEX.Data.Rule>().Where(c => c.RuleFileID == file.ID));
             }
         }
     }
