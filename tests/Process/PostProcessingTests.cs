@@ -31,6 +31,51 @@ namespace MILENEX.Tests.Process
             db.GetTable<InstanceResult>().LoadWith(c => c.Areas).Where(c => c.InstanceID == instance.ID).ToList();
 
         [Fact]
+        public void EvretixExecuteTurnsTwoDocumentsIntoProxiesWithAttributesAndErrors()
+        {
+            Guid fileA = Guid.NewGuid(), fileB = Guid.NewGuid();
+            var instance = new Instance { ID = Guid.NewGuid(), Files = new List<InstanceFile>
+            {
+                new InstanceFile { FileID = fileA, File = new File { ID = fileA, FileName = fileA + ".txt", OriginalFileName = "устав.docx" } },
+                new InstanceFile { FileID = fileB, File = new File { ID = fileB, FileName = fileB + ".txt", OriginalFileName = "письмо.docx" } }
+            } };
+            var sofa = new MILENEX.Rule.SourceOfAnalysis();
+            var docA = new MILENEX.Rule.Document { Id = "a", FileName = fileA + ".txt", PlainText = "Устав ООО Ромашка, г. Москва" };
+            var docB = new MILENEX.Rule.Document { Id = "b", FileName = fileB + ".txt", PlainText = "Письмо ООО Лютик, Г.  МОСКВА" };
+            sofa.Documents.AddRange(new[] { docA, docB });
+            void Add(MILENEX.Rule.Document doc, string typ, string spelling, int begin)
+            {
+                var entity = new MILENEX.Rule.Entity { Typ = typ, Spelling = spelling };
+                sofa.Entities.Add(entity);
+                sofa.Annotations.Add(new MILENEX.Rule.Annotation(null, doc) { Entity = entity, BeginChar = begin, EndChar = begin + spelling.Length, Text = spelling });
+            }
+            sofa.Annotations.Add(new MILENEX.Rule.Annotation(null, docA) { Typ = MILENEX.Rule.AnnotationType.DocCreator, Text = "Устав найден" });
+            Add(docA, "Короткое наименование юр.лица", "ООО Ромашка", 6);
+            Add(docA, "Адрес юр.лица", "г. Москва", 19);
+            Add(docB, "Короткое наименование юр.лица", "ООО Лютик", 7);
+            Add(docB, "Адрес юр.лица", "Г.  МОСКВА ", 18);
+            var log = new List<Tuple<string, Dictionary<string, string>>>();
+
+            var proxy = new Evretix.PostProccessing().Execute(sofa, instance, log);
+
+            Assert.Same(log, proxy.Log);
+            Assert.Equal(new[] { fileA, fileB }, proxy.Documents.Select(c => c.ID));
+            Assert.Equal(new[] { "устав.docx", "письмо.docx" }, proxy.Documents.Select(c => c.FileName));
+            Assert.Equal(new[] { "Устав найден", null }, proxy.Documents.Select(c => c.Type));
+            Assert.Equal(5, proxy.Annotations.Count);
+            Assert.Equal(4, proxy.Entities.Count);
+            // The charter gets empty placeholders for the fields it should hold; the letter, of no known type, none.
+            var charter = proxy.Documents[0].Attributes;
+            Assert.Equal(new[] { "Адрес юр.лица", "Величина уставного капитала", "Короткое наименование юр.лица", "Наименование единоличного исполнительного органа юр.лица", "Полное наименование юр.лица" },
+                charter.Select(c => c.Typ).OrderBy(c => c));
+            Assert.Equal(new[] { 6, 17 }, charter.Single(c => c.Typ == "Короткое наименование юр.лица").Areas.SelectMany(c => new[] { c.From, c.To }));
+            Assert.Equal(2, proxy.Documents[1].Attributes.Count);
+            // Values are compared across documents ignoring case and repeated spaces.
+            Assert.Equal(new[] { "Короткое наименование юр.лица" }, proxy.Errors.Keys);
+            Assert.Equal(new[] { "ООО Ромашка", "ООО Лютик" }, proxy.Errors["Короткое наименование юр.лица"].Select(c => c.Text));
+        }
+
+        [Fact]
         public void EvretixAfterExecuteScoresAttributesAgainstStandards()
         {
             Guid fileA = Guid.NewGuid(), fileB = Guid.NewGuid();

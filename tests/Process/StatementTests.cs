@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using LinqToDB;
 using MILENEX.Data;
 using MILENEX.Process.Core.Statements;
@@ -78,6 +79,30 @@ namespace MILENEX.Tests.Process
 
             Assert.IsType<AspectRule>(statement.Rule);
             Assert.Empty(variables);
+        }
+    
+        [Fact]
+        public void RuleExecuteRunsItsRuleAndHandsOnTheAnnotationsItAdded()
+        {
+            var sofa = new SourceOfAnalysis();
+            sofa.Documents.Add(new Document { Id = "d1", FileName = "d1.txt", PlainText = "Договор аренды склада." });
+            var first = new RuleExecute();
+            first.Init(AddRule(RuleStatus.Active, out var firstConfig, out var firstAspect, out var firstProblem), TestSettings.Configuration);
+            var second = new RuleExecute();
+            second.Init(AddRule(RuleStatus.Active, out var secondConfig, out var secondAspect, out var secondProblem), TestSettings.Configuration);
+            var variables = new List<object>();
+
+            first.ExecuteStatement(sofa, variables);
+            second.ExecuteStatement(sofa, variables);
+
+            Assert.Equal(2, variables[0]);
+            var added = Assert.Single((List<MILENEX.Rule.Annotation>)variables[1]);
+            Assert.Same(sofa.Annotations[1], added);
+            // Each annotation carries the ids of the config whose rule added it.
+            Assert.Equal(new[] { firstAspect, firstProblem, firstConfig }.Select(c => c.ToString()),
+                new[] { "aspect", "problemId", "ruleConfigId" }.Select(sofa.Annotations[0].GetProperty));
+            Assert.Equal(new[] { secondAspect, secondProblem, secondConfig }.Select(c => c.ToString()),
+                new[] { "aspect", "problemId", "ruleConfigId" }.Select(added.GetProperty));
         }
     }
 }
