@@ -1,8 +1,10 @@
-// Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Instrument: structure of normative acts); not rebuilt here.
-// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
-// still to be written.
+// Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Instrument:
+// structure of normative acts); not rebuilt here. Only the members that 003 and 007 call. The
+// analyzer finds no headings, names, dates or requisites: for a text of two or more paragraphs it
+// gives one InstrumentReferent over the whole text with one block per paragraph (a line of text).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Dratalix.Ner.Instrument
 {
@@ -10,50 +12,89 @@ namespace Dratalix.Ner.Instrument
     {
         public const string ANALYZER_NAME = "INSTRUMENT";
 
-        public static void Initialize() => throw new NotImplementedException();
+        public override string Name => ANALYZER_NAME;
+
+        /// <summary>
+        /// Nothing is registered: CreateSpecificProcessor("INSTRUMENT") knows this analyzer anyway
+        /// </summary>
+        public static void Initialize()
+        {
+        }
+
+        /// <summary>
+        /// One InstrumentReferent over the text, one block per paragraph: a Clause carrying its
+        /// number when the paragraph opens with one ("1.", "2)", "1.2."), with a Number block and a
+        /// Content block for the rest; else a Content block
+        /// </summary>
+        public override void Process(AnalysisKit kit)
+        {
+            List<Token> begins = new List<Token>();
+            for (Token t = kit.FirstToken; t != null; t = t.Next)
+                if (t.Previous == null || t.IsNewlineBefore)
+                    begins.Add(t);
+            if (begins.Count < 2)
+                return;
+            InstrumentReferent doc = new InstrumentReferent();
+            Token last = begins[0];
+            foreach (Token b in begins)
+            {
+                Token e = b;
+                for (; e.Next != null && !e.Next.IsNewlineBefore; e = e.Next) ;
+                last = e;
+                InstrumentBlockReferent blk = new InstrumentBlockReferent() { Kind = InstrumentKind.Content };
+                List<int> nums = new List<int>();
+                Token ne = null;
+                for (Token t = b; ; t = t.Next.Next)
+                {
+                    if (!(t is NumberToken) || (t as NumberToken).IntValue == null || t == e || t.IsWhitespaceAfter || nums.Count == 4)
+                    {
+                        nums.Clear();
+                        break;
+                    }
+                    nums.Add((t as NumberToken).IntValue.Value);
+                    if (t.Next.IsChar('.') && t.Next != e && !t.Next.IsWhitespaceAfter && t.Next.Next is NumberToken)
+                        continue;
+                    if (t.Next.IsChar('.') || t.Next.IsChar(')'))
+                        ne = t.Next;
+                    else
+                        nums.Clear();
+                    break;
+                }
+                if (ne != null)
+                {
+                    blk.Kind = InstrumentKind.Clause;
+                    blk.Number = nums[0];
+                    blk.SubNumber = nums.Count > 1 ? nums[1] : 0;
+                    blk.SubNumber2 = nums.Count > 2 ? nums[2] : 0;
+                    blk.SubNumber3 = nums.Count > 3 ? nums[3] : 0;
+                    InstrumentBlockReferent num = new InstrumentBlockReferent() { Kind = InstrumentKind.Number, Value = string.Join(".", nums) };
+                    num.AddOccurenceOfRefTok(new ReferentToken(num, b, ne, kit));
+                    blk.AddSlot("CHILD", num, false);
+                    if (ne != e)
+                    {
+                        InstrumentBlockReferent con = new InstrumentBlockReferent() { Kind = InstrumentKind.Content };
+                        con.AddOccurenceOfRefTok(new ReferentToken(con, ne.Next, e, kit));
+                        blk.AddSlot("CHILD", con, false);
+                    }
+                }
+                blk.AddOccurenceOfRefTok(new ReferentToken(blk, b, e, kit));
+                doc.AddSlot("CHILD", blk, false);
+            }
+            doc.AddOccurenceOfRefTok(new ReferentToken(doc, begins[0], last, kit));
+            kit.Entities.Add(doc);
+        }
     }
 
     public enum InstrumentKind
     {
-        Undefined,
-        Document,
-        InternalDocument,
-        Head,
-        Content,
-        Tail,
-        Name,
-        Typ,
-        Number,
-        CaseNumber,
-        Date,
-        Place,
-        Approved,
-        DocReference,
-        Editions,
-        Directive,
-        Keyword,
-        Comment,
-        Preamble,
-        DocPart,
-        Section,
-        Subsection,
-        Chapter,
-        Paragraph,
-        Subparagraph,
-        Clause,
-        ClausePart,
-        Item,
-        Subitem,
-        Indention,
-        Notice,
-        Index,
-        IndexItem,
-        Table,
-        Appendix,
+        Undefined, Document, InternalDocument, Head, Content, Tail, Name, Typ, Number, CaseNumber, Date, Place, Approved,
+        DocReference, Editions, Directive, Keyword, Comment, Preamble, DocPart, Section, Subsection, Chapter, Paragraph,
+        Subparagraph, Clause, ClausePart, Item, Subitem, Indention, Notice, Index, IndexItem, Table, Appendix,
     }
 
     /// <summary>
-    /// Element of the structure of a normative act
+    /// Element of the structure of a normative act; its properties are its slots, the children
+    /// its CHILD slots
     /// </summary>
     public class InstrumentBlockReferent : Referent
     {
@@ -61,20 +102,24 @@ namespace Dratalix.Ner.Instrument
         {
         }
 
-        public InstrumentKind Kind { get; set; }
-        public int Number { get; set; }
-        public int SubNumber { get; set; }
-        public int SubNumber2 { get; set; }
-        public int SubNumber3 { get; set; }
-        public int MinNumber { get; set; }
-        public string Name { get; set; }
-        public string Value { get; set; }
+        public InstrumentKind Kind
+        {
+            get { return Enum.TryParse(GetStringValue("KIND"), out InstrumentKind k) ? k : InstrumentKind.Undefined; }
+            set { AddSlot("KIND", value == InstrumentKind.Undefined ? null : value.ToString(), true); }
+        }
+        public int Number { get { return GetIntValue("NUMBER"); } set { AddSlot("NUMBER", value == 0 ? null : (object)value, true); } }
+        public int SubNumber { get { return GetIntValue("SUBNUMBER"); } set { AddSlot("SUBNUMBER", value == 0 ? null : (object)value, true); } }
+        public int SubNumber2 { get { return GetIntValue("SUBNUMBER2"); } set { AddSlot("SUBNUMBER2", value == 0 ? null : (object)value, true); } }
+        public int SubNumber3 { get { return GetIntValue("SUBNUMBER3"); } set { AddSlot("SUBNUMBER3", value == 0 ? null : (object)value, true); } }
+        public int MinNumber { get { return GetIntValue("MINNUMBER"); } set { AddSlot("MINNUMBER", value == 0 ? null : (object)value, true); } }
+        public string Name { get { return GetStringValue("NAME"); } set { AddSlot("NAME", value, true); } }
+        public string Value { get { return GetStringValue("VALUE"); } set { AddSlot("VALUE", value, true); } }
         /// <summary>
         /// Entity that the element stands for (place, approving act ...)
         /// </summary>
-        public Referent Ref { get; set; }
-        public bool IsExpired { get; set; }
-        public List<InstrumentBlockReferent> Children { get; set; } = new List<InstrumentBlockReferent>();
+        public Referent Ref { get { return GetSlotValue("REF") as Referent; } set { AddSlot("REF", value, true); } }
+        public bool IsExpired { get { return GetStringValue("EXPIRED") == "true"; } set { AddSlot("EXPIRED", value ? "true" : null, true); } }
+        public List<InstrumentBlockReferent> Children => GetValues<InstrumentBlockReferent>("CHILD");
     }
 
     /// <summary>
@@ -82,7 +127,7 @@ namespace Dratalix.Ner.Instrument
     /// </summary>
     public class InstrumentReferent : InstrumentBlockReferent
     {
-        public string Typ { get; set; }
+        public string Typ { get { return GetStringValue("TYPE"); } set { AddSlot("TYPE", value, true); } }
     }
 }
 
@@ -99,8 +144,8 @@ namespace Dratalix.Ner.Instrument.Internal
 
         public List<Referent> Referents { get; set; } = new List<Referent>();
 
-        public InstrumentBlockReferent _CreateReferent(object arg1, object arg2) => throw new NotImplementedException();
-        public static FragToken _createEditions(Token t) => throw new NotImplementedException();
+        public InstrumentBlockReferent _CreateReferent(object arg1, object arg2) => null;
+        public static FragToken _createEditions(Token t) => null;
     }
 
     /// <summary>
@@ -126,7 +171,7 @@ namespace Dratalix.Ner.Instrument.Internal
         public Token NumEndToken { get; set; }
         public bool AllUpper { get; set; }
 
-        public static InstrToken1 Parse(Token t, bool ignoreDirectives, object arg2 = null, int lev = 0, object arg4 = null, bool arg5 = false, int maxChar = 0) => throw new NotImplementedException();
+        public static InstrToken1 Parse(Token t, bool ignoreDirectives, object arg2 = null, int lev = 0, object arg4 = null, bool arg5 = false, int maxChar = 0) => null;
     }
 
     public static class NumberingHelper
@@ -134,7 +179,9 @@ namespace Dratalix.Ner.Instrument.Internal
         /// <summary>
         /// Difference of the numbers of two lines (1 when next follows prev)
         /// </summary>
-        public static int CalcDelta(InstrToken1 prev, InstrToken1 next, bool canSubNumbers) => throw new NotImplementedException();
-        public static void CreateNumber(FragToken res, InstrToken1 itok) => throw new NotImplementedException();
+        public static int CalcDelta(InstrToken1 prev, InstrToken1 next, bool canSubNumbers) => 0;
+        public static void CreateNumber(FragToken res, InstrToken1 itok)
+        {
+        }
     }
 }
