@@ -1,8 +1,9 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Morph: morphology);
-// not rebuilt here. Only the members that 003 and 007 call. Members whose bodies throw
-// NotImplementedException are still to be written.
+// not rebuilt here. Only the members that 003 and 007 call. There is no dictionary: a word is its
+// upper-cased term, with one word form outside the dictionary (a noun) and no lemma beyond the term.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Dratalix.Ner;
 
 namespace Dratalix.Morph
@@ -14,12 +15,12 @@ namespace Dratalix.Morph
             return ch >= '\u0400' && ch <= '\u04FF';
         }
 
-        public static bool IsCyrillic(string str) => throw new NotImplementedException();
-        public static bool IsLatin(string str) => throw new NotImplementedException();
+        public static bool IsCyrillic(string str) => (str ?? "").Any(char.IsLetter) && str.Where(char.IsLetter).All(IsCyrillicChar);
+        public static bool IsLatin(string str) => (str ?? "").Any(char.IsLetter) && str.Where(char.IsLetter).All(ch => (ch >= 'A' && ch <= 'Z') || (ch >= 'a' && ch <= 'z'));
         /// <summary>
         /// Cases that can follow the preposition
         /// </summary>
-        public static MorphCase GetCaseAfterPreposition(string prep) => throw new NotImplementedException();
+        public static MorphCase GetCaseAfterPreposition(string prep) => new MorphCase();
     }
 
     /// <summary>
@@ -40,6 +41,7 @@ namespace Dratalix.Morph
 
         public static MorphCase Nominative => new MorphCase(1);
         public static MorphCase Genitive => new MorphCase(2);
+        public static MorphCase Dative => new MorphCase(4);
         public static MorphCase Accusative => new MorphCase(8);
         public static MorphCase Instrumental => new MorphCase(0x10);
         public static MorphCase Prepositional => new MorphCase(0x20);
@@ -202,11 +204,11 @@ namespace Dratalix.Morph
         /// </summary>
         public List<MorphBaseInfo> Items { get; set; } = new List<MorphBaseInfo>();
 
-        public bool ContainsAttr(string attrValue, MorphClass cla = null) => throw new NotImplementedException();
+        public bool ContainsAttr(string attrValue, MorphClass cla = null) => false;
         /// <summary>
-        /// Remove the variants that do not agree with inf
+        /// Remove the variants that do not agree with inf: with no dictionary, no variant has attributes to disagree
         /// </summary>
-        public void RemoveItems(MorphBaseInfo inf) => throw new NotImplementedException();
+        public void RemoveItems(MorphBaseInfo inf) { }
     }
 
     /// <summary>
@@ -238,17 +240,31 @@ namespace Dratalix.Morph
         public CharsInfo CharInfo { get; set; }
         public List<MorphWordForm> WordForms { get; set; }
 
-        public string GetLemma() => throw new NotImplementedException();
+        public string GetLemma() => WordForms?.FirstOrDefault()?.NormalFull ?? WordForms?.FirstOrDefault()?.NormalCase ?? Term;
     }
 
     public static class MorphologyService
     {
-        public static List<MorphToken> Process(string text, MorphLang lang = null, object progress = null) => throw new NotImplementedException();
-        public static MorphWordForm GetWordBaseInfo(string word, MorphLang lang = null, bool isCaseNominative = false, bool inDictOnly = false) => throw new NotImplementedException();
         /// <summary>
-        /// Form of the word with the given properties
+        /// One token per word (a run of letters or of digits) with its upper-cased term
         /// </summary>
-        public static string GetWordform(string word, MorphBaseInfo morphInfo) => throw new NotImplementedException();
+        public static List<MorphToken> Process(string text, MorphLang lang = null, object progress = null)
+        {
+            List<MorphToken> res = new List<MorphToken>();
+            for (Token t = AnalysisKit.Tokenize(new AnalysisKit(new SourceOfAnalysis(text))); t != null; t = t.Next)
+                if (t is NumberToken || t.IsLetters)
+                    res.Add(new MorphToken() { Term = t.GetNormalCaseText(), CharInfo = t.Chars, WordForms = new List<MorphWordForm>(t.Morph.Items.OfType<MorphWordForm>()) });
+            return res;
+        }
+
+        /// <summary>
+        /// The word as a form outside the dictionary (null when only dictionary forms are asked for)
+        /// </summary>
+        public static MorphWordForm GetWordBaseInfo(string word, MorphLang lang = null, bool isCaseNominative = false, bool inDictOnly = false) => inDictOnly ? null : new MorphWordForm() { NormalCase = word?.ToUpper(), Language = lang ?? new MorphLang() };
+        /// <summary>
+        /// Form of the word with the given properties: none without a dictionary
+        /// </summary>
+        public static string GetWordform(string word, MorphBaseInfo morphInfo) => null;
     }
 
     /// <summary>
@@ -279,9 +295,43 @@ namespace Dratalix.Morph.Internal
 
         public byte[] m_Array;
 
-        public int DeserializeInt(ref int pos) => throw new NotImplementedException();
-        public char DeserializeShort(ref int pos) => throw new NotImplementedException();
-        public string DeserializeString(ref int pos) => throw new NotImplementedException();
-        public string DeserializeStringEx(ref int pos) => throw new NotImplementedException();
+        /// <summary>
+        /// Four bytes, low byte first
+        /// </summary>
+        public int DeserializeInt(ref int pos)
+        {
+            pos += 4;
+            return m_Array[pos - 4] | (m_Array[pos - 3] << 8) | (m_Array[pos - 2] << 16) | (m_Array[pos - 1] << 24);
+        }
+
+        public char DeserializeShort(ref int pos)
+        {
+            pos += 2;
+            return (char)(m_Array[pos - 2] | (m_Array[pos - 1] << 8));
+        }
+
+        /// <summary>
+        /// One length byte (255 for null) and the UTF-8 bytes
+        /// </summary>
+        public string DeserializeString(ref int pos)
+        {
+            int len = m_Array[pos++];
+            return len == 255 ? null : _getString(ref pos, len);
+        }
+
+        /// <summary>
+        /// Two length bytes (0xFFFF for null) and the UTF-8 bytes
+        /// </summary>
+        public string DeserializeStringEx(ref int pos)
+        {
+            int len = DeserializeShort(ref pos);
+            return len == 0xFFFF ? null : _getString(ref pos, len);
+        }
+
+        string _getString(ref int pos, int len)
+        {
+            pos += len;
+            return System.Text.Encoding.UTF8.GetString(m_Array, pos - len, len);
+        }
     }
 }

@@ -1,13 +1,13 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Booklink: bibliographic links); not rebuilt here.
-// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
-// still to be written.
+// Only the members that 003 and 007 call. The analyzer finds nothing (its
+// Initialize registers nothing) and the helpers answer "nothing found".
 using System;
 
 namespace Dratalix.Ner.Booklink
 {
     public class BookLinkAnalyzer : Analyzer
     {
-        public static void Initialize() => throw new NotImplementedException();
+        public static void Initialize() { }
     }
 }
 

@@ -1,9 +1,11 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Core: noun,
 // verb and bracket phrases, numbers, termins, ontology); not rebuilt here. Only the members that
-// 003 and 007 call. Members whose bodies throw NotImplementedException are still to be written.
+// 003 and 007 call. Phrase parsers (noun, verb, preposition, conjunction, bracket sequences, units)
+// find nothing; texts, termins, real numbers and sentence starts are read from the tokens.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Dratalix.Morph;
 
 namespace Dratalix.Ner.Core
@@ -32,10 +34,10 @@ namespace Dratalix.Ner.Core
 
     public static class BracketHelper
     {
-        public static bool IsBracket(Token t, bool quotesOnly) => throw new NotImplementedException();
-        public static bool CanBeStartOfSequence(Token t, bool quotesOnly, bool ignoreWhitespaces) => throw new NotImplementedException();
-        public static bool CanBeEndOfSequence(Token t, bool quotesOnly, Token opening, bool ignoreWhitespaces) => throw new NotImplementedException();
-        public static BracketSequenceToken TryParse(Token t, BracketParseAttr attrs = BracketParseAttr.No, int maxTokens = 100) => throw new NotImplementedException();
+        public static bool IsBracket(Token t, bool quotesOnly) => t != null && t.IsCharOf(quotesOnly ? "\"'«»“”„" : "\"'«»“”„()[]{}");
+        public static bool CanBeStartOfSequence(Token t, bool quotesOnly, bool ignoreWhitespaces) => false;
+        public static bool CanBeEndOfSequence(Token t, bool quotesOnly, Token opening, bool ignoreWhitespaces) => false;
+        public static BracketSequenceToken TryParse(Token t, BracketParseAttr attrs = BracketParseAttr.No, int maxTokens = 100) => null;
     }
 
     public enum ConjunctionType
@@ -61,7 +63,7 @@ namespace Dratalix.Ner.Core
 
     public static class ConjunctionHelper
     {
-        public static ConjunctionToken TryParse(Token t) => throw new NotImplementedException();
+        public static ConjunctionToken TryParse(Token t) => null;
     }
 
     [Flags]
@@ -82,15 +84,48 @@ namespace Dratalix.Ner.Core
 
     public static class MiscHelper
     {
-        public static string GetTextValue(Token begin, Token end, GetTextAttr attrs = GetTextAttr.No) => throw new NotImplementedException();
-        public static string GetTextValueOfMetaToken(MetaToken mt, GetTextAttr attrs = GetTextAttr.No) => throw new NotImplementedException();
-        public static bool CanBeStartOfSentence(Token t) => throw new NotImplementedException();
-        public static Token CheckNumberPrefix(Token t) => throw new NotImplementedException();
-        public static Token TryAttachWordByLetters(string word, Token t) => throw new NotImplementedException();
-        public static bool IsTokenAnimate(Token t) => throw new NotImplementedException();
-        public static string GetTextMorphVarByCase(string str, MorphCase cas, bool plural) => throw new NotImplementedException();
-        public static string GetTextMorphVarBySample(string str, Token sample, bool useMorphSample, bool lowerFirst) => throw new NotImplementedException();
-        public static bool CanBeEqualsEx(string s1, string s2, CanBeEqualsAttr attrs) => throw new NotImplementedException();
+        /// <summary>
+        /// Text from begin to end with spaces joined; upper-cased unless KeepRegister, quotes dropped unless KeepQuotes
+        /// </summary>
+        public static string GetTextValue(Token begin, Token end, GetTextAttr attrs = GetTextAttr.No)
+        {
+            string txt = begin?.Kit?.Sofa?.Text;
+            if (txt == null || end == null || end.EndChar < begin.BeginChar || end.EndChar >= txt.Length)
+                return null;
+            string res = string.Join(" ", txt.Substring(begin.BeginChar, end.EndChar + 1 - begin.BeginChar).Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+            if ((attrs & GetTextAttr.KeepQuotes) == 0)
+                res = string.Concat(res.Where(ch => "\"«»“”„".IndexOf(ch) < 0)).Trim();
+            return (attrs & GetTextAttr.KeepRegister) != 0 ? res : res.ToUpper();
+        }
+
+        public static string GetTextValueOfMetaToken(MetaToken mt, GetTextAttr attrs = GetTextAttr.No) => GetTextValue(mt, mt, attrs);
+
+        /// <summary>
+        /// First token, first on its line, or after '.', '!', '?' and not in lower case
+        /// </summary>
+        public static bool CanBeStartOfSentence(Token t) => t != null && (t.Previous == null || t.IsNewlineBefore || (t.Previous.IsCharOf(".!?") && t.IsWhitespaceBefore && !t.Chars.IsAllLower));
+
+        /// <summary>
+        /// Token after a number sign ("№", "N", "No", "номер"), or null
+        /// </summary>
+        public static Token CheckNumberPrefix(Token t)
+        {
+            if (t == null || !(t.IsChar('№') || t.IsValue("N") || t.IsValue("NO") || t.IsValue("НОМЕР")))
+                return null;
+            return t.Next != null && t.Next.IsChar('.') && !t.IsChar('№') ? t.Next.Next : t.Next;
+        }
+
+        public static Token TryAttachWordByLetters(string word, Token t) => null;
+        public static bool IsTokenAnimate(Token t) => false;
+        /// <summary>
+        /// Form of the text in the case: with no dictionary, the text itself
+        /// </summary>
+        public static string GetTextMorphVarByCase(string str, MorphCase cas, bool plural) => str;
+        public static string GetTextMorphVarBySample(string str, Token sample, bool useMorphSample, bool lowerFirst) => lowerFirst && !string.IsNullOrEmpty(str) ? char.ToLower(str[0]) + str.Substring(1) : str;
+        /// <summary>
+        /// The same letters and digits, whatever the case, spaces and punctuation
+        /// </summary>
+        public static bool CanBeEqualsEx(string s1, string s2, CanBeEqualsAttr attrs) => s1 != null && s2 != null && string.Concat(s1.Where(char.IsLetterOrDigit)).ToUpper() == string.Concat(s2.Where(char.IsLetterOrDigit)).ToUpper();
 
         /// <summary>
         /// First character upper case, the others lower case
@@ -138,7 +173,7 @@ namespace Dratalix.Ner.Core
         public NounPhraseToken AnaforaRef { get; set; }
         public bool MultiNouns { get; set; }
 
-        public string GetNormalCaseTextWithoutAdjective(int adjIndex) => throw new NotImplementedException();
+        public string GetNormalCaseTextWithoutAdjective(int adjIndex) => GetNormalCaseText();
     }
 
     /// <summary>
@@ -151,7 +186,7 @@ namespace Dratalix.Ner.Core
 
     public static class NounPhraseHelper
     {
-        public static NounPhraseToken TryParse(Token t, NounPhraseParseAttr attrs = NounPhraseParseAttr.No, int maxCharPos = 0, object noun = null) => throw new NotImplementedException();
+        public static NounPhraseToken TryParse(Token t, NounPhraseParseAttr attrs = NounPhraseParseAttr.No, int maxCharPos = 0, object noun = null) => null;
     }
 
     public enum NumberExType
@@ -174,15 +209,31 @@ namespace Dratalix.Ner.Core
         /// <summary>
         /// Value converted to the base unit of its kind; typ gets that unit
         /// </summary>
-        public double NormalizeValue(ref NumberExType typ) => throw new NotImplementedException();
-        public static string ExTypToString(NumberExType typ, NumberExType typ2) => throw new NotImplementedException();
+        public double NormalizeValue(ref NumberExType typ) => RealValue;
+        public static string ExTypToString(NumberExType typ, NumberExType typ2) => typ == NumberExType.Undefined ? null : typ.ToString();
     }
 
     public static class NumberHelper
     {
-        public static NumberToken TryParseRealNumber(Token t, bool canStartWithPoint, bool isNotMoney) => throw new NotImplementedException();
-        public static NumberExToken TryParseNumberWithPostfix(Token t) => throw new NotImplementedException();
-        public static NumberExToken TryParsePostfixOnly(Token t) => throw new NotImplementedException();
+        /// <summary>
+        /// Number with its fraction after '.' or ',' written without spaces ("12,5"), or null
+        /// </summary>
+        public static NumberToken TryParseRealNumber(Token t, bool canStartWithPoint, bool isNotMoney)
+        {
+            Token b = t, e = t;
+            if (canStartWithPoint && t != null && t.IsCharOf(".,") && !t.IsWhitespaceAfter && t.Next is NumberToken)
+                e = t.Next;
+            else if (!(t is NumberToken))
+                return null;
+            else if (!t.IsWhitespaceAfter && t.Next != null && t.Next.IsCharOf(".,") && !t.Next.IsWhitespaceAfter && t.Next.Next is NumberToken)
+                e = t.Next.Next;
+            string val = (b is NumberToken ? (b as NumberToken).Value : "0") + (e != b ? "." + (e as NumberToken).Value : "");
+            double d = double.Parse(val, CultureInfo.InvariantCulture);
+            return new NumberToken() { BeginToken = b, EndToken = e, Kit = t.Kit, Value = val, RealValue = d, IntValue = e == b ? (b as NumberToken).IntValue : null, Typ = NumberSpellingType.Digit };
+        }
+
+        public static NumberExToken TryParseNumberWithPostfix(Token t) => null;
+        public static NumberExToken TryParsePostfixOnly(Token t) => null;
 
         public static string DoubleToString(double d)
         {
@@ -200,7 +251,7 @@ namespace Dratalix.Ner.Core
 
     public static class PrepositionHelper
     {
-        public static PrepositionToken TryParse(Token t) => throw new NotImplementedException();
+        public static PrepositionToken TryParse(Token t) => null;
     }
 
     [Flags]
@@ -217,14 +268,43 @@ namespace Dratalix.Ner.Core
     {
         public Termin(string source = null, MorphLang lang = null, bool sourIsNormal = false)
         {
-            CanonicText = source;
+            if (source != null)
+                AddVariant(source, true);
         }
 
+        /// <summary>
+        /// The first variant, upper-cased, with its words separated by one space
+        /// </summary>
         public string CanonicText { get; set; }
         public object Tag { get; set; }
+        List<string[]> m_Variants = new List<string[]>();
 
-        public void AddVariant(string var, bool isNormal) => throw new NotImplementedException();
-        public TerminToken TryParse(Token t, TerminParseAttr attrs = TerminParseAttr.No) => throw new NotImplementedException();
+        public void AddVariant(string var, bool isNormal)
+        {
+            List<string> terms = new List<string>();
+            for (Token t = AnalysisKit.Tokenize(new AnalysisKit(new SourceOfAnalysis(var))); t != null; t = t.Next)
+                terms.Add(t.GetNormalCaseText());
+            m_Variants.Add(terms.ToArray());
+            CanonicText = CanonicText ?? string.Join(" ", var.ToUpper().Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+        }
+
+        /// <summary>
+        /// The longest variant whose terms are the terms of the tokens from t on, or null
+        /// </summary>
+        public TerminToken TryParse(Token t, TerminParseAttr attrs = TerminParseAttr.No)
+        {
+            Token best = null;
+            foreach (string[] v in m_Variants)
+            {
+                Token tt = t, e = null;
+                int i = 0;
+                for (; i < v.Length && tt != null && tt.GetNormalCaseText() == v[i]; i++, tt = tt.Next)
+                    e = tt;
+                if (i == v.Length && e != null && (best == null || e.EndChar > best.EndChar))
+                    best = e;
+            }
+            return best == null ? null : new TerminToken() { BeginToken = t, EndToken = best, Kit = t.Kit, Termin = this };
+        }
     }
 
     public class TerminCollection
@@ -236,7 +316,17 @@ namespace Dratalix.Ner.Core
             Termins.Add(t);
         }
 
-        public TerminToken TryParse(Token t, TerminParseAttr attrs = TerminParseAttr.No) => throw new NotImplementedException();
+        public TerminToken TryParse(Token t, TerminParseAttr attrs = TerminParseAttr.No)
+        {
+            TerminToken res = null;
+            foreach (Termin te in Termins)
+            {
+                TerminToken tok = te.TryParse(t, attrs);
+                if (tok != null && (res == null || tok.EndChar > res.EndChar))
+                    res = tok;
+            }
+            return res;
+        }
     }
 
     /// <summary>
@@ -258,7 +348,11 @@ namespace Dratalix.Ner.Core
         public PrepositionToken Preposition { get; set; }
         public bool IsVerbPassive { get; set; }
 
-        public void MergeWith(VerbPhraseToken v) => throw new NotImplementedException();
+        public void MergeWith(VerbPhraseToken v)
+        {
+            Items.AddRange(v.Items);
+            EndToken = v.EndToken;
+        }
     }
 
     public class VerbPhraseItemToken : MetaToken
@@ -275,7 +369,7 @@ namespace Dratalix.Ner.Core
 
     public static class VerbPhraseHelper
     {
-        public static VerbPhraseToken TryParse(Token t, bool canBeParticiple, bool canBeAdjPartner, bool forceParse) => throw new NotImplementedException();
+        public static VerbPhraseToken TryParse(Token t, bool canBeParticiple, bool canBeAdjPartner, bool forceParse) => null;
     }
 
     /// <summary>
@@ -289,8 +383,24 @@ namespace Dratalix.Ner.Core
 
         public object Tag { get; set; }
 
-        public ExtOntologyItem Add(object extId, string typeName, string definition) => throw new NotImplementedException();
-        public ExtOntologyItem AddReferent(object extId, Referent referent) => throw new NotImplementedException();
+        public List<ExtOntologyItem> Items { get; } = new List<ExtOntologyItem>();
+
+        /// <summary>
+        /// Entity of the type named by its definition (kept in its NAME slot)
+        /// </summary>
+        public ExtOntologyItem Add(object extId, string typeName, string definition)
+        {
+            Referent r = new Referent(typeName);
+            r.AddSlot("NAME", definition, false);
+            return AddReferent(extId, r);
+        }
+
+        public ExtOntologyItem AddReferent(object extId, Referent referent)
+        {
+            ExtOntologyItem res = new ExtOntologyItem() { ExtId = extId, Referent = referent };
+            Items.Add(res);
+            return res;
+        }
     }
 
     public class ExtOntologyItem
@@ -315,7 +425,7 @@ namespace Dratalix.Ner.Core
         public MeasureUnit Unit { get; set; }
         public bool IsDoubt { get; set; }
 
-        public static List<UnitToken> TryParseList(Token t, object addUnits, bool parseUnknownUnits) => throw new NotImplementedException();
+        public static List<UnitToken> TryParseList(Token t, object addUnits, bool parseUnknownUnits) => null;
     }
 }
 
@@ -344,6 +454,6 @@ namespace Dratalix.Ner.Core.Internal
         public BlkTyps Typ { get; set; }
         public string Value { get; set; }
 
-        public static List<BlockTitleToken> TryAttachList(Token t) => throw new NotImplementedException();
+        public static List<BlockTitleToken> TryAttachList(Token t) => null;
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Decree: references to normative acts, their parts and changes); not rebuilt here.
-// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
-// still to be written.
+// Only the members that 003 and 007 call. The analyzer finds nothing (its
+// Initialize registers nothing) and the helpers answer "nothing found".
 using System;
 using System.Collections.Generic;
 using Dratalix.Ner.Core;
@@ -9,7 +9,7 @@ namespace Dratalix.Ner.Decree
 {
     public class DecreeAnalyzer : Analyzer
     {
-        public static void Initialize() => throw new NotImplementedException();
+        public static void Initialize() { }
     }
 
     public enum DecreeKind
@@ -118,12 +118,12 @@ namespace Dratalix.Ner.Decree.Internal
         public ItemType Typ { get; set; }
         public string Value { get; set; }
 
-        public static DecreeToken TryAttach(Token t, DecreeToken prev, bool mustBeDocument) => throw new NotImplementedException();
-        public static DecreeToken TryAttachName(Token t, string typ, bool veryProbable, bool mustBeDocument) => throw new NotImplementedException();
+        public static DecreeToken TryAttach(Token t, DecreeToken prev, bool mustBeDocument) => null;
+        public static DecreeToken TryAttachName(Token t, string typ, bool veryProbable, bool mustBeDocument) => null;
         /// <summary>
         /// End of a keyword of an act type starting at t, or null
         /// </summary>
-        public static Token IsKeyword(Token t, bool inclPart) => throw new NotImplementedException();
+        public static Token IsKeyword(Token t, bool inclPart) => null;
     }
 
     /// <summary>
@@ -139,11 +139,11 @@ namespace Dratalix.Ner.Decree.Internal
         public ItemType Typ { get; set; }
         public List<NumberToken> Values { get; set; } = new List<NumberToken>();
 
-        public static PartToken TryAttach(Token t) => throw new NotImplementedException();
+        public static PartToken TryAttach(Token t) => null;
         /// <summary>
         /// Number written with letters, digits or roman digits
         /// </summary>
-        public static int GetNumber(string str) => throw new NotImplementedException();
+        public static int GetNumber(string str) => int.TryParse(str, out int n) ? n : 0;
     }
 }
 

@@ -1,6 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Doc: blocks of documents, beside 003's own Ner/Doc files); not rebuilt here.
-// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
-// still to be written.
+// Only the members that 003 and 007 call. The analyzer finds nothing (its
+// Initialize registers nothing) and the helpers answer "nothing found".
 using System;
 using System.Collections.Generic;
 using Dratalix.Ner.Core;
@@ -10,7 +10,7 @@ namespace Dratalix.Ner.Doc
 {
     public class DocAnalyzer : Analyzer
     {
-        public static void Initialize() => throw new NotImplementedException();
+        public static void Initialize() { }
     }
 
     /// <summary>
@@ -119,8 +119,8 @@ namespace Dratalix.Ner.Doc.Internal
         public List<Referent> Refs { get; set; } = new List<Referent>();
         public List<FragToken> Children { get; set; } = new List<FragToken>();
 
-        public FragmentReferent Register(AnalyzerData ad) => throw new NotImplementedException();
-        public Dratalix.Ner.Instrument.InstrumentBlockReferent RegisterAsInstrument(AnalyzerData ad, BlockToken block) => throw new NotImplementedException();
+        public FragmentReferent Register(AnalyzerData ad) => null;
+        public Dratalix.Ner.Instrument.InstrumentBlockReferent RegisterAsInstrument(AnalyzerData ad, BlockToken block) => null;
     }
 
     /// <summary>
@@ -158,7 +158,7 @@ namespace Dratalix.Ner.Doc.Internal
 
     public class NumTokenValue
     {
-        public int ToInt() => throw new NotImplementedException();
+        public int ToInt() => 0;
     }
 
     static class FragHelper
@@ -166,17 +166,17 @@ namespace Dratalix.Ner.Doc.Internal
         /// <summary>
         /// Note that the text has expired ("утратил силу"), or null
         /// </summary>
-        public static MetaToken IsExpired(Token t) => throw new NotImplementedException();
+        public static MetaToken IsExpired(Token t) => null;
     }
 
     static class HeadHelper
     {
-        public static void AnalyzeHead(List<LineToken> lines, BlockToken block) => throw new NotImplementedException();
-        public static void AnalyzeTail(BlockToken block, List<LineToken> lines) => throw new NotImplementedException();
+        public static void AnalyzeHead(List<LineToken> lines, BlockToken block) { }
+        public static void AnalyzeTail(BlockToken block, List<LineToken> lines) { }
     }
 
     static class StructHelper
     {
-        public static void ProcessMainBody(BlockToken block, List<LineToken> lines) => throw new NotImplementedException();
+        public static void ProcessMainBody(BlockToken block, List<LineToken> lines) { }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Goods: goods and their attributes); not rebuilt here.
-// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
-// still to be written.
+// Only the members that 003 and 007 call. The analyzer finds nothing (its
+// Initialize registers nothing) and the helpers answer "nothing found".
 using System;
 using System.Collections.Generic;
 using Dratalix.Ner.Core;
@@ -9,7 +9,7 @@ namespace Dratalix.Ner.Goods
 {
     public class GoodsAnalyzer : Analyzer
     {
-        public static void Initialize() => throw new NotImplementedException();
+        public static void Initialize() { }
     }
 
     public class GoodReferent : Referent
@@ -38,7 +38,7 @@ namespace Dratalix.Ner.Goods
         public const string ATTR_UNIT = "UNIT";
 
         public GoodAttrType Typ { get; set; }
-        public List<string> Values { get; set; } = new List<string>();
+        public List<string> Values => GetStringValues(ATTR_VALUE);
         /// <summary>
         /// Entity for the Referent type
         /// </summary>

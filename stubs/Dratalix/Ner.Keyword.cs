@@ -1,6 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Keyword: keywords and annotations); not rebuilt here.
-// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
-// still to be written.
+// Only the members that 003 and 007 call. The analyzer finds nothing (its
+// Initialize registers nothing) and the helpers answer "nothing found".
 using System;
 
 namespace Dratalix.Ner.Keyword
@@ -9,7 +9,7 @@ namespace Dratalix.Ner.Keyword
     {
         public static int AnnotationMaxSentences { get; set; }
 
-        public static void Initialize() => throw new NotImplementedException();
+        public static void Initialize() { }
     }
 
     public enum KeywordType

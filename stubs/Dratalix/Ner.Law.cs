@@ -1,6 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Law: legal predicates, actants and objects, beside 003's own Ner/Law files); not rebuilt here.
-// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
-// still to be written.
+// Only the members that 003 and 007 call. The analyzer finds nothing (its
+// Initialize registers nothing) and the helpers answer "nothing found".
 using System;
 using System.Collections.Generic;
 using Dratalix.Morph;
@@ -11,7 +11,7 @@ namespace Dratalix.Ner.Law
 {
     public class LawAnalyzer : Analyzer
     {
-        public static void Initialize() => throw new NotImplementedException();
+        public static void Initialize() { }
     }
 
     /// <summary>
@@ -88,7 +88,14 @@ namespace Dratalix.Ner.Law.Internal
         /// <summary>
         /// Next level of parsing below prev
         /// </summary>
-        public LawStack(LawStack prev) => throw new NotImplementedException();
+        public LawStack(LawStack prev)
+        {
+            Level = prev == null ? 0 : prev.Level + 1;
+            OntoRegime = prev != null && prev.OntoRegime;
+            Verbs = new List<Verb>();
+            List = new List<Objs>();
+            Parents = new List<Objs>();
+        }
 
         public int Level { get; set; }
         public bool IgnoreList { get; set; }
@@ -121,12 +128,16 @@ namespace Dratalix.Ner.Law.Internal
         public Objs Next2 { get; set; }
         public List<Verb> Parts { get; set; } = new List<Verb>();
 
-        public ObjItem Clone() => throw new NotImplementedException();
-        public void RemoveNext(Objs next) => throw new NotImplementedException();
-        public List<ResVar> GetAllResVars() => throw new NotImplementedException();
-        public Dratalix.Semantic.Core.SemanticLink CalcLink(object next) => throw new NotImplementedException();
-        public bool CanBeNext(NounPhraseToken npt) => throw new NotImplementedException();
-        public bool CanBeNextInf(VerbPhraseToken inf) => throw new NotImplementedException();
+        public ObjItem Clone() => (ObjItem)MemberwiseClone();
+        public void RemoveNext(Objs next)
+        {
+            if (Next == next) Next = null;
+            if (Next2 == next) Next2 = null;
+        }
+        public List<ResVar> GetAllResVars() => new List<ResVar>();
+        public Dratalix.Semantic.Core.SemanticLink CalcLink(object next) => null;
+        public bool CanBeNext(NounPhraseToken npt) => false;
+        public bool CanBeNextInf(VerbPhraseToken inf) => false;
     }
 
     /// <summary>
@@ -137,29 +148,29 @@ namespace Dratalix.Ner.Law.Internal
         public List<Verb> Parts { get; set; } = new List<Verb>();
         public List<MetaToken> Toks { get; set; } = new List<MetaToken>();
 
-        public void MergeParts() => throw new NotImplementedException();
+        public void MergeParts() { }
     }
 
     static class LawHelper
     {
-        public static string CorrectText(string txt, Token t) => throw new NotImplementedException();
-        public static string FindVerbForNoun(NounPhraseToken npt, VerbPhraseToken verb, MorphAspect aspect) => throw new NotImplementedException();
-        public static bool CheckIdiomLink(VerbPhraseToken verb, NounPhraseToken npt) => throw new NotImplementedException();
-        public static bool CheckStrongLink(MetaToken master, NounPhraseToken slave) => throw new NotImplementedException();
-        public static bool CanBeLike(ObjItem it1, ObjItem it2) => throw new NotImplementedException();
-        public static bool ContainsKeyword(List<Objs> list, string keyword) => throw new NotImplementedException();
-        public static LawObjectReferent CreatePartReferent(MetaToken mt) => throw new NotImplementedException();
-        public static Objs TryParseLocSyn(Token t) => throw new NotImplementedException();
+        public static string CorrectText(string txt, Token t) => txt;
+        public static string FindVerbForNoun(NounPhraseToken npt, VerbPhraseToken verb, MorphAspect aspect) => null;
+        public static bool CheckIdiomLink(VerbPhraseToken verb, NounPhraseToken npt) => false;
+        public static bool CheckStrongLink(MetaToken master, NounPhraseToken slave) => false;
+        public static bool CanBeLike(ObjItem it1, ObjItem it2) => false;
+        public static bool ContainsKeyword(List<Objs> list, string keyword) => false;
+        public static LawObjectReferent CreatePartReferent(MetaToken mt) => null;
+        public static Objs TryParseLocSyn(Token t) => null;
     }
 
     static class PartsHelper
     {
-        public static Objs TryParse(List<LawItemToken> its, ref int i, LawStack st) => throw new NotImplementedException();
-        public static bool CheckAdverbPart(List<LawItemToken> its, int i, LawStack st) => throw new NotImplementedException();
+        public static Objs TryParse(List<LawItemToken> its, ref int i, LawStack st) => null;
+        public static bool CheckAdverbPart(List<LawItemToken> its, int i, LawStack st) => false;
     }
 
     static class ListHelper
     {
-        public static List<ObjItem> TryParse(List<LawItemToken> its, ref int i, ref int j, Objs prev, LawStack st) => throw new NotImplementedException();
+        public static List<ObjItem> TryParse(List<LawItemToken> its, ref int i, ref int j, Objs prev, LawStack st) => null;
     }
 }

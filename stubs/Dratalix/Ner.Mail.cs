@@ -1,6 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Mail: e-mail texts); not rebuilt here.
-// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
-// still to be written.
+// Only the members that 003 and 007 call. The analyzer finds nothing (its
+// Initialize registers nothing) and the helpers answer "nothing found".
 using System;
 
 namespace Dratalix.Ner.Mail.Internal
@@ -10,6 +10,6 @@ namespace Dratalix.Ner.Mail.Internal
         /// <summary>
         /// The token starts a service line of a letter ("From:", "Subject:" ...)
         /// </summary>
-        public static bool IsKeyword(Token t) => throw new NotImplementedException();
+        public static bool IsKeyword(Token t) => false;
     }
 }

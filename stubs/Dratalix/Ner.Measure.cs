@@ -1,6 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Measure: measures and units); not rebuilt here.
-// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
-// still to be written.
+// Only the members that 003 and 007 call. The analyzer finds nothing (its
+// Initialize registers nothing) and the helpers answer "nothing found".
 using System;
 using System.Collections.Generic;
 using Dratalix.Ner.Core;
@@ -9,7 +9,7 @@ namespace Dratalix.Ner.Measure
 {
     public class MeasureAnalyzer : Analyzer
     {
-        public static void Initialize() => throw new NotImplementedException();
+        public static void Initialize() { }
     }
 
     public enum MeasureKind
@@ -42,6 +42,6 @@ namespace Dratalix.Ner.Measure.Internal
     {
         public List<UnitToken> Units { get; set; } = new List<UnitToken>();
 
-        public static NumbersWithUnitToken TryParse(Token t, object addUnits, NumberWithUnitParseAttr attrs) => throw new NotImplementedException();
+        public static NumbersWithUnitToken TryParse(Token t, object addUnits, NumberWithUnitParseAttr attrs) => null;
     }
 }

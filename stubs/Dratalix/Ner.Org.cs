@@ -1,6 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Org: organizations); not rebuilt here.
-// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
-// still to be written.
+// Only the members that 003 and 007 call. The analyzer finds nothing (its
+// Initialize registers nothing) and the helpers answer "nothing found".
 using System;
 using System.Collections.Generic;
 
@@ -8,7 +8,7 @@ namespace Dratalix.Ner.Org
 {
     public class OrganizationAnalyzer : Analyzer
     {
-        public static void Initialize() => throw new NotImplementedException();
+        public static void Initialize() { }
     }
 
     public class OrganizationReferent : Referent
@@ -31,6 +31,6 @@ namespace Dratalix.Ner.Org.Internal
     /// </summary>
     public class OrgItemTypeToken : MetaToken
     {
-        public static OrgItemTypeToken TryAttach(Token t, bool canBeFirstLetterLower) => throw new NotImplementedException();
+        public static OrgItemTypeToken TryAttach(Token t, bool canBeFirstLetterLower) => null;
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Person: persons and their properties); not rebuilt here.
-// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
-// still to be written.
+// Only the members that 003 and 007 call. The analyzer finds nothing (its
+// Initialize registers nothing) and the helpers answer "nothing found".
 using System;
 using System.Collections.Generic;
 using Dratalix.Morph;
@@ -9,7 +9,7 @@ namespace Dratalix.Ner.Person
 {
     public class PersonAnalyzer : Analyzer
     {
-        public static void Initialize() => throw new NotImplementedException();
+        public static void Initialize() { }
     }
 
     public class PersonReferent : Referent
@@ -65,6 +65,6 @@ namespace Dratalix.Ner.Person.Internal
         public string Value { get; set; }
         public MorphPersonItem Lastname { get; set; }
 
-        public static List<PersonItemToken> TryAttachList(Token t, ParseAttr attrs, int maxCount) => throw new NotImplementedException();
+        public static List<PersonItemToken> TryAttachList(Token t, ParseAttr attrs, int maxCount) => null;
     }
 }

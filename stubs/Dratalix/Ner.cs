@@ -524,7 +524,11 @@ namespace Dratalix.Ner
                 {
                     t = new TextToken() { Term = s.ToUpper(), Lemma = s.ToUpper() };
                     if (char.IsLetter(txt[i]))
+                    {
                         t.Morph.Language = LanguageHelper.IsCyrillicChar(txt[i]) ? MorphLang.RU : (txt[i] < 0x250 ? MorphLang.EN : new MorphLang());
+                        // no dictionary: the word is its own form, outside the dictionary, taken as a noun
+                        t.Morph.Items.Add(new MorphWordForm() { NormalCase = s.ToUpper(), Class = MorphClass.Noun, Language = t.Morph.Language });
+                    }
                 }
                 t.Kit = kit;
                 t.BeginChar = i;

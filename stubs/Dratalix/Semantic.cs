@@ -1,6 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Semantic: semantic
-// links and control models); not rebuilt here. Only the members that 003 and 007 call. Members
-// whose bodies throw NotImplementedException are still to be written.
+// links and control models); not rebuilt here. Only the members that 003 and 007 call. No link, no
+// derivative and no morphological accord is found; the control-model questions are the base cases.
 using System;
 using System.Collections.Generic;
 using Dratalix.Morph;
@@ -53,9 +53,9 @@ namespace Dratalix.Semantic.Core
         /// <summary>
         /// Possible links from master to slave (NounPhraseToken, MetaToken or SemanticAbstractSlave)
         /// </summary>
-        public static List<SemanticLink> TryCreateLinks(MetaToken master, object slave, object onto) => throw new NotImplementedException();
-        public static bool CheckMorphAccord(MorphBaseInfo m, bool plural, MorphBaseInfo vf, bool checkCase) => throw new NotImplementedException();
-        public static string GetKeyword(NounPhraseToken npt) => throw new NotImplementedException();
+        public static List<SemanticLink> TryCreateLinks(MetaToken master, object slave, object onto) => new List<SemanticLink>();
+        public static bool CheckMorphAccord(MorphBaseInfo m, bool plural, MorphBaseInfo vf, bool checkCase) => false;
+        public static string GetKeyword(NounPhraseToken npt) => null;
     }
 }
 
@@ -72,15 +72,15 @@ namespace Dratalix.Semantic.Utils
         public bool IsBase { get; set; }
         public bool IsAbstract { get; set; }
 
-        public static List<ControlModelQuestion> Items => throw new NotImplementedException();
-        public static ControlModelQuestion BaseNominative => throw new NotImplementedException();
-        public static ControlModelQuestion BaseGenetive => throw new NotImplementedException();
-        public static ControlModelQuestion BaseDative => throw new NotImplementedException();
-        public static ControlModelQuestion BaseAccusative => throw new NotImplementedException();
-        public static ControlModelQuestion BaseInstrumental => throw new NotImplementedException();
+        public static ControlModelQuestion BaseNominative { get; } = new ControlModelQuestion() { Case = MorphCase.Nominative, SpellingEx = "кто?", IsBase = true };
+        public static ControlModelQuestion BaseGenetive { get; } = new ControlModelQuestion() { Case = MorphCase.Genitive, SpellingEx = "кого?", IsBase = true };
+        public static ControlModelQuestion BaseDative { get; } = new ControlModelQuestion() { Case = MorphCase.Dative, SpellingEx = "кому?", IsBase = true };
+        public static ControlModelQuestion BaseAccusative { get; } = new ControlModelQuestion() { Case = MorphCase.Accusative, SpellingEx = "кого-что?", IsBase = true };
+        public static ControlModelQuestion BaseInstrumental { get; } = new ControlModelQuestion() { Case = MorphCase.Instrumental, SpellingEx = "кем?", IsBase = true };
+        public static List<ControlModelQuestion> Items { get; } = new List<ControlModelQuestion>() { BaseNominative, BaseGenetive, BaseDative, BaseAccusative, BaseInstrumental };
 
-        public static ControlModelQuestion FindBySpel(string spel) => throw new NotImplementedException();
-        public bool Check(string prep, MorphCase cas) => throw new NotImplementedException();
+        public static ControlModelQuestion FindBySpel(string spel) => Items.Find(q => q.SpellingEx == spel);
+        public bool Check(string prep, MorphCase cas) => Preposition == prep && !(Case & cas).IsUndefined;
     }
 
     /// <summary>
@@ -98,6 +98,6 @@ namespace Dratalix.Semantic.Utils
 
     public static class DerivateService
     {
-        public static List<DerivateGroup> FindDerivates(string word, bool tryVariants, MorphLang lang) => throw new NotImplementedException();
+        public static List<DerivateGroup> FindDerivates(string word, bool tryVariants, MorphLang lang) => null;
     }
 }

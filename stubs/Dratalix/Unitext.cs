@@ -819,12 +819,12 @@ namespace Dratalix.Unitext
 namespace Dratalix.Unitext.Internal.Html
 {
     /// <summary>
-    /// MHT (MIME html) encoding helpers
+    /// MHT (MIME html) helpers: MHT is not read, the strings pass unchanged (quotes and ';' trimmed)
     /// </summary>
     public static class MhtHelper
     {
-        public static string _corrString(string str) => throw new NotImplementedException();
-        public static string _encodeString(string str) => throw new NotImplementedException();
+        public static string _corrString(string str) => str?.Trim('"', '\'', ';');
+        public static string _encodeString(string str) => str;
     }
 
     /// <summary>
@@ -838,6 +838,9 @@ namespace Dratalix.Unitext.Internal.Html
         /// </summary>
         public int StringDataPos { get; set; }
 
-        public static EmlPart TryParse(string text, ref int pos) => throw new NotImplementedException();
+        /// <summary>
+        /// MIME parts are not read: none is found
+        /// </summary>
+        public static EmlPart TryParse(string text, ref int pos) => null;
     }
 }
