@@ -10,24 +10,16 @@ using Dratalix.Morph;
 
 namespace Dratalix.Ner.Core
 {
-    /// <summary>
-    /// Entities collected by an analyzer
-    /// </summary>
+    /// <summary>Entities collected by an analyzer</summary>
     public class AnalyzerData
     {
         public List<Referent> Referents { get; set; } = new List<Referent>();
     }
 
     [Flags]
-    public enum BracketParseAttr
-    {
-        No = 0,
-        CanContainsVerbs = 1,
-    }
+    public enum BracketParseAttr { No = 0, CanContainsVerbs = 1 }
 
-    /// <summary>
-    /// Sequence in brackets or quotes
-    /// </summary>
+    /// <summary>Sequence in brackets or quotes</summary>
     public class BracketSequenceToken : MetaToken
     {
     }
@@ -40,21 +32,9 @@ namespace Dratalix.Ner.Core
         public static BracketSequenceToken TryParse(Token t, BracketParseAttr attrs = BracketParseAttr.No, int maxTokens = 100) => null;
     }
 
-    public enum ConjunctionType
-    {
-        Undefined,
-        Comma,
-        And,
-        Or,
-        But,
-        If,
-        Include,
-        Except,
-    }
+    public enum ConjunctionType { Undefined, Comma, And, Or, But, If, Include, Except }
 
-    /// <summary>
-    /// Conjunction ("и", "или", "но", "если", ...)
-    /// </summary>
+    /// <summary>Conjunction ("и", "или", "но", "если", ...)</summary>
     public class ConjunctionToken : MetaToken
     {
         public ConjunctionType Typ { get; set; }
@@ -67,26 +47,14 @@ namespace Dratalix.Ner.Core
     }
 
     [Flags]
-    public enum GetTextAttr
-    {
-        No = 0,
-        FirstNounGroupToNominative = 1,
-        KeepQuotes = 2,
-        KeepRegister = 4,
-        RestoreRegister = 8,
-    }
+    public enum GetTextAttr { No = 0, FirstNounGroupToNominative = 1, KeepQuotes = 2, KeepRegister = 4, RestoreRegister = 8 }
 
     [Flags]
-    public enum CanBeEqualsAttr
-    {
-        No = 0,
-    }
+    public enum CanBeEqualsAttr { No = 0 }
 
     public static class MiscHelper
     {
-        /// <summary>
-        /// Text from begin to end with spaces joined; upper-cased unless KeepRegister, quotes dropped unless KeepQuotes
-        /// </summary>
+        /// <summary>Text from begin to end with spaces joined; upper-cased unless KeepRegister, quotes dropped unless KeepQuotes</summary>
         public static string GetTextValue(Token begin, Token end, GetTextAttr attrs = GetTextAttr.No)
         {
             string txt = begin?.Kit?.Sofa?.Text;
@@ -100,14 +68,10 @@ namespace Dratalix.Ner.Core
 
         public static string GetTextValueOfMetaToken(MetaToken mt, GetTextAttr attrs = GetTextAttr.No) => GetTextValue(mt, mt, attrs);
 
-        /// <summary>
-        /// First token, first on its line, or after '.', '!', '?' and not in lower case
-        /// </summary>
+        /// <summary>First token, first on its line, or after '.', '!', '?' and not in lower case</summary>
         public static bool CanBeStartOfSentence(Token t) => t != null && (t.Previous == null || t.IsNewlineBefore || (t.Previous.IsCharOf(".!?") && t.IsWhitespaceBefore && !t.Chars.IsAllLower));
 
-        /// <summary>
-        /// Token after a number sign ("№", "N", "No", "номер"), or null
-        /// </summary>
+        /// <summary>Token after a number sign ("№", "N", "No", "номер"), or null</summary>
         public static Token CheckNumberPrefix(Token t)
         {
             if (t == null || !(t.IsChar('№') || t.IsValue("N") || t.IsValue("NO") || t.IsValue("НОМЕР")))
@@ -117,19 +81,13 @@ namespace Dratalix.Ner.Core
 
         public static Token TryAttachWordByLetters(string word, Token t) => null;
         public static bool IsTokenAnimate(Token t) => false;
-        /// <summary>
-        /// Form of the text in the case: with no dictionary, the text itself
-        /// </summary>
+        /// <summary>Form of the text in the case: with no dictionary, the text itself</summary>
         public static string GetTextMorphVarByCase(string str, MorphCase cas, bool plural) => str;
         public static string GetTextMorphVarBySample(string str, Token sample, bool useMorphSample, bool lowerFirst) => lowerFirst && !string.IsNullOrEmpty(str) ? char.ToLower(str[0]) + str.Substring(1) : str;
-        /// <summary>
-        /// The same letters and digits, whatever the case, spaces and punctuation
-        /// </summary>
+        /// <summary>The same letters and digits, whatever the case, spaces and punctuation</summary>
         public static bool CanBeEqualsEx(string s1, string s2, CanBeEqualsAttr attrs) => s1 != null && s2 != null && string.Concat(s1.Where(char.IsLetterOrDigit)).ToUpper() == string.Concat(s2.Where(char.IsLetterOrDigit)).ToUpper();
 
-        /// <summary>
-        /// First character upper case, the others lower case
-        /// </summary>
+        /// <summary>First character upper case, the others lower case</summary>
         public static string ConvertFirstCharUpperAndOtherLower(string str)
         {
             if (string.IsNullOrEmpty(str))
@@ -151,18 +109,12 @@ namespace Dratalix.Ner.Core
         ReferentCanBeNoun = 0x40,
     }
 
-    /// <summary>
-    /// Noun phrase: adjectives and the noun
-    /// </summary>
+    /// <summary>Noun phrase: adjectives and the noun</summary>
     public class NounPhraseToken : MetaToken
     {
-        protected NounPhraseToken()
-        {
-        }
+        protected NounPhraseToken() { }
 
-        public NounPhraseToken(Token begin, Token end) : base(begin, end)
-        {
-        }
+        public NounPhraseToken(Token begin, Token end) : base(begin, end) { }
 
         public MetaToken Noun { get; set; }
         public List<MetaToken> Adjectives { get; set; } = new List<MetaToken>();
@@ -176,9 +128,7 @@ namespace Dratalix.Ner.Core
         public string GetNormalCaseTextWithoutAdjective(int adjIndex) => GetNormalCaseText();
     }
 
-    /// <summary>
-    /// One of several variants of a noun phrase
-    /// </summary>
+    /// <summary>One of several variants of a noun phrase</summary>
     public class NounPhraseMultivarToken : NounPhraseToken
     {
         public NounPhraseToken Source { get; set; }
@@ -189,35 +139,23 @@ namespace Dratalix.Ner.Core
         public static NounPhraseToken TryParse(Token t, NounPhraseParseAttr attrs = NounPhraseParseAttr.No, int maxCharPos = 0, object noun = null) => null;
     }
 
-    public enum NumberExType
-    {
-        Undefined,
-        Money,
-        Percent,
-        Santimeter,
-    }
+    public enum NumberExType { Undefined, Money, Percent, Santimeter }
 
-    /// <summary>
-    /// Number with a unit or postfix (money, percent, length ...)
-    /// </summary>
+    /// <summary>Number with a unit or postfix (money, percent, length ...)</summary>
     public class NumberExToken : NumberToken
     {
         public NumberExType ExTyp { get; set; }
         public NumberExType ExTyp2 { get; set; }
         public string ExTypParam { get; set; }
 
-        /// <summary>
-        /// Value converted to the base unit of its kind; typ gets that unit
-        /// </summary>
+        /// <summary>Value converted to the base unit of its kind; typ gets that unit</summary>
         public double NormalizeValue(ref NumberExType typ) => RealValue;
         public static string ExTypToString(NumberExType typ, NumberExType typ2) => typ == NumberExType.Undefined ? null : typ.ToString();
     }
 
     public static class NumberHelper
     {
-        /// <summary>
-        /// Number with its fraction after '.' or ',' written without spaces ("12,5"), or null
-        /// </summary>
+        /// <summary>Number with its fraction after '.' or ',' written without spaces ("12,5"), or null</summary>
         public static NumberToken TryParseRealNumber(Token t, bool canStartWithPoint, bool isNotMoney)
         {
             Token b = t, e = t;
@@ -235,15 +173,10 @@ namespace Dratalix.Ner.Core
         public static NumberExToken TryParseNumberWithPostfix(Token t) => null;
         public static NumberExToken TryParsePostfixOnly(Token t) => null;
 
-        public static string DoubleToString(double d)
-        {
-            return d.ToString(CultureInfo.InvariantCulture);
-        }
+        public static string DoubleToString(double d) => d.ToString(CultureInfo.InvariantCulture);
     }
 
-    /// <summary>
-    /// Preposition
-    /// </summary>
+    /// <summary>Preposition</summary>
     public class PrepositionToken : MetaToken
     {
         public string Normal { get; set; }
@@ -255,15 +188,9 @@ namespace Dratalix.Ner.Core
     }
 
     [Flags]
-    public enum TerminParseAttr
-    {
-        No = 0,
-        IgnoreBrackets = 1,
-    }
+    public enum TerminParseAttr { No = 0, IgnoreBrackets = 1 }
 
-    /// <summary>
-    /// Term with its variants, matched against the token chain
-    /// </summary>
+    /// <summary>Term with its variants, matched against the token chain</summary>
     public class Termin
     {
         public Termin(string source = null, MorphLang lang = null, bool sourIsNormal = false)
@@ -272,9 +199,7 @@ namespace Dratalix.Ner.Core
                 AddVariant(source, true);
         }
 
-        /// <summary>
-        /// The first variant, upper-cased, with its words separated by one space
-        /// </summary>
+        /// <summary>The first variant, upper-cased, with its words separated by one space</summary>
         public string CanonicText { get; set; }
         public object Tag { get; set; }
         List<string[]> m_Variants = new List<string[]>();
@@ -288,9 +213,7 @@ namespace Dratalix.Ner.Core
             CanonicText = CanonicText ?? string.Join(" ", var.ToUpper().Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
         }
 
-        /// <summary>
-        /// The longest variant whose terms are the terms of the tokens from t on, or null
-        /// </summary>
+        /// <summary>The longest variant whose terms are the terms of the tokens from t on, or null</summary>
         public TerminToken TryParse(Token t, TerminParseAttr attrs = TerminParseAttr.No)
         {
             Token best = null;
@@ -311,10 +234,7 @@ namespace Dratalix.Ner.Core
     {
         public List<Termin> Termins { get; set; } = new List<Termin>();
 
-        public void Add(Termin t)
-        {
-            Termins.Add(t);
-        }
+        public void Add(Termin t) => Termins.Add(t);
 
         public TerminToken TryParse(Token t, TerminParseAttr attrs = TerminParseAttr.No)
         {
@@ -329,17 +249,13 @@ namespace Dratalix.Ner.Core
         }
     }
 
-    /// <summary>
-    /// Tokens matching a termin
-    /// </summary>
+    /// <summary>Tokens matching a termin</summary>
     public class TerminToken : MetaToken
     {
         public Termin Termin { get; set; }
     }
 
-    /// <summary>
-    /// Verb phrase: verbs, participles and adverbs
-    /// </summary>
+    /// <summary>Verb phrase: verbs, participles and adverbs</summary>
     public class VerbPhraseToken : MetaToken
     {
         public List<VerbPhraseItemToken> Items { get; set; } = new List<VerbPhraseItemToken>();
@@ -372,22 +288,16 @@ namespace Dratalix.Ner.Core
         public static VerbPhraseToken TryParse(Token t, bool canBeParticiple, bool canBeAdjPartner, bool forceParse) => null;
     }
 
-    /// <summary>
-    /// External ontology: entities known in advance, matched in the text
-    /// </summary>
+    /// <summary>External ontology: entities known in advance, matched in the text</summary>
     public class ExtOntology
     {
-        public ExtOntology(string specNames = null)
-        {
-        }
+        public ExtOntology(string specNames = null) { }
 
         public object Tag { get; set; }
 
         public List<ExtOntologyItem> Items { get; } = new List<ExtOntologyItem>();
 
-        /// <summary>
-        /// Entity of the type named by its definition (kept in its NAME slot)
-        /// </summary>
+        /// <summary>Entity of the type named by its definition (kept in its NAME slot)</summary>
         public ExtOntologyItem Add(object extId, string typeName, string definition)
         {
             Referent r = new Referent(typeName);
@@ -409,17 +319,13 @@ namespace Dratalix.Ner.Core
         public Referent Referent { get; set; }
     }
 
-    /// <summary>
-    /// Unit of measure
-    /// </summary>
+    /// <summary>Unit of measure</summary>
     public class MeasureUnit
     {
         public Dratalix.Ner.Measure.MeasureKind Kind { get; set; }
     }
 
-    /// <summary>
-    /// Unit of measure in the text
-    /// </summary>
+    /// <summary>Unit of measure in the text</summary>
     public class UnitToken : MetaToken
     {
         public MeasureUnit Unit { get; set; }
@@ -431,25 +337,12 @@ namespace Dratalix.Ner.Core
 
 namespace Dratalix.Ner.Core.Internal
 {
-    public enum BlkTyps
-    {
-        Undefined,
-        Index,
-        Intro,
-        Chapter,
-        Conslusion,
-        Literature,
-        Appendix,
-    }
+    public enum BlkTyps { Undefined, Index, Intro, Chapter, Conslusion, Literature, Appendix }
 
-    /// <summary>
-    /// Title of a block of a scientific text (introduction, chapter, conclusion ...)
-    /// </summary>
+    /// <summary>Title of a block of a scientific text (introduction, chapter, conclusion ...)</summary>
     public class BlockTitleToken : MetaToken
     {
-        public BlockTitleToken(Token begin, Token end) : base(begin, end)
-        {
-        }
+        public BlockTitleToken(Token begin, Token end) : base(begin, end) { }
 
         public BlkTyps Typ { get; set; }
         public string Value { get; set; }

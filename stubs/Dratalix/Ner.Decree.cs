@@ -12,18 +12,9 @@ namespace Dratalix.Ner.Decree
         public static void Initialize() { }
     }
 
-    public enum DecreeKind
-    {
-        Undefined,
-        Kodex,
-        Contract,
-        Program,
-        Publisher,
-    }
+    public enum DecreeKind { Undefined, Kodex, Contract, Program, Publisher }
 
-    /// <summary>
-    /// Normative act (its type, number, date, name ...)
-    /// </summary>
+    /// <summary>Normative act (its type, number, date, name ...)</summary>
     public class DecreeReferent : Referent
     {
         public const string ATTR_NAME = "NAME";
@@ -33,9 +24,7 @@ namespace Dratalix.Ner.Decree
         public const string ATTR_GEO = "GEO";
 
         public string Typ { get; set; }
-        /// <summary>
-        /// Type as it is written
-        /// </summary>
+        /// <summary>Type as it is written</summary>
         public string Typ0 { get; set; }
         public DecreeKind Kind { get; set; }
         public string Number { get; set; }
@@ -44,9 +33,7 @@ namespace Dratalix.Ner.Decree
         public bool IsLaw { get; set; }
     }
 
-    /// <summary>
-    /// Part of a normative act (article, clause, item ...)
-    /// </summary>
+    /// <summary>Part of a normative act (article, clause, item ...)</summary>
     public class DecreePartReferent : Referent
     {
         public DecreeReferent Owner { get; set; }
@@ -56,45 +43,24 @@ namespace Dratalix.Ner.Decree
         public string Name { get; set; }
     }
 
-    public enum DecreeChangeKind
-    {
-        Undefined,
-        Container,
-        Expire,
-        New,
-        Append,
-    }
+    public enum DecreeChangeKind { Undefined, Container, Expire, New, Append }
 
-    /// <summary>
-    /// Change of a normative act or its part
-    /// </summary>
+    /// <summary>Change of a normative act or its part</summary>
     public class DecreeChangeReferent : Referent
     {
-        /// <summary>
-        /// What is changed (DecreeReferent or DecreePartReferent)
-        /// </summary>
+        /// <summary>What is changed (DecreeReferent or DecreePartReferent)</summary>
         public List<Referent> Owners { get; set; } = new List<Referent>();
         public DecreeChangeKind Kind { get; set; }
-        /// <summary>
-        /// Changes inside a Container
-        /// </summary>
+        /// <summary>Changes inside a Container</summary>
         public List<DecreeChangeReferent> Children { get; set; } = new List<DecreeChangeReferent>();
-        /// <summary>
-        /// The name of the owner is changed
-        /// </summary>
+        /// <summary>The name of the owner is changed</summary>
         public bool IsOwnerName { get; set; }
         public DecreeChangeValueReferent Value { get; set; }
     }
 
-    public enum DecreeChangeValueKind
-    {
-        Undefined,
-        Text,
-    }
+    public enum DecreeChangeValueKind { Undefined, Text }
 
-    /// <summary>
-    /// Value of a change (new wording, new items ...)
-    /// </summary>
+    /// <summary>Value of a change (new wording, new items ...)</summary>
     public class DecreeChangeValueReferent : Referent
     {
         public DecreeChangeValueKind Kind { get; set; }
@@ -104,61 +70,34 @@ namespace Dratalix.Ner.Decree
 
 namespace Dratalix.Ner.Decree.Internal
 {
-    /// <summary>
-    /// Element of a reference to a normative act (type, number ...)
-    /// </summary>
+    /// <summary>Element of a reference to a normative act (type, number ...)</summary>
     public class DecreeToken : MetaToken
     {
-        public enum ItemType
-        {
-            Typ,
-            Number,
-        }
+        public enum ItemType { Typ, Number }
 
         public ItemType Typ { get; set; }
         public string Value { get; set; }
 
         public static DecreeToken TryAttach(Token t, DecreeToken prev, bool mustBeDocument) => null;
         public static DecreeToken TryAttachName(Token t, string typ, bool veryProbable, bool mustBeDocument) => null;
-        /// <summary>
-        /// End of a keyword of an act type starting at t, or null
-        /// </summary>
+        /// <summary>End of a keyword of an act type starting at t, or null</summary>
         public static Token IsKeyword(Token t, bool inclPart) => null;
     }
 
-    /// <summary>
-    /// Reference to a part of an act ("часть 2", "пункт 3" ...)
-    /// </summary>
+    /// <summary>Reference to a part of an act ("часть 2", "пункт 3" ...)</summary>
     public class PartToken : MetaToken
     {
-        public enum ItemType
-        {
-            Part,
-        }
+        public enum ItemType { Part }
 
         public ItemType Typ { get; set; }
         public List<NumberToken> Values { get; set; } = new List<NumberToken>();
 
         public static PartToken TryAttach(Token t) => null;
-        /// <summary>
-        /// Number written with letters, digits or roman digits
-        /// </summary>
+        /// <summary>Number written with letters, digits or roman digits</summary>
         public static int GetNumber(string str) => int.TryParse(str, out int n) ? n : 0;
     }
 }
 
-namespace Dratalix.Ner.DecreeChange
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
+namespace Dratalix.Ner.DecreeChange { internal static class NamespaceHolder { } }
 
-namespace Dratalix.Ner.DecreeChange.Internal
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
+namespace Dratalix.Ner.DecreeChange.Internal { internal static class NamespaceHolder { } }

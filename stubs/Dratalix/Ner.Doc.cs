@@ -1,7 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Doc: blocks of documents, beside 003's own Ner/Doc files); not rebuilt here.
 // Only the members that 003 and 007 call. The analyzer finds nothing (its
 // Initialize registers nothing) and the helpers answer "nothing found".
-using System;
 using System.Collections.Generic;
 using Dratalix.Ner.Core;
 using Dratalix.Ner.Doc.Internal;
@@ -13,9 +12,7 @@ namespace Dratalix.Ner.Doc
         public static void Initialize() { }
     }
 
-    /// <summary>
-    /// Block of a document (chapter, clause, appendix ...)
-    /// </summary>
+    /// <summary>Block of a document (chapter, clause, appendix ...)</summary>
     public class BlockReferent : Referent
     {
         public BlockKind Kind { get; set; }
@@ -29,9 +26,7 @@ namespace Dratalix.Ner.Doc
         public bool IsExpired { get; set; }
     }
 
-    /// <summary>
-    /// Fragment of a document
-    /// </summary>
+    /// <summary>Fragment of a document</summary>
     public class FragmentReferent : Referent
     {
     }
@@ -39,12 +34,7 @@ namespace Dratalix.Ner.Doc
 
 namespace Dratalix.Ner.Doc.Internal
 {
-    public enum DocumentKind
-    {
-        Undefined,
-        Decree,
-        Justice,
-    }
+    public enum DocumentKind { Undefined, Decree, Justice }
 
     public enum BlockKind
     {
@@ -82,34 +72,14 @@ namespace Dratalix.Ner.Doc.Internal
         Listitem,
     }
 
-    public enum FragmentKind
-    {
-        Undefined,
-        Text,
-        Number,
-        Doctyp,
-        Blocktyp,
-        Approved,
-        DocReference,
-        Comment,
-        Editions,
-    }
+    public enum FragmentKind { Undefined, Text, Number, Doctyp, Blocktyp, Approved, DocReference, Comment, Editions }
 
-    public enum LineKind
-    {
-        Undefined,
-        StartOfDoc,
-        StartOfBlock,
-    }
+    public enum LineKind { Undefined, StartOfDoc, StartOfBlock }
 
-    /// <summary>
-    /// Fragment of a block
-    /// </summary>
+    /// <summary>Fragment of a block</summary>
     class FragToken : MetaToken
     {
-        public FragToken(Token begin, Token end) : base(begin, end)
-        {
-        }
+        public FragToken(Token begin, Token end) : base(begin, end) { }
 
         public FragmentKind Typ { get; set; }
         public BlockKind BKind { get; set; }
@@ -123,9 +93,7 @@ namespace Dratalix.Ner.Doc.Internal
         public Dratalix.Ner.Instrument.InstrumentBlockReferent RegisterAsInstrument(AnalyzerData ad, BlockToken block) => null;
     }
 
-    /// <summary>
-    /// Line of a document with its fragments
-    /// </summary>
+    /// <summary>Line of a document with its fragments</summary>
     class LineToken : MetaToken
     {
         public LineKind Kind { get; set; }
@@ -142,9 +110,7 @@ namespace Dratalix.Ner.Doc.Internal
         public BlockToken RealBlock { get; set; }
     }
 
-    /// <summary>
-    /// Number of a block ("1.2.3")
-    /// </summary>
+    /// <summary>Number of a block ("1.2.3")</summary>
     public class NumToken : MetaToken
     {
         public string Normal { get; set; }
@@ -163,9 +129,7 @@ namespace Dratalix.Ner.Doc.Internal
 
     static class FragHelper
     {
-        /// <summary>
-        /// Note that the text has expired ("утратил силу"), or null
-        /// </summary>
+        /// <summary>Note that the text has expired ("утратил силу"), or null</summary>
         public static MetaToken IsExpired(Token t) => null;
     }
 

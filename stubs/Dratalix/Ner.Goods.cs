@@ -1,7 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Goods: goods and their attributes); not rebuilt here.
 // Only the members that 003 and 007 call. The analyzer finds nothing (its
 // Initialize registers nothing) and the helpers answer "nothing found".
-using System;
 using System.Collections.Generic;
 using Dratalix.Ner.Core;
 
@@ -16,20 +15,9 @@ namespace Dratalix.Ner.Goods
     {
     }
 
-    public enum GoodAttrType
-    {
-        Undefined,
-        Keyword,
-        Character,
-        Proper,
-        Model,
-        Numeric,
-        Referent,
-    }
+    public enum GoodAttrType { Undefined, Keyword, Character, Proper, Model, Numeric, Referent }
 
-    /// <summary>
-    /// Attribute of a good (keyword, characteristic, model ...)
-    /// </summary>
+    /// <summary>Attribute of a good (keyword, characteristic, model ...)</summary>
     public class GoodAttributeReferent : Referent
     {
         public const string ATTR_NAME = "NAME";
@@ -39,9 +27,7 @@ namespace Dratalix.Ner.Goods
 
         public GoodAttrType Typ { get; set; }
         public List<string> Values => GetStringValues(ATTR_VALUE);
-        /// <summary>
-        /// Entity for the Referent type
-        /// </summary>
+        /// <summary>Entity for the Referent type</summary>
         public Referent Ref { get; set; }
         public List<ExtOntologyItem> OntologyItems { get; set; }
     }

@@ -14,12 +14,8 @@ namespace Dratalix.Ner.Instrument
 
         public override string Name => ANALYZER_NAME;
 
-        /// <summary>
-        /// Nothing is registered: CreateSpecificProcessor("INSTRUMENT") knows this analyzer anyway
-        /// </summary>
-        public static void Initialize()
-        {
-        }
+        /// <summary>Nothing is registered: CreateSpecificProcessor("INSTRUMENT") knows this analyzer anyway</summary>
+        public static void Initialize() { }
 
         /// <summary>
         /// One InstrumentReferent over the text, one block per paragraph: a Clause carrying its
@@ -92,15 +88,10 @@ namespace Dratalix.Ner.Instrument
         Subparagraph, Clause, ClausePart, Item, Subitem, Indention, Notice, Index, IndexItem, Table, Appendix,
     }
 
-    /// <summary>
-    /// Element of the structure of a normative act; its properties are its slots, the children
-    /// its CHILD slots
-    /// </summary>
+    /// <summary>Element of the structure of a normative act; its properties are its slots, the children its CHILD slots</summary>
     public class InstrumentBlockReferent : Referent
     {
-        public InstrumentBlockReferent(string typeName = null) : base(typeName)
-        {
-        }
+        public InstrumentBlockReferent(string typeName = null) : base(typeName) { }
 
         public InstrumentKind Kind
         {
@@ -114,17 +105,13 @@ namespace Dratalix.Ner.Instrument
         public int MinNumber { get { return GetIntValue("MINNUMBER"); } set { AddSlot("MINNUMBER", value == 0 ? null : (object)value, true); } }
         public string Name { get { return GetStringValue("NAME"); } set { AddSlot("NAME", value, true); } }
         public string Value { get { return GetStringValue("VALUE"); } set { AddSlot("VALUE", value, true); } }
-        /// <summary>
-        /// Entity that the element stands for (place, approving act ...)
-        /// </summary>
+        /// <summary>Entity that the element stands for (place, approving act ...)</summary>
         public Referent Ref { get { return GetSlotValue("REF") as Referent; } set { AddSlot("REF", value, true); } }
         public bool IsExpired { get { return GetStringValue("EXPIRED") == "true"; } set { AddSlot("EXPIRED", value ? "true" : null, true); } }
         public List<InstrumentBlockReferent> Children => GetValues<InstrumentBlockReferent>("CHILD");
     }
 
-    /// <summary>
-    /// Normative act as a whole
-    /// </summary>
+    /// <summary>Normative act as a whole</summary>
     public class InstrumentReferent : InstrumentBlockReferent
     {
         public string Typ { get { return GetStringValue("TYPE"); } set { AddSlot("TYPE", value, true); } }
@@ -133,14 +120,10 @@ namespace Dratalix.Ner.Instrument
 
 namespace Dratalix.Ner.Instrument.Internal
 {
-    /// <summary>
-    /// Fragment of the structure of an act
-    /// </summary>
+    /// <summary>Fragment of the structure of an act</summary>
     public class FragToken : MetaToken
     {
-        public FragToken(Token begin, Token end) : base(begin, end)
-        {
-        }
+        public FragToken(Token begin, Token end) : base(begin, end) { }
 
         public List<Referent> Referents { get; set; } = new List<Referent>();
 
@@ -148,22 +131,10 @@ namespace Dratalix.Ner.Instrument.Internal
         public static FragToken _createEditions(Token t) => null;
     }
 
-    /// <summary>
-    /// Line of an act with its number and type
-    /// </summary>
+    /// <summary>Line of an act with its number and type</summary>
     public class InstrToken1 : MetaToken
     {
-        public enum Types
-        {
-            Section,
-            Subsection,
-            Chapter,
-            Paragraph,
-            Subparagraph,
-            Clause,
-            Notice,
-            Appendix,
-        }
+        public enum Types { Section, Subsection, Chapter, Paragraph, Subparagraph, Clause, Notice, Appendix }
 
         public Types Typ { get; set; }
         public List<string> Numbers { get; set; } = new List<string>();
@@ -176,12 +147,8 @@ namespace Dratalix.Ner.Instrument.Internal
 
     public static class NumberingHelper
     {
-        /// <summary>
-        /// Difference of the numbers of two lines (1 when next follows prev)
-        /// </summary>
+        /// <summary>Difference of the numbers of two lines (1 when next follows prev)</summary>
         public static int CalcDelta(InstrToken1 prev, InstrToken1 next, bool canSubNumbers) => 0;
-        public static void CreateNumber(FragToken res, InstrToken1 itok)
-        {
-        }
+        public static void CreateNumber(FragToken res, InstrToken1 itok) { }
     }
 }

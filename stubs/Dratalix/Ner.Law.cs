@@ -1,7 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Law: legal predicates, actants and objects, beside 003's own Ner/Law files); not rebuilt here.
 // Only the members that 003 and 007 call. The analyzer finds nothing (its
 // Initialize registers nothing) and the helpers answer "nothing found".
-using System;
 using System.Collections.Generic;
 using Dratalix.Morph;
 using Dratalix.Ner.Core;
@@ -14,23 +13,10 @@ namespace Dratalix.Ner.Law
         public static void Initialize() { }
     }
 
-    /// <summary>
-    /// Modality of a legal predicate (the names of LawModalKind, read from the MODAL slot)
-    /// </summary>
-    public enum LawModal
-    {
-        Undefined,
-        Must,
-        Can,
-        CanNot,
-        Banned,
-        Def,
-        Locsyn,
-    }
+    /// <summary>Modality of a legal predicate (the names of LawModalKind, read from the MODAL slot)</summary>
+    public enum LawModal { Undefined, Must, Can, CanNot, Banned, Def, Locsyn }
 
-    /// <summary>
-    /// Legal predicate: what someone must, can or may not do
-    /// </summary>
+    /// <summary>Legal predicate: what someone must, can or may not do</summary>
     public class LawPredicateReferent : Referent
     {
         public string Keyword { get; set; }
@@ -39,9 +25,7 @@ namespace Dratalix.Ner.Law
         public List<LawActantReferent> Actants { get; set; } = new List<LawActantReferent>();
     }
 
-    /// <summary>
-    /// Participant of a legal predicate with its question
-    /// </summary>
+    /// <summary>Participant of a legal predicate with its question</summary>
     public class LawActantReferent : Referent
     {
         public string Question { get; set; }
@@ -49,9 +33,7 @@ namespace Dratalix.Ner.Law
         public List<LawObjectReferent> Objects { get; set; } = new List<LawObjectReferent>();
     }
 
-    /// <summary>
-    /// Object of a legal text (a noun phrase in normal form)
-    /// </summary>
+    /// <summary>Object of a legal text (a noun phrase in normal form)</summary>
     public class LawObjectReferent : Referent
     {
         public string Spelling { get; set; }
@@ -62,32 +44,17 @@ namespace Dratalix.Ner.Law
 
 namespace Dratalix.Ner.Law.Internal
 {
-    public enum LawModalKind
-    {
-        Undefined,
-        Must,
-        Can,
-        CanNot,
-        Banned,
-        Def,
-        Locsyn,
-    }
+    public enum LawModalKind { Undefined, Must, Can, CanNot, Banned, Def, Locsyn }
 
-    /// <summary>
-    /// Ontology of legal objects (kept in AnalysisKit.Ontology.Tag)
-    /// </summary>
+    /// <summary>Ontology of legal objects (kept in AnalysisKit.Ontology.Tag)</summary>
     public class Ontology
     {
     }
 
-    /// <summary>
-    /// State of the recursive parsing of a legal sentence
-    /// </summary>
+    /// <summary>State of the recursive parsing of a legal sentence</summary>
     class LawStack
     {
-        /// <summary>
-        /// Next level of parsing below prev
-        /// </summary>
+        /// <summary>Next level of parsing below prev</summary>
         public LawStack(LawStack prev)
         {
             Level = prev == null ? 0 : prev.Level + 1;
@@ -106,9 +73,7 @@ namespace Dratalix.Ner.Law.Internal
         public List<Objs> Parents { get; set; }
     }
 
-    /// <summary>
-    /// Item of a group of objects
-    /// </summary>
+    /// <summary>Item of a group of objects</summary>
     class ObjItem
     {
         public Token BeginToken { get; set; }
@@ -140,9 +105,7 @@ namespace Dratalix.Ner.Law.Internal
         public bool CanBeNextInf(VerbPhraseToken inf) => false;
     }
 
-    /// <summary>
-    /// Variant of the result: parts and tokens
-    /// </summary>
+    /// <summary>Variant of the result: parts and tokens</summary>
     class ResVar
     {
         public List<Verb> Parts { get; set; } = new List<Verb>();

@@ -12,13 +12,7 @@ namespace Dratalix.Ner.Measure
         public static void Initialize() { }
     }
 
-    public enum MeasureKind
-    {
-        Undefined,
-        Time,
-        Weight,
-        Volume,
-    }
+    public enum MeasureKind { Undefined, Time, Weight, Volume }
 
     public class MeasureReferent : Referent
     {
@@ -30,14 +24,9 @@ namespace Dratalix.Ner.Measure
 namespace Dratalix.Ner.Measure.Internal
 {
     [Flags]
-    public enum NumberWithUnitParseAttr
-    {
-        No = 0,
-    }
+    public enum NumberWithUnitParseAttr { No = 0 }
 
-    /// <summary>
-    /// Numbers with their units
-    /// </summary>
+    /// <summary>Numbers with their units</summary>
     public class NumbersWithUnitToken : MetaToken
     {
         public List<UnitToken> Units { get; set; } = new List<UnitToken>();

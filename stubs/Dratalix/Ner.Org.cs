@@ -1,7 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Org: organizations); not rebuilt here.
 // Only the members that 003 and 007 call. The analyzer finds nothing (its
 // Initialize registers nothing) and the helpers answer "nothing found".
-using System;
 using System.Collections.Generic;
 
 namespace Dratalix.Ner.Org
@@ -17,18 +16,14 @@ namespace Dratalix.Ner.Org
 
         public List<string> Names { get; set; } = new List<string>();
         public string Number { get; set; }
-        /// <summary>
-        /// Higher organization
-        /// </summary>
+        /// <summary>Higher organization</summary>
         public OrganizationReferent Higher { get; set; }
     }
 }
 
 namespace Dratalix.Ner.Org.Internal
 {
-    /// <summary>
-    /// Type of an organization ("министерство", "ООО" ...)
-    /// </summary>
+    /// <summary>Type of an organization ("министерство", "ООО" ...)</summary>
     public class OrgItemTypeToken : MetaToken
     {
         public static OrgItemTypeToken TryAttach(Token t, bool canBeFirstLetterLower) => null;

@@ -1,138 +1,185 @@
-// Stand-in for the text-analysis engine that 003_Dratalix is built on: namespaces of analyzers
-// that 003's using lines name and nothing in 003 calls; not rebuilt here.
+// Stand-in for the text-analysis engine that 003_Dratalix is built on: the named-entity analyzers
+// that find nothing (their Initialize registers nothing, their helpers answer "nothing found") and
+// their referents, with the namespaces that 003's using lines name; not rebuilt here. Only the
+// members that 003 and 007 call.
 
-namespace Dratalix.Ner.Bank
+namespace Dratalix.Ner.Address
 {
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
+    public class AddressAnalyzer : Analyzer
+    {
+        public static void Initialize() { }
+    }
+}
+
+namespace Dratalix.Ner.Address.Internal { internal static class NamespaceHolder { } }
+
+namespace Dratalix.Ner.Booklink
+{
+    public class BookLinkAnalyzer : Analyzer
+    {
+        public static void Initialize() { }
+    }
+}
+
+namespace Dratalix.Ner.Booklink.Internal { internal static class NamespaceHolder { } }
+
+namespace Dratalix.Ner.Date
+{
+    public class DateAnalyzer : Analyzer
+    {
+        public static void Initialize() { }
+    }
+
+    /// <summary>Date (parts that are not known are 0)</summary>
+    public class DateReferent : Referent
+    {
+        public int Year { get; set; }
+        public int Month { get; set; }
+        public int Day { get; set; }
+    }
+
+    /// <summary>Date range</summary>
+    public class DateRangeReferent : Referent
+    {
+        public DateReferent DateFrom { get; set; }
+        public DateReferent DateTo { get; set; }
+    }
+}
+
+namespace Dratalix.Ner.Date.Internal { internal static class NamespaceHolder { } }
+
+namespace Dratalix.Ner.Definition
+{
+    public class DefinitionAnalyzer : Analyzer
+    {
+        public static void Initialize() { }
+    }
+}
+
+namespace Dratalix.Ner.Definition.Internal { internal static class NamespaceHolder { } }
+
+namespace Dratalix.Ner.Denomination
+{
+    public class DenominationAnalyzer : Analyzer
+    {
+        public static void Initialize() { }
+    }
+}
+
+namespace Dratalix.Ner.Denomination.Internal { internal static class NamespaceHolder { } }
+
+namespace Dratalix.Ner.Geo
+{
+    public class GeoAnalyzer : Analyzer
+    {
+        public static void Initialize() { }
+    }
+
+    public class GeoReferent : Referent
+    {
+        public bool IsState { get; set; }
+        /// <summary>Two-letter country code</summary>
+        public string Alpha2 { get; set; }
+    }
+}
+
+namespace Dratalix.Ner.Geo.Internal { internal static class NamespaceHolder { } }
+
+namespace Dratalix.Ner.Keyword
+{
+    public class KeywordAnalyzer : Analyzer
+    {
+        public static int AnnotationMaxSentences { get; set; }
+
+        public static void Initialize() { }
+    }
+
+    public enum KeywordType { Undefined, Referent, Annotation }
+
+    public class KeywordReferent : Referent
+    {
+        public KeywordType Typ { get; set; }
+    }
+}
+
+namespace Dratalix.Ner.Keyword.Internal { internal static class NamespaceHolder { } }
+
+namespace Dratalix.Ner.Mail.Internal
+{
+    public static class MailLine
+    {
+        /// <summary>The token starts a service line of a letter ("From:", "Subject:" ...)</summary>
+        public static bool IsKeyword(Token t) => false;
+    }
+}
+
+namespace Dratalix.Ner.Money
+{
+    public class MoneyAnalyzer : Analyzer
+    {
+        public static void Initialize() { }
+    }
+
+    public class MoneyReferent : Referent
+    {
+        public double RealValue { get; set; }
+    }
+}
+
+namespace Dratalix.Ner.Money.Internal { internal static class NamespaceHolder { } }
+
+namespace Dratalix.Ner.Phone
+{
+    public class PhoneAnalyzer : Analyzer
+    {
+        public static void Initialize() { }
+    }
+
+    public class PhoneReferent : Referent
     {
     }
 }
 
-namespace Dratalix.Ner.Bank.Internal
+namespace Dratalix.Ner.Phone.Internal { internal static class NamespaceHolder { } }
+
+namespace Dratalix.Ner.Titlepage
 {
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
+    public class TitlePageAnalyzer : Analyzer
+    {
+        public static void Initialize() { }
+    }
+}
+
+namespace Dratalix.Ner.Titlepage.Internal { internal static class NamespaceHolder { } }
+
+namespace Dratalix.Ner.Uri
+{
+    public class UriAnalyzer : Analyzer
+    {
+        public static void Initialize() { }
+    }
+
+    public class UriReferent : Referent
     {
     }
 }
 
-namespace Dratalix.Ner.EpNerCoref
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
+namespace Dratalix.Ner.Uri.Internal { internal static class NamespaceHolder { } }
 
-namespace Dratalix.Ner.EpNerCoref.Internal
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
-
-namespace Dratalix.Ner.ExtOntology
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
-
-namespace Dratalix.Ner.ExtOntology.Internal
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
-
-namespace Dratalix.Ner.GoodsServices
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
-
-namespace Dratalix.Ner.GoodsServices.Internal
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
-
-namespace Dratalix.Ner.NamedEntity
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
-
-namespace Dratalix.Ner.NamedEntity.Internal
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
-
-namespace Dratalix.Ner.PersonProperty
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
-
-namespace Dratalix.Ner.PersonProperty.Internal
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
-
-namespace Dratalix.Ner.Structure
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
-
-namespace Dratalix.Ner.Structure.Internal
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
-
-namespace Dratalix.Ner.ThesisToken
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
-
-namespace Dratalix.Ner.ThesisToken.Internal
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
-
-namespace Dratalix.Ner.TransportKeyword.Internal
-{
-    /// <summary>Keeps the namespace that 003's using lines name.</summary>
-    internal static class NamespaceHolder
-    {
-    }
-}
+namespace Dratalix.Ner.Bank { internal static class NamespaceHolder { } }
+namespace Dratalix.Ner.Bank.Internal { internal static class NamespaceHolder { } }
+namespace Dratalix.Ner.EpNerCoref { internal static class NamespaceHolder { } }
+namespace Dratalix.Ner.EpNerCoref.Internal { internal static class NamespaceHolder { } }
+namespace Dratalix.Ner.ExtOntology { internal static class NamespaceHolder { } }
+namespace Dratalix.Ner.ExtOntology.Internal { internal static class NamespaceHolder { } }
+namespace Dratalix.Ner.GoodsServices { internal static class NamespaceHolder { } }
+namespace Dratalix.Ner.GoodsServices.Internal { internal static class NamespaceHolder { } }
+namespace Dratalix.Ner.NamedEntity { internal static class NamespaceHolder { } }
+namespace Dratalix.Ner.NamedEntity.Internal { internal static class NamespaceHolder { } }
+namespace Dratalix.Ner.PersonProperty { internal static class NamespaceHolder { } }
+namespace Dratalix.Ner.PersonProperty.Internal { internal static class NamespaceHolder { } }
+namespace Dratalix.Ner.Structure { internal static class NamespaceHolder { } }
+namespace Dratalix.Ner.Structure.Internal { internal static class NamespaceHolder { } }
+namespace Dratalix.Ner.ThesisToken { internal static class NamespaceHolder { } }
+namespace Dratalix.Ner.ThesisToken.Internal { internal static class NamespaceHolder { } }
+namespace Dratalix.Ner.TransportKeyword.Internal { internal static class NamespaceHolder { } }

@@ -17,9 +17,7 @@ namespace Dratalix.Ner.Person
         public const string ATTR_LASTNAME = "LASTNAME";
     }
 
-    /// <summary>
-    /// Property of a person (post, role ...)
-    /// </summary>
+    /// <summary>Property of a person (post, role ...)</summary>
     public class PersonPropertyReferent : Referent
     {
         public const string ATTR_REF = "REF";
@@ -30,26 +28,15 @@ namespace Dratalix.Ner.Person
 
 namespace Dratalix.Ner.Person.Internal
 {
-    /// <summary>
-    /// Part of a person name (surname, name, initial ...)
-    /// </summary>
+    /// <summary>Part of a person name (surname, name, initial ...)</summary>
     public class PersonItemToken : MetaToken
     {
-        public enum ItemType
-        {
-            Value,
-            Initial,
-        }
+        public enum ItemType { Value, Initial }
 
         [Flags]
-        public enum ParseAttr
-        {
-            No = 0,
-        }
+        public enum ParseAttr { No = 0 }
 
-        /// <summary>
-        /// Morphological variants of a name part
-        /// </summary>
+        /// <summary>Morphological variants of a name part</summary>
         public class MorphPersonItem
         {
             public List<MorphPersonItemVariant> Vars { get; set; } = new List<MorphPersonItemVariant>();

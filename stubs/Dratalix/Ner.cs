@@ -14,9 +14,7 @@ using Dratalix.Ner.Core;
 
 namespace Dratalix.Ner
 {
-    /// <summary>
-    /// Token of the analysed text: a word, a number or a group of tokens (MetaToken)
-    /// </summary>
+    /// <summary>Token of the analysed text: a word, a number or a group of tokens (MetaToken)</summary>
     public class Token
     {
         public AnalysisKit Kit { get; set; }
@@ -63,13 +61,8 @@ namespace Dratalix.Ner
         public virtual bool IsHiphen => IsCharOf("-\u2010\u2011\u2012\u2013\u2014\u2015\u00AD");
         public virtual bool IsLetters => this is TextToken && char.IsLetter((this as TextToken).Term, 0);
 
-        /// <summary>
-        /// Entity that the token stands for (null for a plain token)
-        /// </summary>
-        public virtual Referent GetReferent()
-        {
-            return null;
-        }
+        /// <summary>Entity that the token stands for (null for a plain token)</summary>
+        public virtual Referent GetReferent() => null;
 
         public string GetSourceText()
         {
@@ -81,21 +74,15 @@ namespace Dratalix.Ner
         public bool IsChar(char ch) => LengthChar == 1 && BeginChar < Text.Length && Text[BeginChar] == ch;
         public bool IsCharOf(string chars) => LengthChar == 1 && BeginChar < Text.Length && chars.IndexOf(Text[BeginChar]) >= 0;
         public virtual bool IsValue(string term, string termUa = null) => this is TextToken && ((this as TextToken).Term == term || (termUa != null && (this as TextToken).Term == termUa));
-        /// <summary>
-        /// Normal form: with no dictionary, the upper-cased text of the token
-        /// </summary>
+        /// <summary>Normal form: with no dictionary, the upper-cased text of the token</summary>
         public virtual string GetNormalCaseText(MorphClass mc = null, MorphNumber num = MorphNumber.Undefined, MorphGender gender = MorphGender.Undefined, bool keepChars = false) => (this as TextToken)?.Term ?? (this as NumberToken)?.Value ?? MiscHelper.GetTextValue(this, this);
         public virtual MorphClass GetMorphClassInDictionary() => new MorphClass();
     }
 
-    /// <summary>
-    /// Token made of the tokens from BeginToken to EndToken
-    /// </summary>
+    /// <summary>Token made of the tokens from BeginToken to EndToken</summary>
     public class MetaToken : Token
     {
-        protected MetaToken()
-        {
-        }
+        protected MetaToken() { }
 
         public MetaToken(Token begin, Token end, AnalysisKit kit = null)
         {
@@ -134,9 +121,7 @@ namespace Dratalix.Ner
             }
         }
 
-        /// <summary>
-        /// Recompute positions after BeginToken or EndToken changed (the rest is read from the text)
-        /// </summary>
+        /// <summary>Recompute positions after BeginToken or EndToken changed (the rest is read from the text)</summary>
         public void _RefreshCharsInfo()
         {
             if (m_BeginToken != null)
@@ -146,9 +131,7 @@ namespace Dratalix.Ner
         }
     }
 
-    /// <summary>
-    /// Token standing for an entity
-    /// </summary>
+    /// <summary>Token standing for an entity</summary>
     public class ReferentToken : MetaToken
     {
         public ReferentToken(Referent referent, Token begin, Token end, AnalysisKit kit = null) : base(begin, end, kit)
@@ -158,24 +141,17 @@ namespace Dratalix.Ner
 
         public Referent Referent { get; set; }
 
-        public override Referent GetReferent()
-        {
-            return Referent;
-        }
+        public override Referent GetReferent() => Referent;
     }
 
-    /// <summary>
-    /// Word token (or a single character that is not a letter, a digit or a space)
-    /// </summary>
+    /// <summary>Word token (or a single character that is not a letter, a digit or a space)</summary>
     public class TextToken : Token
     {
         public string Term { get; set; }
         public string Lemma { get; set; }
     }
 
-    /// <summary>
-    /// Number token: a run of digits (its BeginToken and EndToken are a TextToken of the digits)
-    /// </summary>
+    /// <summary>Number token: a run of digits (its BeginToken and EndToken are a TextToken of the digits)</summary>
     public class NumberToken : MetaToken
     {
         public string Value { get; set; }
@@ -184,14 +160,9 @@ namespace Dratalix.Ner
         public NumberSpellingType Typ { get; set; }
     }
 
-    public enum NumberSpellingType
-    {
-        Digit,
-    }
+    public enum NumberSpellingType { Digit }
 
-    /// <summary>
-    /// Character properties of a token
-    /// </summary>
+    /// <summary>Character properties of a token</summary>
     public class CharsInfo
     {
         public bool IsAllUpper { get; set; }
@@ -215,27 +186,18 @@ namespace Dratalix.Ner
         }
     }
 
-    /// <summary>
-    /// Entity found in the text: a type name and attribute slots (a property bag)
-    /// </summary>
+    /// <summary>Entity found in the text: a type name and attribute slots (a property bag)</summary>
     public class Referent
     {
-        public Referent(string typeName = null)
-        {
-            TypeName = typeName;
-        }
+        public Referent(string typeName = null) => TypeName = typeName;
 
         public string TypeName { get; set; }
         public List<Slot> Slots { get; set; } = new List<Slot>();
-        /// <summary>
-        /// Places in the text where the entity occurs
-        /// </summary>
+        /// <summary>Places in the text where the entity occurs</summary>
         public List<TextAnnotation> Occurrence { get; set; } = new List<TextAnnotation>();
         public object Tag { get; set; }
 
-        /// <summary>
-        /// Add an attribute value; clearOldValue removes the values the attribute had
-        /// </summary>
+        /// <summary>Add an attribute value; clearOldValue removes the values the attribute had</summary>
         public void AddSlot(string attrName, object attrValue, bool clearOldValue, int statCount = 0)
         {
             if (clearOldValue)
@@ -244,26 +206,16 @@ namespace Dratalix.Ner
                 Slots.Add(new Slot() { TypeName = attrName, Value = attrValue });
         }
 
-        /// <summary>
-        /// Add the place of the token to Occurrence
-        /// </summary>
+        /// <summary>Add the place of the token to Occurrence</summary>
         public void AddOccurenceOfRefTok(ReferentToken rt)
         {
             Occurrence.Add(new TextAnnotation() { Sofa = rt.Kit?.Sofa, BeginChar = rt.BeginChar, EndChar = rt.EndChar });
         }
 
-        /// <summary>
-        /// First value of the attribute, or null
-        /// </summary>
-        public object GetSlotValue(string attrName)
-        {
-            return FindSlot(attrName)?.Value;
-        }
+        /// <summary>First value of the attribute, or null</summary>
+        public object GetSlotValue(string attrName) => FindSlot(attrName)?.Value;
 
-        public string GetStringValue(string attrName)
-        {
-            return GetSlotValue(attrName) as string;
-        }
+        public string GetStringValue(string attrName) => GetSlotValue(attrName) as string;
 
         public List<string> GetStringValues(string attrName)
         {
@@ -273,9 +225,7 @@ namespace Dratalix.Ner
         protected int GetIntValue(string attrName) => GetSlotValue(attrName) is int i ? i : 0;
         protected List<T> GetValues<T>(string attrName) => Slots.Where(s => s.TypeName == attrName).Select(s => s.Value).OfType<T>().ToList();
 
-        /// <summary>
-        /// Slot with the attribute name (any name when null) and value (any value when null)
-        /// </summary>
+        /// <summary>Slot with the attribute name (any name when null) and value (any value when null)</summary>
         public Slot FindSlot(string attrName, object val = null, bool useCanBeEqualsForReferents = true)
         {
             return Slots.FirstOrDefault(s => (attrName == null || s.TypeName == attrName) && (val == null || Equals(s.Value, val)));
@@ -290,15 +240,10 @@ namespace Dratalix.Ner
             return res.Length > 0 ? res : (TypeName ?? GetType().Name);
         }
 
-        public override string ToString()
-        {
-            return ToStringEx(false);
-        }
+        public override string ToString() => ToStringEx(false);
     }
 
-    /// <summary>
-    /// Attribute value of an entity
-    /// </summary>
+    /// <summary>Attribute value of an entity</summary>
     public class Slot
     {
         public string TypeName { get; set; }
@@ -306,9 +251,7 @@ namespace Dratalix.Ner
         public object Tag { get; set; }
     }
 
-    /// <summary>
-    /// Occurrence of an entity in the text
-    /// </summary>
+    /// <summary>Occurrence of an entity in the text</summary>
     public class TextAnnotation
     {
         public SourceOfAnalysis Sofa { get; set; }
@@ -324,9 +267,7 @@ namespace Dratalix.Ner
         }
     }
 
-    /// <summary>
-    /// Morphological variants of a token
-    /// </summary>
+    /// <summary>Morphological variants of a token</summary>
     public class MorphCollection : MorphBaseInfo
     {
         public MorphCollection(MorphBaseInfo source = null)
@@ -346,40 +287,27 @@ namespace Dratalix.Ner
         }
     }
 
-    /// <summary>
-    /// Text to analyse
-    /// </summary>
+    /// <summary>Text to analyse</summary>
     public class SourceOfAnalysis
     {
-        public SourceOfAnalysis(string text)
-        {
-            Text = text;
-        }
+        public SourceOfAnalysis(string text) => Text = text;
 
         public string Text { get; set; }
         public bool ClearDust { get; set; } = true;
         public bool DoWordsMergingByMorph { get; set; }
     }
 
-    /// <summary>
-    /// Analyzer of one kind of entities; the stand-in's analyzers find nothing, except INSTRUMENT
-    /// </summary>
+    /// <summary>Analyzer of one kind of entities; the stand-in's analyzers find nothing, except INSTRUMENT</summary>
     public class Analyzer
     {
         public virtual string Name => GetType().Name.Replace("Analyzer", "").ToUpper();
         public bool IgnoreThisAnalyzer { get; set; }
 
-        /// <summary>
-        /// Add the entities found in the kit's tokens to kit.Entities
-        /// </summary>
-        public virtual void Process(AnalysisKit kit)
-        {
-        }
+        /// <summary>Add the entities found in the kit's tokens to kit.Entities</summary>
+        public virtual void Process(AnalysisKit kit) { }
     }
 
-    /// <summary>
-    /// Runs the analyzers over a text
-    /// </summary>
+    /// <summary>Runs the analyzers over a text</summary>
     public class Processor
     {
         public List<Analyzer> Analyzers { get; set; } = new List<Analyzer>();
@@ -408,10 +336,7 @@ namespace Dratalix.Ner
             return new AnalysisResult() { FirstToken = kit.FirstToken, Entities = kit.Entities, BaseLanguage = kit.BaseLanguage };
         }
 
-        public void BreakProcess()
-        {
-            m_Break = true;
-        }
+        public void BreakProcess() => m_Break = true;
     }
 
     /// <summary>
@@ -422,22 +347,15 @@ namespace Dratalix.Ner
     {
         public static string Version => "stand-in";
         public static bool IsInitialized { get; private set; }
-        /// <summary>
-        /// Processor without analyzers (tokens only)
-        /// </summary>
+        /// <summary>Processor without analyzers (tokens only)</summary>
         public static Processor EmptyProcessor { get; } = new Processor();
 
-        public static void Initialize(MorphLang lang = null)
-        {
-            IsInitialized = true;
-        }
+        public static void Initialize(MorphLang lang = null) => IsInitialized = true;
 
         public static Processor CreateProcessor() => new Processor();
         public static Processor CreateEmptyProcessor() => new Processor();
 
-        /// <summary>
-        /// Processor with the named analyzers only (names separated by commas or semicolons)
-        /// </summary>
+        /// <summary>Processor with the named analyzers only (names separated by commas or semicolons)</summary>
         public static Processor CreateSpecificProcessor(string names)
         {
             Processor res = new Processor();
@@ -448,9 +366,7 @@ namespace Dratalix.Ner
         }
     }
 
-    /// <summary>
-    /// Result of Processor.Process
-    /// </summary>
+    /// <summary>Result of Processor.Process</summary>
     public class AnalysisResult
     {
         public Token FirstToken { get; set; }
@@ -458,15 +374,10 @@ namespace Dratalix.Ner
         public MorphLang BaseLanguage { get; set; }
     }
 
-    /// <summary>
-    /// State of one analysis: the text, the token chain and the entities
-    /// </summary>
+    /// <summary>State of one analysis: the text, the token chain and the entities</summary>
     public class AnalysisKit
     {
-        public AnalysisKit(SourceOfAnalysis sofa = null)
-        {
-            Sofa = sofa;
-        }
+        public AnalysisKit(SourceOfAnalysis sofa = null) => Sofa = sofa;
 
         public SourceOfAnalysis Sofa { get; set; }
         public Processor Processor { get; set; }
@@ -474,9 +385,7 @@ namespace Dratalix.Ner
         public List<Referent> Entities { get; set; } = new List<Referent>();
         public Dratalix.Ner.Core.ExtOntology Ontology { get; set; }
 
-        /// <summary>
-        /// RU when most letters are Cyrillic, EN when most are Latin
-        /// </summary>
+        /// <summary>RU when most letters are Cyrillic, EN when most are Latin</summary>
         public MorphLang BaseLanguage
         {
             get
@@ -543,9 +452,7 @@ namespace Dratalix.Ner
             return first;
         }
 
-        /// <summary>
-        /// Insert the meta-token into the token chain in place of the tokens it covers
-        /// </summary>
+        /// <summary>Insert the meta-token into the token chain in place of the tokens it covers</summary>
         public void EmbedToken(MetaToken mt)
         {
             mt.Previous = mt.BeginToken.Previous;
@@ -560,9 +467,7 @@ namespace Dratalix.Ner
             mt.EndToken.Next = null;
         }
 
-        /// <summary>
-        /// Take the meta-token out of the chain, restoring the tokens it covers
-        /// </summary>
+        /// <summary>Take the meta-token out of the chain, restoring the tokens it covers</summary>
         public void DebedToken(MetaToken mt)
         {
             mt.BeginToken.Previous = mt.Previous;
@@ -575,9 +480,7 @@ namespace Dratalix.Ner
                 mt.Next.Previous = mt.EndToken;
         }
 
-        /// <summary>
-        /// Entity of the named analyzer that starts at the token: the analyzers find nothing
-        /// </summary>
+        /// <summary>Entity of the named analyzer that starts at the token: the analyzers find nothing</summary>
         public ReferentToken ProcessReferent(string analyzerName, Token t, object param) => null;
 
         /// <summary>

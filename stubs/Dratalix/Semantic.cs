@@ -1,7 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Semantic: semantic
 // links and control models); not rebuilt here. Only the members that 003 and 007 call. No link, no
 // derivative and no morphological accord is found; the control-model questions are the base cases.
-using System;
 using System.Collections.Generic;
 using Dratalix.Morph;
 using Dratalix.Ner;
@@ -9,17 +8,9 @@ using Dratalix.Ner.Core;
 
 namespace Dratalix.Semantic.Core
 {
-    public enum SemanticRole
-    {
-        Common,
-        Agent,
-        Pacient,
-        Strong,
-    }
+    public enum SemanticRole { Common, Agent, Pacient, Strong }
 
-    /// <summary>
-    /// Semantic link between a master (verb or noun phrase) and a slave
-    /// </summary>
+    /// <summary>Semantic link between a master (verb or noun phrase) and a slave</summary>
     public class SemanticLink
     {
         public SemanticRole Role { get; set; }
@@ -30,9 +21,7 @@ namespace Dratalix.Semantic.Core
         public bool IsPassive { get; set; }
     }
 
-    /// <summary>
-    /// Slave standing for a group of tokens: preposition and morphology of the whole group
-    /// </summary>
+    /// <summary>Slave standing for a group of tokens: preposition and morphology of the whole group</summary>
     public class SemanticAbstractSlave
     {
         public SemanticAbstractSlave(Token begin, Token end)
@@ -50,9 +39,7 @@ namespace Dratalix.Semantic.Core
 
     public static class SemanticHelper
     {
-        /// <summary>
-        /// Possible links from master to slave (NounPhraseToken, MetaToken or SemanticAbstractSlave)
-        /// </summary>
+        /// <summary>Possible links from master to slave (NounPhraseToken, MetaToken or SemanticAbstractSlave)</summary>
         public static List<SemanticLink> TryCreateLinks(MetaToken master, object slave, object onto) => new List<SemanticLink>();
         public static bool CheckMorphAccord(MorphBaseInfo m, bool plural, MorphBaseInfo vf, bool checkCase) => false;
         public static string GetKeyword(NounPhraseToken npt) => null;
@@ -61,9 +48,7 @@ namespace Dratalix.Semantic.Core
 
 namespace Dratalix.Semantic.Utils
 {
-    /// <summary>
-    /// Question of a control model ("кого?", "чем?", "о чём?" ...)
-    /// </summary>
+    /// <summary>Question of a control model ("кого?", "чем?", "о чём?" ...)</summary>
     public class ControlModelQuestion
     {
         public string Preposition { get; set; }
@@ -83,9 +68,7 @@ namespace Dratalix.Semantic.Utils
         public bool Check(string prep, MorphCase cas) => Preposition == prep && !(Case & cas).IsUndefined;
     }
 
-    /// <summary>
-    /// Group of words derived from one another
-    /// </summary>
+    /// <summary>Group of words derived from one another</summary>
     public class DerivateGroup
     {
         public List<DerivateWord> Words { get; set; } = new List<DerivateWord>();

@@ -13,22 +13,11 @@ using System.Text;
 
 namespace Dratalix.Unitext
 {
-    public enum FileFormat
-    {
-        Unknown,
-        Unicode,
-        Xml,
-    }
+    public enum FileFormat { Unknown, Unicode, Xml }
 
-    public enum FileFormatClass
-    {
-        Undefined,
-        Archive,
-    }
+    public enum FileFormatClass { Undefined, Archive }
 
-    /// <summary>
-    /// Item of the document tree; BeginChar and EndChar are positions in its plain text
-    /// </summary>
+    /// <summary>Item of the document tree; BeginChar and EndChar are positions in its plain text</summary>
     public class UnitextItem
     {
         public string Id { get; set; }
@@ -36,19 +25,13 @@ namespace Dratalix.Unitext
         public int EndChar { get; set; }
         public UnitextItem Parent { get; set; }
         public object Tag { get; set; }
-        /// <summary>
-        /// Object linked with the item by its user (e.g. a DocPart)
-        /// </summary>
+        /// <summary>Object linked with the item by its user (e.g. a DocPart)</summary>
         public object ExtData { get; set; }
 
-        /// <summary>
-        /// Items directly inside this one, in text order
-        /// </summary>
+        /// <summary>Items directly inside this one, in text order</summary>
         internal virtual IEnumerable<UnitextItem> Inside => Enumerable.Empty<UnitextItem>();
 
-        /// <summary>
-        /// Add this item and all the items inside it
-        /// </summary>
+        /// <summary>Add this item and all the items inside it</summary>
         public virtual void GetAllItems(List<UnitextItem> res, int lev = 0)
         {
             res.Add(this);
@@ -56,9 +39,7 @@ namespace Dratalix.Unitext
                 it.GetAllItems(res, lev + 1);
         }
 
-        /// <summary>
-        /// Append the text of the item; with SetPositions its BeginChar and EndChar become its place in res
-        /// </summary>
+        /// <summary>Append the text of the item; with SetPositions its BeginChar and EndChar become its place in res</summary>
         public virtual void GetPlaintext(StringBuilder res, GetPlaintextParam pars)
         {
             pars = pars ?? new GetPlaintextParam();
@@ -116,28 +97,20 @@ namespace Dratalix.Unitext
         Edition,
         Keyword,
         Comment,
-        /// <summary>
-        /// Container of user data (annotation of an analysis)
-        /// </summary>
+        /// <summary>Container of user data (annotation of an analysis)</summary>
         USERDATA,
-        /// <summary>
-        /// Container of a user annotation (autotests)
-        /// </summary>
+        /// <summary>Container of a user annotation (autotests)</summary>
         UserAnnotation,
     }
 
-    /// <summary>
-    /// Sequence of items
-    /// </summary>
+    /// <summary>Sequence of items</summary>
     public class UnitextContainer : UnitextItem
     {
         public List<UnitextItem> Children { get; set; } = new List<UnitextItem>();
         public UnitextContainerType Typ { get; set; }
         public bool IsInline { get; set; }
         public string HtmlStyle { get; set; }
-        /// <summary>
-        /// Key of the user data
-        /// </summary>
+        /// <summary>Key of the user data</summary>
         public string Data { get; set; }
         public object UserData { get; set; }
 
@@ -179,9 +152,7 @@ namespace Dratalix.Unitext
         }
     }
 
-    /// <summary>
-    /// Whole document: its content tree and the source it was read from
-    /// </summary>
+    /// <summary>Whole document: its content tree and the source it was read from</summary>
     public class UnitextDocument : UnitextItem
     {
         public UnitextItem Content { get; set; }
@@ -194,14 +165,11 @@ namespace Dratalix.Unitext
 
         internal override IEnumerable<UnitextItem> Inside => Content == null ? Enumerable.Empty<UnitextItem>() : new[] { Content };
 
-        public override void GetHtml(StringBuilder res, GetHtmlParam pars)
-        {
-            base.GetHtml(res, pars ?? DefaultGetHtmlParam);
-        }
+        public override string ToString() => string.IsNullOrEmpty(SourceFileName) ? "Текст" : Path.GetFileName(SourceFileName);
 
-        /// <summary>
-        /// Give an id to every item that has none
-        /// </summary>
+        public override void GetHtml(StringBuilder res, GetHtmlParam pars) => base.GetHtml(res, pars ?? DefaultGetHtmlParam);
+
+        /// <summary>Give an id to every item that has none</summary>
         public void GenerateIds()
         {
             List<UnitextItem> all = new List<UnitextItem>();
@@ -220,9 +188,7 @@ namespace Dratalix.Unitext
             }
         }
 
-        /// <summary>
-        /// Set the Parent of every item
-        /// </summary>
+        /// <summary>Set the Parent of every item</summary>
         public void RefreshParents()
         {
             List<UnitextItem> all = new List<UnitextItem>();
@@ -232,9 +198,7 @@ namespace Dratalix.Unitext
                     ch.Parent = it;
         }
 
-        /// <summary>
-        /// Deepest container that holds the whole range begin..end
-        /// </summary>
+        /// <summary>Deepest container that holds the whole range begin..end</summary>
         static UnitextContainer Host(UnitextItem it, int begin, int end)
         {
             if (it == null || it.BeginChar > begin || it.EndChar < end)
@@ -302,9 +266,7 @@ namespace Dratalix.Unitext
             return res;
         }
 
-        /// <summary>
-        /// Items inside it (for a container, a block or a hyperlink), which take its place when it is removed
-        /// </summary>
+        /// <summary>Items inside it (for a container, a block or a hyperlink), which take its place when it is removed</summary>
         static IEnumerable<UnitextItem> Inner(UnitextItem it)
         {
             if (it is UnitextDocblock)
@@ -316,9 +278,7 @@ namespace Dratalix.Unitext
             return Enumerable.Empty<UnitextItem>();
         }
 
-        /// <summary>
-        /// Remove the items that match from the containers, putting what is inside them in their place
-        /// </summary>
+        /// <summary>Remove the items that match from the containers, putting what is inside them in their place</summary>
         void Unwrap(Func<UnitextItem, bool> match)
         {
             List<UnitextItem> all = new List<UnitextItem>();
@@ -339,22 +299,15 @@ namespace Dratalix.Unitext
             }
         }
 
-        public void RemoveItemById(string id)
-        {
-            Unwrap(it => it.Id == id);
-        }
+        public void RemoveItemById(string id) => Unwrap(it => it.Id == id);
 
-        /// <summary>
-        /// Remove the items of the type (containers of the container type), keeping what is inside them
-        /// </summary>
+        /// <summary>Remove the items of the type (containers of the container type), keeping what is inside them</summary>
         public void RemoveItems(Type typ, UnitextContainerType contTyp)
         {
             Unwrap(it => typ.IsInstanceOfType(it) && (!(it is UnitextContainer) || (it as UnitextContainer).Typ == contTyp));
         }
 
-        /// <summary>
-        /// Remove the hyperlinks whose address contains the substring, keeping their content
-        /// </summary>
+        /// <summary>Remove the hyperlinks whose address contains the substring, keeping their content</summary>
         public void RemoveAllHyperlinks(string hrefPart)
         {
             Unwrap(it => it is UnitextHyperlink && ((it as UnitextHyperlink).Href ?? "").Contains(hrefPart));
@@ -367,9 +320,7 @@ namespace Dratalix.Unitext
             return res;
         }
 
-        /// <summary>
-        /// The tree with its items' properties (not the objects in Tag, ExtData, UserData)
-        /// </summary>
+        /// <summary>The tree with its items' properties (not the objects in Tag, ExtData, UserData)</summary>
         public byte[] Serialize()
         {
             using (MemoryStream mem = new MemoryStream())
@@ -471,15 +422,9 @@ namespace Dratalix.Unitext
         }
     }
 
-    public enum UnitextDocblockType
-    {
-        Undefined,
-        Index,
-    }
+    public enum UnitextDocblockType { Undefined, Index }
 
-    /// <summary>
-    /// Structural block: head, body and tail
-    /// </summary>
+    /// <summary>Structural block: head, body and tail</summary>
     public class UnitextDocblock : UnitextItem
     {
         public UnitextDocblockType Typ { get; set; }
@@ -502,28 +447,17 @@ namespace Dratalix.Unitext
         }
     }
 
-    public enum UnitextPlaintextType
-    {
-        Undefined,
-        Sup,
-    }
+    public enum UnitextPlaintextType { Undefined, Sup }
 
-    /// <summary>
-    /// Piece of plain text
-    /// </summary>
+    /// <summary>Piece of plain text</summary>
     public class UnitextPlaintext : UnitextItem
     {
         public string Text { get; set; }
         public UnitextPlaintextType Typ { get; set; }
-        /// <summary>
-        /// Rectangles of the text on the pages
-        /// </summary>
+        /// <summary>Rectangles of the text on the pages</summary>
         public UnilayRectangle[] Layout { get; set; }
 
-        protected override void AppendText(StringBuilder res, GetPlaintextParam pars)
-        {
-            res.Append(Text);
-        }
+        protected override void AppendText(StringBuilder res, GetPlaintextParam pars) => res.Append(Text);
 
         protected override void AppendHtml(StringBuilder res, GetHtmlParam pars)
         {
@@ -554,22 +488,12 @@ namespace Dratalix.Unitext
 
     public class UnitextPagebreak : UnitextItem
     {
-        protected override void AppendText(StringBuilder res, GetPlaintextParam pars)
-        {
-            res.Append(pars.PageBreak);
-        }
+        protected override void AppendText(StringBuilder res, GetPlaintextParam pars) => res.Append(pars.PageBreak);
 
-        protected override void AppendHtml(StringBuilder res, GetHtmlParam pars)
-        {
-            res.Append("\r\n<hr/>\r\n");
-        }
+        protected override void AppendHtml(StringBuilder res, GetHtmlParam pars) => res.Append("\r\n<hr/>\r\n");
     }
 
-    public enum UnitextMiscType
-    {
-        Undefined,
-        HorizontalLine,
-    }
+    public enum UnitextMiscType { Undefined, HorizontalLine }
 
     public class UnitextMisc : UnitextItem
     {
@@ -585,9 +509,7 @@ namespace Dratalix.Unitext
     {
         public int RowsCount { get; set; }
         public int ColsCount { get; set; }
-        /// <summary>
-        /// The table was read with errors (cells may be misplaced)
-        /// </summary>
+        /// <summary>The table was read with errors (cells may be misplaced)</summary>
         public bool MayHasError { get; set; }
         public List<UnitextTablecell> Cells { get; set; } = new List<UnitextTablecell>();
 
@@ -647,9 +569,7 @@ namespace Dratalix.Unitext
         }
     }
 
-    /// <summary>
-    /// Comment mark; a range is marked by a start and an end mark naming each other by TwinId
-    /// </summary>
+    /// <summary>Comment mark; a range is marked by a start and an end mark naming each other by TwinId</summary>
     public class UnitextComment : UnitextItem
     {
         public string Text { get; set; }
@@ -657,9 +577,7 @@ namespace Dratalix.Unitext
         public bool IsEndOfComment { get; set; }
     }
 
-    /// <summary>
-    /// Page of a document read with its layout
-    /// </summary>
+    /// <summary>Page of a document read with its layout</summary>
     public class UnilayPage
     {
         public int Width { get; set; }
@@ -681,22 +599,14 @@ namespace Dratalix.Unitext
         public bool SetPositions { get; set; } = true;
     }
 
-    public enum GetHtmlParamFootnoteOutType
-    {
-        Undefined,
-        InTooltip,
-    }
+    public enum GetHtmlParamFootnoteOutType { Undefined, InTooltip }
 
-    /// <summary>
-    /// Parameters and hooks of HTML generation
-    /// </summary>
+    /// <summary>Parameters and hooks of HTML generation</summary>
     public class GetHtmlParam
     {
         public object Tag { get; set; }
         public bool OutStyles { get; set; }
-        /// <summary>
-        /// Plain text goes out in spans with its positions (attributes bc and ec)
-        /// </summary>
+        /// <summary>Plain text goes out in spans with its positions (attributes bc and ec)</summary>
         public bool OutBeginEndChars { get; set; }
         public int MaxImageSize { get; set; }
         public GetHtmlParamFootnoteOutType Footnotes { get; set; }
@@ -705,17 +615,10 @@ namespace Dratalix.Unitext
         /// Called before an item is written; false means the hook wrote it itself and the default
         /// output (and CallAfter) is skipped
         /// </summary>
-        public virtual bool CallBefore(UnitextItem it, StringBuilder res)
-        {
-            return true;
-        }
+        public virtual bool CallBefore(UnitextItem it, StringBuilder res) => true;
 
-        /// <summary>
-        /// Called after an item is written
-        /// </summary>
-        public virtual void CallAfter(UnitextItem it, StringBuilder res)
-        {
-        }
+        /// <summary>Called after an item is written</summary>
+        public virtual void CallAfter(UnitextItem it, StringBuilder res) { }
     }
 
     public class CorrectDocumentParam
@@ -732,9 +635,7 @@ namespace Dratalix.Unitext
         public CorrectDocumentParam CorrectParams { get; set; }
     }
 
-    /// <summary>
-    /// Reading of documents into the tree: only plain text is read
-    /// </summary>
+    /// <summary>Reading of documents into the tree: only plain text is read</summary>
     public static class UnitextService
     {
         /// <summary>
@@ -818,29 +719,21 @@ namespace Dratalix.Unitext
 
 namespace Dratalix.Unitext.Internal.Html
 {
-    /// <summary>
-    /// MHT (MIME html) helpers: MHT is not read, the strings pass unchanged (quotes and ';' trimmed)
-    /// </summary>
+    /// <summary>MHT (MIME html) helpers: MHT is not read, the strings pass unchanged (quotes and ';' trimmed)</summary>
     public static class MhtHelper
     {
         public static string _corrString(string str) => str?.Trim('"', '\'', ';');
         public static string _encodeString(string str) => str;
     }
 
-    /// <summary>
-    /// Part of an e-mail (MIME) message
-    /// </summary>
+    /// <summary>Part of an e-mail (MIME) message</summary>
     public class EmlPart
     {
         public string StringData { get; set; }
-        /// <summary>
-        /// Position of StringData in the parsed text
-        /// </summary>
+        /// <summary>Position of StringData in the parsed text</summary>
         public int StringDataPos { get; set; }
 
-        /// <summary>
-        /// MIME parts are not read: none is found
-        /// </summary>
+        /// <summary>MIME parts are not read: none is found</summary>
         public static EmlPart TryParse(string text, ref int pos) => null;
     }
 }
