@@ -26,7 +26,15 @@ namespace Dratalix.Goods
         /// </summary>
         public void MergeWith(List<GoodPositionsSet> sets)
         {
-            throw new NotImplementedException();
+            foreach (GoodPositionsSet s in sets)
+            {
+                if (s == this)
+                    continue;
+                Positions.AddRange(s.Positions);
+                TotalPrice += s.TotalPrice;
+                if (s.MayBeError)
+                    MayBeError = true;
+            }
         }
     }
 }

@@ -35,7 +35,20 @@ namespace Dratalix.Util
         /// </summary>
         public static Dictionary<string, int> GetFileNamesFromArchive(string fileName, byte[] content)
         {
-            throw new NotImplementedException();
+            // Zip archives, given by content or, without it, by file name; null if it is not one
+            using (ZipArchive zip = _openZip(fileName, content))
+            {
+                if (zip == null)
+                    return null;
+                Dictionary<string, int> res = new Dictionary<string, int>();
+                foreach (ZipArchiveEntry e in zip.Entries)
+                {
+                    // Directories are entries with an empty name
+                    if (!string.IsNullOrEmpty(e.Name) && !res.ContainsKey(e.FullName))
+                        res.Add(e.FullName, (int)e.Length);
+                }
+                return res;
+            }
         }
 
         /// <summary>
@@ -43,7 +56,27 @@ namespace Dratalix.Util
         /// </summary>
         public static byte[] GetFileFromArchive(string fileName, byte[] content, string entry)
         {
-            throw new NotImplementedException();
+            using (ZipArchive zip = _openZip(fileName, content))
+            {
+                ZipArchiveEntry e = (zip == null ? null : zip.GetEntry(entry));
+                if (e == null)
+                    return null;
+                using (Stream s = e.Open())
+                using (MemoryStream res = new MemoryStream())
+                {
+                    s.CopyTo(res);
+                    return res.ToArray();
+                }
+            }
+        }
+
+        static ZipArchive _openZip(string fileName, byte[] content)
+        {
+            if (content == null)
+                content = FileHelper.LoadDataFromFile(fileName, 0);
+            if (content.Length < 4 || content[0] != 'P' || content[1] != 'K')
+                return null;
+            return new ZipArchive(new MemoryStream(content), ZipArchiveMode.Read);
         }
     }
 }

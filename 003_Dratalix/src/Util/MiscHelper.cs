@@ -34,7 +34,8 @@ namespace Dratalix.Util
         /// </summary>
         public static string OutDateTime(DateTime dt, bool onlyDate)
         {
-            throw new NotImplementedException();
+            // 2015-03-07T10:20:30, or 2015-03-07 with onlyDate
+            return dt.ToString(onlyDate ? "yyyy-MM-dd" : "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -42,7 +43,8 @@ namespace Dratalix.Util
         /// </summary>
         public static DateTime? TryParseDateTime(string str)
         {
-            throw new NotImplementedException();
+            // The same reading as DocParseHelper's: day.month.year, year-month-day, with time after T
+            return Dratalix.Npa.Doc.DocParseHelper.TryParseDateTime(str);
         }
 
         /// <summary>
@@ -50,7 +52,21 @@ namespace Dratalix.Util
         /// </summary>
         public static void CorrectHtmlValue(StringBuilder res, string txt, bool isAttr = false, bool isPureXml = false)
         {
-            throw new NotImplementedException();
+            if (txt == null)
+                return;
+            foreach (char ch in txt)
+            {
+                if (ch == '&') res.Append("&amp;");
+                else if (ch == '<') res.Append("&lt;");
+                else if (ch == '>') res.Append("&gt;");
+                else if (ch == '"' && isAttr) res.Append("&quot;");
+                else if (ch == '\'' && isAttr) res.Append("&#39;");
+                else if (ch == '\r') continue;
+                else if (ch == '\n') res.Append(isAttr || isPureXml ? "&#xA;" : "<br/>");
+                else if (ch == '\u00A0') res.Append(isPureXml ? "&#xA0;" : "&nbsp;");
+                else if (ch < ' ' && ch != '\t') res.Append(' ');
+                else res.Append(ch);
+            }
         }
 
         /// <summary>
@@ -58,7 +74,26 @@ namespace Dratalix.Util
         /// </summary>
         public static string CorrectXmlValue(string txt)
         {
-            throw new NotImplementedException();
+            if (txt == null)
+                return null;
+            StringBuilder res = null;
+            for (int i = 0; i < txt.Length; i++)
+            {
+                char ch = txt[i];
+                bool ok;
+                if (char.IsHighSurrogate(ch))
+                    ok = (i + 1) < txt.Length && char.IsLowSurrogate(txt[i + 1]);
+                else if (char.IsLowSurrogate(ch))
+                    ok = i > 0 && char.IsHighSurrogate(txt[i - 1]);
+                else
+                    ok = (ch >= ' ' || ch == '\t' || ch == '\n' || ch == '\r') && ch != '\uFFFE' && ch != '\uFFFF';
+                // Characters that XML cannot hold become spaces, so positions in the text stay.
+                if (!ok && res == null)
+                    res = new StringBuilder(txt);
+                if (!ok)
+                    res[i] = ' ';
+            }
+            return res == null ? txt : res.ToString();
         }
 
         /// <summary>
@@ -66,7 +101,11 @@ namespace Dratalix.Util
         /// </summary>
         public static void CorrectXmlFile(StringBuilder xml)
         {
-            throw new NotImplementedException();
+            // XmlWriter over a StringBuilder declares utf-16, while the text is sent and stored as UTF-8.
+            string str = xml.ToString(0, Math.Min(xml.Length, 100));
+            int i = str.IndexOf("encoding=\"utf-16\"", StringComparison.OrdinalIgnoreCase);
+            if (str.StartsWith("<?xml") && i > 0 && i < str.IndexOf("?>"))
+                xml.Replace(str.Substring(i, 16), "encoding=\"utf-8\"", i, 16);
         }
 
         /// <summary>
@@ -74,7 +113,19 @@ namespace Dratalix.Util
         /// </summary>
         public static string CorrectJsonValue(string txt)
         {
-            throw new NotImplementedException();
+            if (txt == null)
+                return "";
+            StringBuilder res = new StringBuilder(txt.Length + 10);
+            foreach (char ch in txt)
+            {
+                if (ch == '"' || ch == '\\') res.Append('\\').Append(ch);
+                else if (ch == '\n') res.Append("\\n");
+                else if (ch == '\r') res.Append("\\r");
+                else if (ch == '\t') res.Append("\\t");
+                else if (ch < ' ') res.AppendFormat("\\u{0:X4}", (int)ch);
+                else res.Append(ch);
+            }
+            return res.ToString();
         }
 
         /// <summary>
@@ -82,7 +133,14 @@ namespace Dratalix.Util
         /// </summary>
         public static string GetStringHashCode(string txt)
         {
-            throw new NotImplementedException();
+            // FNV-1a over the UTF-16 code units: the same string gives the same code in every run
+            uint h = 2166136261;
+            foreach (char ch in txt ?? "")
+            {
+                h = (h ^ (byte)ch) * 16777619;
+                h = (h ^ (byte)(ch >> 8)) * 16777619;
+            }
+            return h.ToString("X8");
         }
 
         /// <summary>

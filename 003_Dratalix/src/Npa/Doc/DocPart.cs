@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
+using System.Xml;
 using Dratalix.Unitext;
+using Dratalix.Util;
 
 namespace Dratalix.Npa.Doc
 {
@@ -81,11 +84,35 @@ namespace Dratalix.Npa.Doc
         }
 
         /// <summary>
-        /// Извлечь текст элемента из текста документа, фрагменты разделяются separator
+        /// Извлечь текст элемента (его фрагменты и фрагменты всех вложенных элементов в порядке
+        /// текста) из текста документа, фрагменты разделяются separator
         /// </summary>
         public string ExtractText(string text, string separator)
         {
-            throw new NotImplementedException();
+            if (text == null)
+                return null;
+            List<TextPeace> peaces = new List<TextPeace>();
+            _getAllPeaces(peaces);
+            peaces.Sort();
+            StringBuilder res = new StringBuilder();
+            foreach (TextPeace p in peaces)
+            {
+                int b = Math.Max(p.BeginChar, 0);
+                int e = Math.Min(p.EndChar, text.Length - 1);
+                if (b > e)
+                    continue;
+                if (res.Length > 0 && separator != null)
+                    res.Append(separator);
+                res.Append(text, b, (e + 1) - b);
+            }
+            return res.ToString();
+        }
+
+        void _getAllPeaces(List<TextPeace> res)
+        {
+            res.AddRange(TextPeaces);
+            foreach (DocPart ch in Children)
+                ch._getAllPeaces(res);
         }
 
         /// <summary>
@@ -93,7 +120,15 @@ namespace Dratalix.Npa.Doc
         /// </summary>
         public DocPart Find(int id)
         {
-            throw new NotImplementedException();
+            if (Id == id)
+                return this;
+            foreach (DocPart ch in Children)
+            {
+                DocPart res = ch.Find(id);
+                if (res != null)
+                    return res;
+            }
+            return null;
         }
 
         /// <summary>
@@ -105,11 +140,19 @@ namespace Dratalix.Npa.Doc
         }
 
         /// <summary>
-        /// Найти самый вложенный элемент, содержащий позицию текста
+        /// Найти самый вложенный элемент, содержащий позицию текста (null, если позиция вне элемента)
         /// </summary>
         public DocPart FindByPos(int pos)
         {
-            throw new NotImplementedException();
+            if (pos < BeginChar || pos > EndChar)
+                return null;
+            foreach (DocPart ch in Children)
+            {
+                DocPart res = ch.FindByPos(pos);
+                if (res != null)
+                    return res;
+            }
+            return this;
         }
 
         /// <summary>
@@ -117,23 +160,80 @@ namespace Dratalix.Npa.Doc
         /// </summary>
         public DocPart FindByExtAnchor(string extAnchor)
         {
-            throw new NotImplementedException();
+            if (extAnchor == null)
+                return null;
+            if (ExtAnchor == extAnchor)
+                return this;
+            foreach (DocPart ch in Children)
+            {
+                DocPart res = ch.FindByExtAnchor(extAnchor);
+                if (res != null)
+                    return res;
+            }
+            return null;
         }
 
         /// <summary>
-        /// Найти элемент, в который входит элемент, заданный part
+        /// Найти элемент, в который входит элемент, заданный part (которого в структуре ещё нет):
+        /// тот, у которого есть дочерний элемент того же типа, за которым part может следовать по номеру
         /// </summary>
         public DocPart FindParent(DocPartBase part)
         {
-            throw new NotImplementedException();
+            foreach (DocPart ch in Children)
+            {
+                if (ch.Typ == part.Typ && Internal.DocPartHelper.CanBeSeqByNums(ch, part))
+                    return this;
+            }
+            foreach (DocPart ch in Children)
+            {
+                DocPart res = ch.FindParent(part);
+                if (res != null)
+                    return res;
+            }
+            return null;
         }
 
         /// <summary>
-        /// Сериализация всего поддерева
+        /// Сериализация всего поддерева (XML, элемент PART на каждый элемент)
         /// </summary>
         public string Serialize()
         {
-            throw new NotImplementedException();
+            StringBuilder tmp = new StringBuilder();
+            using (XmlWriter xml = XmlWriter.Create(tmp, new XmlWriterSettings() { OmitXmlDeclaration = true }))
+            {
+                _serialize(xml);
+            }
+            return tmp.ToString();
+        }
+
+        void _serialize(XmlWriter xml)
+        {
+            xml.WriteStartElement("PART");
+            xml.WriteAttributeString("TYP", Typ.ToString());
+            if (Id != 0) xml.WriteAttributeString("ID", Id.ToString());
+            xml.WriteAttributeString("B", BeginChar.ToString());
+            xml.WriteAttributeString("E", EndChar.ToString());
+            if (Number != null) xml.WriteAttributeString("NUM", MiscHelper.CorrectXmlValue(Number));
+            if (SourceNumber != null) xml.WriteAttributeString("SNUM", MiscHelper.CorrectXmlValue(SourceNumber));
+            if (Name != null) xml.WriteAttributeString("NAM", MiscHelper.CorrectXmlValue(Name));
+            if (SourceName != null) xml.WriteAttributeString("SNAM", MiscHelper.CorrectXmlValue(SourceName));
+            if (IsNumberAuto) xml.WriteAttributeString("AUTO", "true");
+            if (IsExpired) xml.WriteAttributeString("EXP", "true");
+            if (ExtAnchor != null) xml.WriteAttributeString("ANC", ExtAnchor);
+            if (ChangesIds.Count > 0) xml.WriteAttributeString("CHS", string.Join(",", ChangesIds));
+            if (EditedText != null) xml.WriteElementString("EDITED", MiscHelper.CorrectXmlValue(EditedText));
+            foreach (TextPeace p in TextPeaces)
+            {
+                xml.WriteStartElement("TP");
+                xml.WriteAttributeString("B", p.BeginChar.ToString());
+                xml.WriteAttributeString("E", p.EndChar.ToString());
+                xml.WriteEndElement();
+            }
+            foreach (Document d in EditDocs)
+                d.Serialize(xml, "EDIT");
+            foreach (DocPart ch in Children)
+                ch._serialize(xml);
+            xml.WriteEndElement();
         }
 
         /// <summary>
@@ -141,15 +241,63 @@ namespace Dratalix.Npa.Doc
         /// </summary>
         public void Deserialize(string str)
         {
-            throw new NotImplementedException();
+            XmlDocument xml = new XmlDocument();
+            xml.LoadXml(str);
+            _deserialize(xml.DocumentElement);
+        }
+
+        void _deserialize(XmlNode xml)
+        {
+            foreach (XmlAttribute a in xml.Attributes)
+            {
+                switch (a.LocalName)
+                {
+                    case "TYP": Typ = (DocPartTyp)Enum.Parse(typeof(DocPartTyp), a.Value); break;
+                    case "ID": Id = int.Parse(a.Value); break;
+                    case "B": BeginChar = int.Parse(a.Value); break;
+                    case "E": EndChar = int.Parse(a.Value); break;
+                    case "NUM": Number = a.Value; break;
+                    case "SNUM": SourceNumber = a.Value; break;
+                    case "NAM": Name = a.Value; break;
+                    case "SNAM": SourceName = a.Value; break;
+                    case "AUTO": IsNumberAuto = a.Value == "true"; break;
+                    case "EXP": IsExpired = a.Value == "true"; break;
+                    case "ANC": ExtAnchor = a.Value; break;
+                    case "CHS":
+                        foreach (string v in a.Value.Split(','))
+                            ChangesIds.Add(int.Parse(v));
+                        break;
+                }
+            }
+            foreach (XmlNode x in xml.ChildNodes)
+            {
+                if (x.LocalName == "EDITED")
+                    EditedText = x.InnerText;
+                else if (x.LocalName == "TP")
+                    TextPeaces.Add(new TextPeace() { BeginChar = int.Parse(x.Attributes["B"].Value), EndChar = int.Parse(x.Attributes["E"].Value) });
+                else if (x.LocalName == "EDIT")
+                {
+                    Document d = new Document(null);
+                    d.Deserialize(x, false);
+                    EditDocs.Add(d);
+                }
+                else if (x.LocalName == "PART")
+                {
+                    DocPart ch = new DocPart() { Parent = this };
+                    ch._deserialize(x);
+                    Children.Add(ch);
+                }
+            }
         }
 
         /// <summary>
-        /// Упорядочивание по положению в тексте
+        /// Упорядочивание по положению в тексте: по началу, при равном начале объемлющий раньше
         /// </summary>
         public int CompareTo(DocPart other)
         {
-            throw new NotImplementedException();
+            if (BeginChar != other.BeginChar)
+                return BeginChar.CompareTo(other.BeginChar);
+            return other.EndChar.CompareTo(EndChar);
         }
     }
 }

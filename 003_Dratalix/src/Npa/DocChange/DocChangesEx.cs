@@ -31,7 +31,17 @@ namespace Dratalix.Npa.DocChange
         /// </summary>
         public Document FindDocument(PublicSource ps)
         {
-            throw new NotImplementedException();
+            foreach (DocSourceChangingEx d in AllChangeDocs)
+            {
+                if (d.SourceDoc == null)
+                    continue;
+                foreach (PublicSource p in d.SourceDoc.PubSources)
+                {
+                    if (p.CanBeEquals(ps))
+                        return d.SourceDoc;
+                }
+            }
+            return null;
         }
     }
 }

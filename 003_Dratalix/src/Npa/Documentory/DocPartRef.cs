@@ -1,5 +1,6 @@
 using System;
 using System.Xml;
+using Dratalix.Util;
 
 namespace Dratalix.Npa.Documentory
 {
@@ -43,12 +44,34 @@ namespace Dratalix.Npa.Documentory
 
         public void Serialize(XmlWriter xml, string tag)
         {
-            throw new NotImplementedException();
+            xml.WriteStartElement(tag ?? "PART");
+            if (DocId != 0) xml.WriteAttributeString("DOC", DocId.ToString());
+            if (RepId != null) xml.WriteAttributeString("REP", RepId);
+            if (PartId != 0) xml.WriteAttributeString("ID", PartId.ToString());
+            if (PartExtAnchor != null) xml.WriteAttributeString("ANC", PartExtAnchor);
+            if (IsExpired) xml.WriteAttributeString("EXP", "true");
+            if (Uri != null) xml.WriteAttributeString("URL", Uri);
+            if (Parts != null) xml.WriteElementString("PARTS", MiscHelper.CorrectXmlValue(Parts));
+            if (Content != null) xml.WriteElementString("CONTENT", MiscHelper.CorrectXmlValue(Content));
+            xml.WriteEndElement();
         }
 
         public void Deserialize(XmlNode node)
         {
-            throw new NotImplementedException();
+            foreach (XmlAttribute a in node.Attributes)
+            {
+                if (a.LocalName == "DOC") DocId = int.Parse(a.Value);
+                else if (a.LocalName == "REP") RepId = a.Value;
+                else if (a.LocalName == "ID") PartId = int.Parse(a.Value);
+                else if (a.LocalName == "ANC") PartExtAnchor = a.Value;
+                else if (a.LocalName == "EXP") IsExpired = a.Value == "true";
+                else if (a.LocalName == "URL") Uri = a.Value;
+            }
+            foreach (XmlNode x in node.ChildNodes)
+            {
+                if (x.LocalName == "PARTS") Parts = x.InnerText;
+                else if (x.LocalName == "CONTENT") Content = x.InnerText;
+            }
         }
     }
 }

@@ -1,5 +1,3 @@
-using System;
-
 namespace Dratalix.Npa.Documentory
 {
     /// <summary>
@@ -9,7 +7,8 @@ namespace Dratalix.Npa.Documentory
     {
         public void Deserialize(byte[] dat)
         {
-            throw new NotImplementedException();
+            // The answer carries nothing that the callers read; a failed load comes back as
+            // "ERROR:" and is raised by DocumentoryRestClient before this point.
         }
     }
 }

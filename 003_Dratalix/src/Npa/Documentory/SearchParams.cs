@@ -1,4 +1,6 @@
 using System;
+using System.Text;
+using System.Xml;
 
 namespace Dratalix.Npa.Documentory
 {
@@ -9,7 +11,14 @@ namespace Dratalix.Npa.Documentory
     {
         public string Serialize(bool indent)
         {
-            throw new NotImplementedException();
+            // No parameters are set by the callers yet: an empty PARAMS element
+            StringBuilder res = new StringBuilder();
+            using (XmlWriter xml = XmlWriter.Create(res, new XmlWriterSettings() { Indent = indent, OmitXmlDeclaration = true }))
+            {
+                xml.WriteStartElement("PARAMS");
+                xml.WriteEndElement();
+            }
+            return res.ToString();
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
+using System.Xml;
 
 namespace Dratalix.Npa.Documentory
 {
@@ -19,7 +21,20 @@ namespace Dratalix.Npa.Documentory
 
         public void Deserialize(byte[] dat)
         {
-            throw new NotImplementedException();
+            // UTF-8 XML: a root element with a DOC element (Document.Serialize) per found document,
+            // its link in the URL attribute
+            XmlDocument xml = new XmlDocument();
+            xml.LoadXml(Encoding.UTF8.GetString(dat));
+            foreach (XmlNode x in xml.DocumentElement.ChildNodes)
+            {
+                if (x.LocalName != "DOC")
+                    continue;
+                SearchDocument sd = new SearchDocument() { Doc = new Dratalix.Npa.Doc.Document(null) };
+                sd.Doc.Deserialize(x, false);
+                if (x.Attributes["URL"] != null)
+                    sd.Uri = x.Attributes["URL"].Value;
+                Docs.Add(sd);
+            }
         }
     }
 }

@@ -28,7 +28,15 @@ namespace Dratalix.Util.Repository
         /// </summary>
         public static void GetBytesForString(List<byte> res, string str, Encoding enc)
         {
-            throw new NotImplementedException();
+            // Int32 length in bytes (-1 for null), then the bytes
+            if (str == null)
+            {
+                res.AddRange(BitConverter.GetBytes(-1));
+                return;
+            }
+            byte[] dat = (enc ?? Encoding.UTF8).GetBytes(str);
+            res.AddRange(BitConverter.GetBytes(dat.Length));
+            res.AddRange(dat);
         }
 
         /// <summary>
@@ -36,7 +44,13 @@ namespace Dratalix.Util.Repository
         /// </summary>
         public static string GetStringForBytes(byte[] dat, ref int pos, bool flag, Encoding enc)
         {
-            throw new NotImplementedException();
+            int len = BitConverter.ToInt32(dat, pos);
+            pos += 4;
+            if (len < 0)
+                return null;
+            string res = (enc ?? Encoding.UTF8).GetString(dat, pos, len);
+            pos += len;
+            return res;
         }
     }
 }

@@ -596,7 +596,7 @@ namespace Dratalix.Npa.Doc.Internal
         /// levels are appended to Number, so "2.4" gives "2.4". A leading dot, "0", or a
         /// non-numeric digit group returns false.
         /// </summary>
-        static bool _setNum(DocPartBase p, string val)
+        internal static bool _setNum(DocPartBase p, string val)
         {
             if (string.IsNullOrEmpty(val)) return false;
             if (val == "0") return false;

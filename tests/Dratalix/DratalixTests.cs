@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Dratalix.Npa.Doc;
+using Dratalix.Npa.Similar.Internal;
+using Dratalix.Util.Repository;
+using Xunit;
+
+namespace MILENEX.Tests.Dratalix
+{
+    /// <summary>
+    /// Document creation, its binary round trip and the file-backed id table, through 003's own
+    /// classes over the engine stand-in. DocCreateResult's switches are static, so these run in one
+    /// collection.
+    /// </summary>
+    [Collection("Dratalix")]
+    public class DratalixTests
+    {
+        const string Title = "ПОЛОЖЕНИЕ О ПОРЯДКЕ ХРАНЕНИЯ ДОКУМЕНТОВ";
+        static readonly string[] Items = {
+            "1. Документы хранятся в архиве организации.",
+            "2. Срок хранения документов составляет пять лет.",
+            "3. Уничтожение документов оформляется актом." };
+        static readonly string Text = Title + "\n" + string.Join("\n", Items);
+
+        static List<DocPart> Numbered(DocPart dp, List<DocPart> res = null)
+        {
+            res = res ?? new List<DocPart>();
+            if (dp.Number != null)
+                res.Add(dp);
+            foreach (DocPart ch in dp.Children)
+                Numbered(ch, res);
+            return res;
+        }
+
+        static DocCreateResult CreateFromText()
+        {
+            DocCreateResult.UseThreading = false;
+            DocCreateResult res = new DocCreateResult();
+            Assert.True(res.CreateFromText(Text), res.ErrDescription);
+            return res;
+        }
+
+        /// <summary>
+        /// Each numbered paragraph becomes a part over its own paragraph, in text order, which the
+        /// searches by position, id and path then find.
+        /// </summary>
+        [Fact]
+        public void CreateFromTextGivesTextAndNumberedStructure()
+        {
+            DocumentEx doc = CreateFromText().Doc;
+            Assert.Equal(Text, doc.Text);
+            Assert.NotNull(doc.Structure);
+            List<DocPart> parts = Numbered(doc.Structure);
+            Assert.Equal(new[] { "1", "2", "3" }, parts.Select(p => p.Number));
+            for (int i = 0; i < parts.Count; i++)
+            {
+                Assert.Equal(Text.IndexOf(Items[i]), parts[i].BeginChar);
+                Assert.Equal(Text.IndexOf(Items[i]) + Items[i].Length - 1, parts[i].EndChar);
+            }
+            DocPart second = parts[1];
+            Assert.Contains("Срок хранения документов составляет пять лет.", second.ExtractText(doc.Text, "\n"));
+            Assert.Same(second, doc.Structure.FindByPos(Text.IndexOf("пять")));
+            Assert.Null(doc.Structure.FindByPos(Text.Length + 10));
+            Assert.Same(second, doc.Structure.Find(second.Id));
+            Assert.Same(second, doc.Structure.Find(new List<DocPartBase> { new DocPartBase() { Typ = second.Typ, Number = "2" } }, null, 0));
+        }
+
+        /// <summary>
+        /// A windows-1251 text file with CR LF line ends gives the same text, with "\n" line ends,
+        /// and the same structure as the text itself.
+        /// </summary>
+        [Fact]
+        public void CreateFromFileReadsText()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            File.WriteAllBytes(file, Encoding.GetEncoding(1251).GetBytes(Text.Replace("\n", "\r\n")));
+            try
+            {
+                DocCreateResult.UseThreading = false;
+                DocCreateResult res = new DocCreateResult();
+                Assert.True(res.Create(file), res.ErrDescription);
+                Assert.Equal(Text, res.Doc.Text.TrimEnd('\n'));
+                Assert.Equal(".txt", res.Doc.BodyFileExtention);
+                Assert.Equal(new[] { "1", "2", "3" }, Numbered(res.Doc.Structure).Select(p => p.Number));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        /// <summary>
+        /// SerializeToBin and DeseralizeBin give back the text, the structure with its anchors
+        /// linked again to the Unitext items, the Unitext tree and the creation result.
+        /// </summary>
+        [Fact]
+        public void BinaryRoundTripGivesSameDocument()
+        {
+            DocCreateResult res = CreateFromText();
+            res.FileName = "положение.txt";
+            byte[] bin = res.Doc.SerializeToBin(res);
+            DocumentEx doc = new DocumentEx();
+            DocCreateResult res2 = new DocCreateResult();
+            doc.DeseralizeBin(bin, res2);
+            Assert.Equal(res.Doc.Text, doc.Text);
+            Assert.Equal(res.Doc.Serialize(), doc.Serialize());
+            Assert.Equal(res.Doc.Structure.Serialize(), doc.Structure.Serialize());
+            Assert.Equal(res.Doc.UDoc.GetPlaintextString(null), doc.UDoc.GetPlaintextString(null));
+            Assert.Equal("положение.txt", res2.FileName);
+            List<DocPart> parts = Numbered(doc.Structure);
+            Assert.Equal(new[] { "1", "2", "3" }, parts.Select(p => p.Number));
+            Assert.Same(parts[1], parts[1].Parent.Children.Find(p => p.Number == "2"));
+            foreach (DocPart p in parts.Where(p => p.ExtAnchor != null))
+                Assert.Equal(p.ExtAnchor, p.UniItem.Id);
+        }
+
+        class Repository : IRepository
+        {
+            public string BaseDir { get; set; }
+        }
+
+        /// <summary>
+        /// Ids written to the table come back after it is reopened; a removed id stays removed and
+        /// its key is not given again.
+        /// </summary>
+        [Fact]
+        public void TextIdTableIsReadBackAfterReopening()
+        {
+            Repository rep = new Repository() { BaseDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) };
+            Directory.CreateDirectory(rep.BaseDir);
+            try
+            {
+                TextIdTable ids = new TextIdTable(rep);
+                Assert.Equal(1, ids.GetIntIdByExtId("док-1", true));
+                Assert.Equal(2, ids.GetIntIdByExtId("док-2", true));
+                Assert.Equal(3, ids.GetIntIdByExtId("док-12", true));
+                Assert.Equal(1, ids.GetIntIdByExtId("док-1", true));
+                ids.DelExtId("док-2");
+                ids._Close();
+
+                ids = new TextIdTable(rep);
+                Assert.Equal(2, ids.Count);
+                Assert.Equal(1, ids.GetIntIdByExtId("док-1", false));
+                Assert.Equal(0, ids.GetIntIdByExtId("док-2", false));
+                Assert.Equal("док-12", ids.GetExtIdByIntId(3));
+                Assert.Null(ids.GetExtIdByIntId(2));
+                Assert.Equal(4, ids.GetIntIdByExtId("док-2", true));
+                ids._Close();
+            }
+            finally
+            {
+                Directory.Delete(rep.BaseDir, true);
+            }
+        }
+    }
+}
