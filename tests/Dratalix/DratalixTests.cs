@@ -69,22 +69,28 @@ namespace MILENEX.Tests.Dratalix
         }
 
         /// <summary>
-        /// A windows-1251 text file with CR LF line ends gives the same text, with "\n" line ends,
-        /// and the same structure as the text itself.
+        /// A windows-1251 text file with CR LF line ends, and an XML file wrapping the text in
+        /// base64 content, give the same text, with "\n" line ends, and the same structure as the
+        /// text itself.
         /// </summary>
-        [Fact]
-        public void CreateFromFileReadsText()
+        [Theory]
+        [InlineData(".txt")]
+        [InlineData(".xml")]
+        public void CreateFromFileReadsText(string ext)
         {
-            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ext);
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            File.WriteAllBytes(file, Encoding.GetEncoding(1251).GetBytes(Text.Replace("\n", "\r\n")));
+            byte[] body = Encoding.GetEncoding(1251).GetBytes(Text.Replace("\n", "\r\n"));
+            if (ext == ".xml")
+                body = Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><doc><content>" + Convert.ToBase64String(body) + "</content></doc>");
+            File.WriteAllBytes(file, body);
             try
             {
                 DocCreateResult.UseThreading = false;
                 DocCreateResult res = new DocCreateResult();
                 Assert.True(res.Create(file), res.ErrDescription);
                 Assert.Equal(Text, res.Doc.Text.TrimEnd('\n'));
-                Assert.Equal(".txt", res.Doc.BodyFileExtention);
+                Assert.Equal(ext, res.Doc.BodyFileExtention);
                 Assert.Equal(new[] { "1", "2", "3" }, Numbered(res.Doc.Structure).Select(p => p.Number));
             }
             finally
