@@ -1,8 +1,8 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Unitext: the
 // document tree and the file-format readers); not rebuilt here. Only the members that 003 and 007
-// call. Text files (UTF-8, else code page 1251) and texts become a container of plaintext and
-// newline items; other file formats are not read (the document comes back with ErrorMessage and
-// no Content).
+// call. Text files (UTF-8, else code page 1251; UTF-16 with its mark) and texts become a container
+// of plaintext and newline items; other file formats (binary, RTF, HTML, XML) are not read (the
+// document comes back with ErrorMessage and no Content).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -658,21 +658,29 @@ namespace Dratalix.Unitext
             return res;
         }
 
+        /// <summary>
+        /// Text of the content (UTF-16 with its mark, UTF-8, else code page 1251), or null for
+        /// binary content or a text in another format (RTF, HTML, XML)
+        /// </summary>
         static string DecodeText(byte[] content)
         {
-            foreach (byte b in content)
-                if (b < 0x20 && b != '\t' && b != '\n' && b != '\r' && b != '\f')
-                    return null;
+            string res = null;
+            if (content.Length >= 2 && ((content[0] == 0xFF && content[1] == 0xFE) || (content[0] == 0xFE && content[1] == 0xFF)))
+                res = (content[0] == 0xFF ? Encoding.Unicode : Encoding.BigEndianUnicode).GetString(content, 2, content.Length - 2);
+            else if (content.Any(b => b < 0x20 && b != '\t' && b != '\n' && b != '\r' && b != '\f'))
+                return null;
             int bom = content.Length >= 3 && content[0] == 0xEF && content[1] == 0xBB && content[2] == 0xBF ? 3 : 0;
             try
             {
-                return new UTF8Encoding(false, true).GetString(content, bom, content.Length - bom);
+                res = res ?? new UTF8Encoding(false, true).GetString(content, bom, content.Length - bom);
             }
             catch (DecoderFallbackException)
             {
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-                return Encoding.GetEncoding(1251).GetString(content);
+                res = Encoding.GetEncoding(1251).GetString(content);
             }
+            string start = res.TrimStart().ToLower();
+            return start.StartsWith("{\\rtf") || start.StartsWith("<?xml") || start.StartsWith("<html") || start.StartsWith("<!doctype") ? null : res;
         }
 
         /// <summary>
