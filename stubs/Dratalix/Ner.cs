@@ -59,7 +59,7 @@ namespace Dratalix.Ner
         public virtual bool IsOr => IsValue("ИЛИ", "АБО") || IsValue("OR");
         public virtual bool IsCommaAnd => IsComma || IsAnd;
         public virtual bool IsHiphen => IsCharOf("-\u2010\u2011\u2012\u2013\u2014\u2015\u00AD");
-        public virtual bool IsLetters => this is TextToken && char.IsLetter((this as TextToken).Term, 0);
+        public virtual bool IsLetters => !string.IsNullOrEmpty((this as TextToken)?.Term) && char.IsLetter((this as TextToken).Term[0]);
 
         /// <summary>Entity that the token stands for (null for a plain token)</summary>
         public virtual Referent GetReferent() => null;
@@ -71,8 +71,8 @@ namespace Dratalix.Ner
             return Text.Substring(BeginChar, LengthChar);
         }
 
-        public bool IsChar(char ch) => LengthChar == 1 && BeginChar < Text.Length && Text[BeginChar] == ch;
-        public bool IsCharOf(string chars) => LengthChar == 1 && BeginChar < Text.Length && chars.IndexOf(Text[BeginChar]) >= 0;
+        public bool IsChar(char ch) => LengthChar == 1 && BeginChar >= 0 && BeginChar < Text.Length && Text[BeginChar] == ch;
+        public bool IsCharOf(string chars) => LengthChar == 1 && BeginChar >= 0 && BeginChar < Text.Length && chars.IndexOf(Text[BeginChar]) >= 0;
         public virtual bool IsValue(string term, string termUa = null) => this is TextToken && ((this as TextToken).Term == term || (termUa != null && (this as TextToken).Term == termUa));
         /// <summary>Normal form: with no dictionary, the upper-cased text of the token</summary>
         public virtual string GetNormalCaseText(MorphClass mc = null, MorphNumber num = MorphNumber.Undefined, MorphGender gender = MorphGender.Undefined, bool keepChars = false) => (this as TextToken)?.Term ?? (this as NumberToken)?.Value ?? MiscHelper.GetTextValue(this, this);
