@@ -1,7 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Law: legal predicates, actants and objects, beside 003's own Ner/Law files); not rebuilt here.
-// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
-// still to be written.
-using System;
+// Only the members that 003 and 007 call. The analyzer finds nothing (its
+// Initialize registers nothing) and the helpers answer "nothing found".
 using System.Collections.Generic;
 using Dratalix.Morph;
 using Dratalix.Ner.Core;
@@ -11,26 +10,13 @@ namespace Dratalix.Ner.Law
 {
     public class LawAnalyzer : Analyzer
     {
-        public static void Initialize() => throw new NotImplementedException();
+        public static void Initialize() { }
     }
 
-    /// <summary>
-    /// Modality of a legal predicate (the names of LawModalKind, read from the MODAL slot)
-    /// </summary>
-    public enum LawModal
-    {
-        Undefined,
-        Must,
-        Can,
-        CanNot,
-        Banned,
-        Def,
-        Locsyn,
-    }
+    /// <summary>Modality of a legal predicate (the names of LawModalKind, read from the MODAL slot)</summary>
+    public enum LawModal { Undefined, Must, Can, CanNot, Banned, Def, Locsyn }
 
-    /// <summary>
-    /// Legal predicate: what someone must, can or may not do
-    /// </summary>
+    /// <summary>Legal predicate: what someone must, can or may not do</summary>
     public class LawPredicateReferent : Referent
     {
         public string Keyword { get; set; }
@@ -39,9 +25,7 @@ namespace Dratalix.Ner.Law
         public List<LawActantReferent> Actants { get; set; } = new List<LawActantReferent>();
     }
 
-    /// <summary>
-    /// Participant of a legal predicate with its question
-    /// </summary>
+    /// <summary>Participant of a legal predicate with its question</summary>
     public class LawActantReferent : Referent
     {
         public string Question { get; set; }
@@ -49,9 +33,7 @@ namespace Dratalix.Ner.Law
         public List<LawObjectReferent> Objects { get; set; } = new List<LawObjectReferent>();
     }
 
-    /// <summary>
-    /// Object of a legal text (a noun phrase in normal form)
-    /// </summary>
+    /// <summary>Object of a legal text (a noun phrase in normal form)</summary>
     public class LawObjectReferent : Referent
     {
         public string Spelling { get; set; }
@@ -62,33 +44,25 @@ namespace Dratalix.Ner.Law
 
 namespace Dratalix.Ner.Law.Internal
 {
-    public enum LawModalKind
-    {
-        Undefined,
-        Must,
-        Can,
-        CanNot,
-        Banned,
-        Def,
-        Locsyn,
-    }
+    public enum LawModalKind { Undefined, Must, Can, CanNot, Banned, Def, Locsyn }
 
-    /// <summary>
-    /// Ontology of legal objects (kept in AnalysisKit.Ontology.Tag)
-    /// </summary>
+    /// <summary>Ontology of legal objects (kept in AnalysisKit.Ontology.Tag)</summary>
     public class Ontology
     {
     }
 
-    /// <summary>
-    /// State of the recursive parsing of a legal sentence
-    /// </summary>
+    /// <summary>State of the recursive parsing of a legal sentence</summary>
     class LawStack
     {
-        /// <summary>
-        /// Next level of parsing below prev
-        /// </summary>
-        public LawStack(LawStack prev) => throw new NotImplementedException();
+        /// <summary>Next level of parsing below prev</summary>
+        public LawStack(LawStack prev)
+        {
+            Level = prev == null ? 0 : prev.Level + 1;
+            OntoRegime = prev != null && prev.OntoRegime;
+            Verbs = new List<Verb>();
+            List = new List<Objs>();
+            Parents = new List<Objs>();
+        }
 
         public int Level { get; set; }
         public bool IgnoreList { get; set; }
@@ -99,9 +73,7 @@ namespace Dratalix.Ner.Law.Internal
         public List<Objs> Parents { get; set; }
     }
 
-    /// <summary>
-    /// Item of a group of objects
-    /// </summary>
+    /// <summary>Item of a group of objects</summary>
     class ObjItem
     {
         public Token BeginToken { get; set; }
@@ -121,45 +93,47 @@ namespace Dratalix.Ner.Law.Internal
         public Objs Next2 { get; set; }
         public List<Verb> Parts { get; set; } = new List<Verb>();
 
-        public ObjItem Clone() => throw new NotImplementedException();
-        public void RemoveNext(Objs next) => throw new NotImplementedException();
-        public List<ResVar> GetAllResVars() => throw new NotImplementedException();
-        public Dratalix.Semantic.Core.SemanticLink CalcLink(object next) => throw new NotImplementedException();
-        public bool CanBeNext(NounPhraseToken npt) => throw new NotImplementedException();
-        public bool CanBeNextInf(VerbPhraseToken inf) => throw new NotImplementedException();
+        public ObjItem Clone() => (ObjItem)MemberwiseClone();
+        public void RemoveNext(Objs next)
+        {
+            if (Next == next) Next = null;
+            if (Next2 == next) Next2 = null;
+        }
+        public List<ResVar> GetAllResVars() => new List<ResVar>();
+        public Dratalix.Semantic.Core.SemanticLink CalcLink(object next) => null;
+        public bool CanBeNext(NounPhraseToken npt) => false;
+        public bool CanBeNextInf(VerbPhraseToken inf) => false;
     }
 
-    /// <summary>
-    /// Variant of the result: parts and tokens
-    /// </summary>
+    /// <summary>Variant of the result: parts and tokens</summary>
     class ResVar
     {
         public List<Verb> Parts { get; set; } = new List<Verb>();
         public List<MetaToken> Toks { get; set; } = new List<MetaToken>();
 
-        public void MergeParts() => throw new NotImplementedException();
+        public void MergeParts() { }
     }
 
     static class LawHelper
     {
-        public static string CorrectText(string txt, Token t) => throw new NotImplementedException();
-        public static string FindVerbForNoun(NounPhraseToken npt, VerbPhraseToken verb, MorphAspect aspect) => throw new NotImplementedException();
-        public static bool CheckIdiomLink(VerbPhraseToken verb, NounPhraseToken npt) => throw new NotImplementedException();
-        public static bool CheckStrongLink(MetaToken master, NounPhraseToken slave) => throw new NotImplementedException();
-        public static bool CanBeLike(ObjItem it1, ObjItem it2) => throw new NotImplementedException();
-        public static bool ContainsKeyword(List<Objs> list, string keyword) => throw new NotImplementedException();
-        public static LawObjectReferent CreatePartReferent(MetaToken mt) => throw new NotImplementedException();
-        public static Objs TryParseLocSyn(Token t) => throw new NotImplementedException();
+        public static string CorrectText(string txt, Token t) => txt;
+        public static string FindVerbForNoun(NounPhraseToken npt, VerbPhraseToken verb, MorphAspect aspect) => null;
+        public static bool CheckIdiomLink(VerbPhraseToken verb, NounPhraseToken npt) => false;
+        public static bool CheckStrongLink(MetaToken master, NounPhraseToken slave) => false;
+        public static bool CanBeLike(ObjItem it1, ObjItem it2) => false;
+        public static bool ContainsKeyword(List<Objs> list, string keyword) => false;
+        public static LawObjectReferent CreatePartReferent(MetaToken mt) => null;
+        public static Objs TryParseLocSyn(Token t) => null;
     }
 
     static class PartsHelper
     {
-        public static Objs TryParse(List<LawItemToken> its, ref int i, LawStack st) => throw new NotImplementedException();
-        public static bool CheckAdverbPart(List<LawItemToken> its, int i, LawStack st) => throw new NotImplementedException();
+        public static Objs TryParse(List<LawItemToken> its, ref int i, LawStack st) => null;
+        public static bool CheckAdverbPart(List<LawItemToken> its, int i, LawStack st) => false;
     }
 
     static class ListHelper
     {
-        public static List<ObjItem> TryParse(List<LawItemToken> its, ref int i, ref int j, Objs prev, LawStack st) => throw new NotImplementedException();
+        public static List<ObjItem> TryParse(List<LawItemToken> its, ref int i, ref int j, Objs prev, LawStack st) => null;
     }
 }

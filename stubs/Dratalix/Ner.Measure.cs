@@ -1,6 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Measure: measures and units); not rebuilt here.
-// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
-// still to be written.
+// Only the members that 003 and 007 call. The analyzer finds nothing (its
+// Initialize registers nothing) and the helpers answer "nothing found".
 using System;
 using System.Collections.Generic;
 using Dratalix.Ner.Core;
@@ -9,16 +9,10 @@ namespace Dratalix.Ner.Measure
 {
     public class MeasureAnalyzer : Analyzer
     {
-        public static void Initialize() => throw new NotImplementedException();
+        public static void Initialize() { }
     }
 
-    public enum MeasureKind
-    {
-        Undefined,
-        Time,
-        Weight,
-        Volume,
-    }
+    public enum MeasureKind { Undefined, Time, Weight, Volume }
 
     public class MeasureReferent : Referent
     {
@@ -30,18 +24,13 @@ namespace Dratalix.Ner.Measure
 namespace Dratalix.Ner.Measure.Internal
 {
     [Flags]
-    public enum NumberWithUnitParseAttr
-    {
-        No = 0,
-    }
+    public enum NumberWithUnitParseAttr { No = 0 }
 
-    /// <summary>
-    /// Numbers with their units
-    /// </summary>
+    /// <summary>Numbers with their units</summary>
     public class NumbersWithUnitToken : MetaToken
     {
         public List<UnitToken> Units { get; set; } = new List<UnitToken>();
 
-        public static NumbersWithUnitToken TryParse(Token t, object addUnits, NumberWithUnitParseAttr attrs) => throw new NotImplementedException();
+        public static NumbersWithUnitToken TryParse(Token t, object addUnits, NumberWithUnitParseAttr attrs) => null;
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Person: persons and their properties); not rebuilt here.
-// Only the members that 003 and 007 call. Members whose bodies throw NotImplementedException are
-// still to be written.
+// Only the members that 003 and 007 call. The analyzer finds nothing (its
+// Initialize registers nothing) and the helpers answer "nothing found".
 using System;
 using System.Collections.Generic;
 using Dratalix.Morph;
@@ -9,7 +9,7 @@ namespace Dratalix.Ner.Person
 {
     public class PersonAnalyzer : Analyzer
     {
-        public static void Initialize() => throw new NotImplementedException();
+        public static void Initialize() { }
     }
 
     public class PersonReferent : Referent
@@ -17,9 +17,7 @@ namespace Dratalix.Ner.Person
         public const string ATTR_LASTNAME = "LASTNAME";
     }
 
-    /// <summary>
-    /// Property of a person (post, role ...)
-    /// </summary>
+    /// <summary>Property of a person (post, role ...)</summary>
     public class PersonPropertyReferent : Referent
     {
         public const string ATTR_REF = "REF";
@@ -30,26 +28,15 @@ namespace Dratalix.Ner.Person
 
 namespace Dratalix.Ner.Person.Internal
 {
-    /// <summary>
-    /// Part of a person name (surname, name, initial ...)
-    /// </summary>
+    /// <summary>Part of a person name (surname, name, initial ...)</summary>
     public class PersonItemToken : MetaToken
     {
-        public enum ItemType
-        {
-            Value,
-            Initial,
-        }
+        public enum ItemType { Value, Initial }
 
         [Flags]
-        public enum ParseAttr
-        {
-            No = 0,
-        }
+        public enum ParseAttr { No = 0 }
 
-        /// <summary>
-        /// Morphological variants of a name part
-        /// </summary>
+        /// <summary>Morphological variants of a name part</summary>
         public class MorphPersonItem
         {
             public List<MorphPersonItemVariant> Vars { get; set; } = new List<MorphPersonItemVariant>();
@@ -65,6 +52,6 @@ namespace Dratalix.Ner.Person.Internal
         public string Value { get; set; }
         public MorphPersonItem Lastname { get; set; }
 
-        public static List<PersonItemToken> TryAttachList(Token t, ParseAttr attrs, int maxCount) => throw new NotImplementedException();
+        public static List<PersonItemToken> TryAttachList(Token t, ParseAttr attrs, int maxCount) => null;
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Semantic: semantic
-// links and control models); not rebuilt here. Only the members that 003 and 007 call. Members
-// whose bodies throw NotImplementedException are still to be written.
-using System;
+// links and control models); not rebuilt here. Only the members that 003 and 007 call. No link, no
+// derivative and no morphological accord is found; the control-model questions are the base cases.
 using System.Collections.Generic;
 using Dratalix.Morph;
 using Dratalix.Ner;
@@ -9,17 +8,9 @@ using Dratalix.Ner.Core;
 
 namespace Dratalix.Semantic.Core
 {
-    public enum SemanticRole
-    {
-        Common,
-        Agent,
-        Pacient,
-        Strong,
-    }
+    public enum SemanticRole { Common, Agent, Pacient, Strong }
 
-    /// <summary>
-    /// Semantic link between a master (verb or noun phrase) and a slave
-    /// </summary>
+    /// <summary>Semantic link between a master (verb or noun phrase) and a slave</summary>
     public class SemanticLink
     {
         public SemanticRole Role { get; set; }
@@ -30,9 +21,7 @@ namespace Dratalix.Semantic.Core
         public bool IsPassive { get; set; }
     }
 
-    /// <summary>
-    /// Slave standing for a group of tokens: preposition and morphology of the whole group
-    /// </summary>
+    /// <summary>Slave standing for a group of tokens: preposition and morphology of the whole group</summary>
     public class SemanticAbstractSlave
     {
         public SemanticAbstractSlave(Token begin, Token end)
@@ -50,20 +39,16 @@ namespace Dratalix.Semantic.Core
 
     public static class SemanticHelper
     {
-        /// <summary>
-        /// Possible links from master to slave (NounPhraseToken, MetaToken or SemanticAbstractSlave)
-        /// </summary>
-        public static List<SemanticLink> TryCreateLinks(MetaToken master, object slave, object onto) => throw new NotImplementedException();
-        public static bool CheckMorphAccord(MorphBaseInfo m, bool plural, MorphBaseInfo vf, bool checkCase) => throw new NotImplementedException();
-        public static string GetKeyword(NounPhraseToken npt) => throw new NotImplementedException();
+        /// <summary>Possible links from master to slave (NounPhraseToken, MetaToken or SemanticAbstractSlave)</summary>
+        public static List<SemanticLink> TryCreateLinks(MetaToken master, object slave, object onto) => new List<SemanticLink>();
+        public static bool CheckMorphAccord(MorphBaseInfo m, bool plural, MorphBaseInfo vf, bool checkCase) => false;
+        public static string GetKeyword(NounPhraseToken npt) => null;
     }
 }
 
 namespace Dratalix.Semantic.Utils
 {
-    /// <summary>
-    /// Question of a control model ("кого?", "чем?", "о чём?" ...)
-    /// </summary>
+    /// <summary>Question of a control model ("кого?", "чем?", "о чём?" ...)</summary>
     public class ControlModelQuestion
     {
         public string Preposition { get; set; }
@@ -72,20 +57,18 @@ namespace Dratalix.Semantic.Utils
         public bool IsBase { get; set; }
         public bool IsAbstract { get; set; }
 
-        public static List<ControlModelQuestion> Items => throw new NotImplementedException();
-        public static ControlModelQuestion BaseNominative => throw new NotImplementedException();
-        public static ControlModelQuestion BaseGenetive => throw new NotImplementedException();
-        public static ControlModelQuestion BaseDative => throw new NotImplementedException();
-        public static ControlModelQuestion BaseAccusative => throw new NotImplementedException();
-        public static ControlModelQuestion BaseInstrumental => throw new NotImplementedException();
+        public static ControlModelQuestion BaseNominative { get; } = new ControlModelQuestion() { Case = MorphCase.Nominative, SpellingEx = "кто?", IsBase = true };
+        public static ControlModelQuestion BaseGenetive { get; } = new ControlModelQuestion() { Case = MorphCase.Genitive, SpellingEx = "кого?", IsBase = true };
+        public static ControlModelQuestion BaseDative { get; } = new ControlModelQuestion() { Case = MorphCase.Dative, SpellingEx = "кому?", IsBase = true };
+        public static ControlModelQuestion BaseAccusative { get; } = new ControlModelQuestion() { Case = MorphCase.Accusative, SpellingEx = "кого-что?", IsBase = true };
+        public static ControlModelQuestion BaseInstrumental { get; } = new ControlModelQuestion() { Case = MorphCase.Instrumental, SpellingEx = "кем?", IsBase = true };
+        public static List<ControlModelQuestion> Items { get; } = new List<ControlModelQuestion>() { BaseNominative, BaseGenetive, BaseDative, BaseAccusative, BaseInstrumental };
 
-        public static ControlModelQuestion FindBySpel(string spel) => throw new NotImplementedException();
-        public bool Check(string prep, MorphCase cas) => throw new NotImplementedException();
+        public static ControlModelQuestion FindBySpel(string spel) => Items.Find(q => q.SpellingEx == spel);
+        public bool Check(string prep, MorphCase cas) => Preposition == prep && !(Case & cas).IsUndefined;
     }
 
-    /// <summary>
-    /// Group of words derived from one another
-    /// </summary>
+    /// <summary>Group of words derived from one another</summary>
     public class DerivateGroup
     {
         public List<DerivateWord> Words { get; set; } = new List<DerivateWord>();
@@ -98,6 +81,6 @@ namespace Dratalix.Semantic.Utils
 
     public static class DerivateService
     {
-        public static List<DerivateGroup> FindDerivates(string word, bool tryVariants, MorphLang lang) => throw new NotImplementedException();
+        public static List<DerivateGroup> FindDerivates(string word, bool tryVariants, MorphLang lang) => null;
     }
 }
