@@ -55,9 +55,7 @@ namespace Loader
                 try
                 {
                     SdkGlobal.Engine = new MILENEX.Rule.Engine();
-#if ENGINE // left out until the Dratalix stand-in can initialize its analyzers (job 4, GeneratePlainText)
                     SdkGlobal.Engine.Initialize();
-#endif
 
                     switch (args.Length > 0 ? args[0].ToLowerInvariant() : null)
                     {

@@ -16,11 +16,30 @@ using static MILENEX.Tests.Loader.LoaderRun;
 namespace MILENEX.Tests.Loader
 {
     /// <summary>
-    /// The jobs that go through the engine: LoadSDK and ExecuteSofa.
+    /// The jobs that go through the engine: GeneratePlainText, LoadSDK and ExecuteSofa.
     /// </summary>
     [Collection("Loader")]
     public class EngineJobTests
     {
+        [Fact]
+        public void GeneratePlainTextStoresTheTextOfAFile()
+        {
+            var file = new MILENEX.Data.File { ID = Guid.NewGuid(), FileName = Guid.NewGuid() + ".txt", OriginalFileName = "договор.txt", Status = "new" };
+            System.IO.File.WriteAllText(Path.Combine(FilePath, file.FileName), "Договор аренды склада.\nСрок: один год.");
+            using (var db = TestSettings.Open())
+                db.Insert(file);
+
+            Ok("GeneratePlainText", file.ID.ToString());
+
+            using (var db = TestSettings.Open())
+            {
+                var stored = db.GetTable<MILENEX.Data.File>().Single(c => c.ID == file.ID);
+                Assert.Contains("Договор аренды склада.", stored.Data);
+                Assert.Contains("Срок: один год.", stored.Data);
+                Assert.Equal("finish", stored.Status);
+            }
+        }
+
         static SDKFile UploadSdk()
         {
             var sdk = new SDKFile { ID = Guid.NewGuid(), FileName = Guid.NewGuid() + ".zip", OriginalFileName = "sdk.zip", UploadDate = DateTime.Now, Version = "" };
