@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using LinqToDB;
 using LicenseCheckInfo = MILENEX.Data.LicenseCheckInfo;
+using RabbitMQ.Client;
 using Xunit;
 
 namespace MILENEX.Tests.Manager
@@ -103,6 +104,32 @@ namespace MILENEX.Tests.Manager
                 "--LicensePath=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml"));
 
             Assert.False(checks.Single().HasLicense);
+        }
+
+        [Fact]
+        public void RunsAQueuedTaskWithTheLoader()
+        {
+            var filePath = Directory.CreateTempSubdirectory().FullName;
+            var file = new MILENEX.Data.File { ID = Guid.NewGuid(), FileName = "task.txt", OriginalFileName = "task.txt", Status = "new" };
+            File.WriteAllText(Path.Combine(filePath, file.FileName), "Поручение на загрузку.");
+            using var db = TestSettings.Open();
+            db.Insert(file);
+            var task = $"GeneratePlainText {file.ID} --ConnectionString={TestSettings.ConnectionString} --FilePath={filePath}";
+
+            var (output, _) = Run(() =>
+            {
+                using (var connection = new ConnectionFactory { Uri = new Uri("amqp://guest:guest@localhost:5672/") }.CreateConnection())
+                using (var channel = connection.CreateModel())
+                {
+                    var props = channel.CreateBasicProperties();
+                    props.DeliveryMode = 2;
+                    channel.BasicPublish("", "LoaderTasks", props, Encoding.UTF8.GetBytes(task));
+                }
+                SpinWait.SpinUntil(() => db.GetTable<MILENEX.Data.File>().Any(c => c.ID == file.ID && c.Status == "finish"), TimeSpan.FromSeconds(60));
+            });
+
+            AssertInOrder(output, "Loader GeneratePlainText", "Loader exited with code 0");
+            Assert.Contains("Поручение на загрузку.", db.GetTable<MILENEX.Data.File>().Single(c => c.ID == file.ID).Data);
         }
     }
 }
