@@ -10,7 +10,6 @@ using Dratalix.Ner.Phone.Internal;
 using Dratalix.Ner.Money.Internal;
 using Dratalix.Ner.Instrument.Internal;
 using Dratalix.Ner.TransportKeyword.Internal;
-// using Dratalix.Ner.MetaToken; (a type, not a namespace)
 using Dratalix.Ner.EpNerCoref.Internal;
 using Dratalix.Ner.Uri.Internal;
 using Dratalix.Ner.Core;
@@ -50,13 +49,11 @@ using Dratalix.Ner.Date;
 using Dratalix.Ner.EpNerCoref;
 using Dratalix.Ner.DecreeChange.Internal;
 using Dratalix.Ner.DecreeChange;
-// using Dratalix.Ner.MetaToken.Internal; (a type, not a namespace)
 using Dratalix.Ner.Definition.Internal;
 using Dratalix.Ner.ThesisToken.Internal;
 using Dratalix.Ner.ExtOntology.Internal;
 using Dratalix.Ner.GoodsServices;
 using Dratalix.Ner.Structure.Internal;
-// using Dratalix.Ner.Referent; (a type, not a namespace)
 using Dratalix.Ner.Structure;
 
 namespace Dratalix.Compare
