@@ -98,6 +98,4 @@ namespace Dratalix.Ner.Decree.Internal
     }
 }
 
-namespace Dratalix.Ner.DecreeChange { internal static class NamespaceHolder { } }
-
 namespace Dratalix.Ner.DecreeChange.Internal { internal static class NamespaceHolder { } }

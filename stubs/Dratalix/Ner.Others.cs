@@ -166,20 +166,12 @@ namespace Dratalix.Ner.Uri
 
 namespace Dratalix.Ner.Uri.Internal { internal static class NamespaceHolder { } }
 
-namespace Dratalix.Ner.Bank { internal static class NamespaceHolder { } }
 namespace Dratalix.Ner.Bank.Internal { internal static class NamespaceHolder { } }
-namespace Dratalix.Ner.EpNerCoref { internal static class NamespaceHolder { } }
 namespace Dratalix.Ner.EpNerCoref.Internal { internal static class NamespaceHolder { } }
-namespace Dratalix.Ner.ExtOntology { internal static class NamespaceHolder { } }
 namespace Dratalix.Ner.ExtOntology.Internal { internal static class NamespaceHolder { } }
-namespace Dratalix.Ner.GoodsServices { internal static class NamespaceHolder { } }
 namespace Dratalix.Ner.GoodsServices.Internal { internal static class NamespaceHolder { } }
-namespace Dratalix.Ner.NamedEntity { internal static class NamespaceHolder { } }
 namespace Dratalix.Ner.NamedEntity.Internal { internal static class NamespaceHolder { } }
-namespace Dratalix.Ner.PersonProperty { internal static class NamespaceHolder { } }
 namespace Dratalix.Ner.PersonProperty.Internal { internal static class NamespaceHolder { } }
-namespace Dratalix.Ner.Structure { internal static class NamespaceHolder { } }
 namespace Dratalix.Ner.Structure.Internal { internal static class NamespaceHolder { } }
-namespace Dratalix.Ner.ThesisToken { internal static class NamespaceHolder { } }
 namespace Dratalix.Ner.ThesisToken.Internal { internal static class NamespaceHolder { } }
 namespace Dratalix.Ner.TransportKeyword.Internal { internal static class NamespaceHolder { } }

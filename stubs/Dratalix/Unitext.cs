@@ -664,21 +664,10 @@ namespace Dratalix.Unitext
         /// </summary>
         static string DecodeText(byte[] content)
         {
-            string res = null;
-            if (content.Length >= 2 && ((content[0] == 0xFF && content[1] == 0xFE) || (content[0] == 0xFE && content[1] == 0xFF)))
-                res = (content[0] == 0xFF ? Encoding.Unicode : Encoding.BigEndianUnicode).GetString(content, 2, content.Length - 2);
-            else if (content.Any(b => b < 0x20 && b != '\t' && b != '\n' && b != '\r' && b != '\f'))
+            bool utf16 = content.Length >= 2 && ((content[0] == 0xFF && content[1] == 0xFE) || (content[0] == 0xFE && content[1] == 0xFF));
+            if (!utf16 && content.Any(b => b < 0x20 && b != '\t' && b != '\n' && b != '\r' && b != '\f'))
                 return null;
-            int bom = content.Length >= 3 && content[0] == 0xEF && content[1] == 0xBB && content[2] == 0xBF ? 3 : 0;
-            try
-            {
-                res = res ?? new UTF8Encoding(false, true).GetString(content, bom, content.Length - bom);
-            }
-            catch (DecoderFallbackException)
-            {
-                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-                res = Encoding.GetEncoding(1251).GetString(content);
-            }
+            string res = Dratalix.Util.TextHelper.ReadStringFromBytes(content, false);
             string start = res.TrimStart().ToLower();
             return start.StartsWith("{\\rtf") || start.StartsWith("<?xml") || start.StartsWith("<html") || start.StartsWith("<!doctype") ? null : res;
         }
