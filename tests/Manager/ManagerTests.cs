@@ -28,10 +28,10 @@ namespace MILENEX.Tests.Manager
         static extern int kill(int pid, int signal);
 
         /// <summary>
-        /// Waits until Logic consumes its queue and the web host answers, runs whileRunning, stops
-        /// the program; returns its console output and its log file.
+        /// Waits until Logic consumes its queue and the web host answers, runs whileRunning with a
+        /// reader of the output so far, stops the program; returns its console output and its log file.
         /// </summary>
-        static (string Output, string Log) Run(Action whileRunning, params string[] settings)
+        static (string Output, string Log) Run(Action<Func<string>> whileRunning, params string[] settings)
         {
             var dir = Directory.CreateTempSubdirectory().FullName;
             var info = new ProcessStartInfo(Program) { WorkingDirectory = dir, RedirectStandardOutput = true };
@@ -57,7 +57,7 @@ namespace MILENEX.Tests.Manager
                     Assert.True(consuming.Wait(TimeSpan.FromSeconds(60)), "Logic does not consume its queue:\n" + output);
                     using (var http = new HttpClient())
                         Assert.Equal(404, (int)http.GetAsync(Url).Result.StatusCode);
-                    whileRunning?.Invoke();
+                    whileRunning?.Invoke(() => { lock (output) return output.ToString(); });
                     kill(process.Id, 15);
                     Assert.True(process.WaitForExit(30000), "SIGTERM does not stop the program");
                     process.WaitForExit();
@@ -100,7 +100,7 @@ namespace MILENEX.Tests.Manager
             using var db = TestSettings.Open();
             var checks = db.GetTable<LicenseCheckInfo>().Where(x => x.LastCheckDate >= before);
 
-            Run(() => SpinWait.SpinUntil(() => checks.Any(), TimeSpan.FromSeconds(30)),
+            Run(_ => SpinWait.SpinUntil(() => checks.Any(), TimeSpan.FromSeconds(30)),
                 "--LicensePath=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml"));
 
             Assert.False(checks.Single().HasLicense);
@@ -116,7 +116,7 @@ namespace MILENEX.Tests.Manager
             db.Insert(file);
             var task = $"GeneratePlainText {file.ID} --ConnectionString={TestSettings.ConnectionString} --FilePath={filePath}";
 
-            var (output, _) = Run(() =>
+            var (output, _) = Run(read =>
             {
                 using (var connection = new ConnectionFactory { Uri = new Uri("amqp://guest:guest@localhost:5672/") }.CreateConnection())
                 using (var channel = connection.CreateModel())
@@ -125,7 +125,7 @@ namespace MILENEX.Tests.Manager
                     props.DeliveryMode = 2;
                     channel.BasicPublish("", "LoaderTasks", props, Encoding.UTF8.GetBytes(task));
                 }
-                SpinWait.SpinUntil(() => db.GetTable<MILENEX.Data.File>().Any(c => c.ID == file.ID && c.Status == "finish"), TimeSpan.FromSeconds(60));
+                SpinWait.SpinUntil(() => read().Contains("Loader exited"), TimeSpan.FromSeconds(60));
             });
 
             AssertInOrder(output, "Loader GeneratePlainText", "Loader exited with code 0");
