@@ -136,6 +136,58 @@ namespace MILENEX.Tests.Loader
         }
 
         /// <summary>
+        /// A source of string items (limit 3, 20 percent negative) and an analysis file in which an
+        /// expert accepts a manual annotation of each text as an item of that source.
+        /// </summary>
+        static (Source Source, string Name) SofaOfAcceptedItems(params string[] texts)
+        {
+            var itemType = new MILENEX.Data.Type { ID = Guid.NewGuid(), Name = "String", FullName = "System.String" };
+            var sourceObject = new MILENEX.Data.Object { ID = Guid.NewGuid(), TypeID = itemType.ID };
+            var source = new Source { ID = Guid.NewGuid(), Name = "Объекты", ObjectID = sourceObject.ID, RaitingLimit = 3, RaitingPercentNegative = 20, RaitingResetDate = DateTimeOffset.Now };
+            using (var db = TestSettings.Open())
+            {
+                db.Insert(itemType);
+                db.Insert(sourceObject);
+                db.Insert(source);
+            }
+            var doc = new Document { Id = "doc" + Guid.NewGuid() };
+            var sofa = new SourceOfAnalysis();
+            sofa.Documents.Add(doc);
+            foreach (var text in texts)
+            {
+                var manual = Rated(new Annotation(null, doc) { Typ = AnnotationType.Manual, Text = text }, "1");
+                manual.Properties["sourceid"] = source.ID.ToString();
+                sofa.Annotations.Add(manual);
+            }
+            var name = Guid.NewGuid() + ".sofa";
+            System.IO.File.WriteAllBytes(Path.Combine(FilePath, name), sofa.SerializeBin());
+            return (source, name);
+        }
+
+        [Fact]
+        public void ExecuteSofaFindsASourceItemThatIsAlreadyInTheSource()
+        {
+            var (source, name) = SofaOfAcceptedItems("склад");
+
+            Ok("ExecuteSofa", name);
+            Ok("ExecuteSofa", name);
+
+            using (var db = TestSettings.Open())
+                Assert.Single(db.GetTable<MILENEX.Data.Object>().Where(c => c.ParentID == source.ObjectID));
+        }
+
+        [Fact]
+        public void ExecuteSofaTalliesTheRatedItemsOfTheirSource()
+        {
+            var (source, name) = SofaOfAcceptedItems("склад", "офис");
+
+            Ok("ExecuteSofa", name);
+
+            using (var db = TestSettings.Open())
+                Assert.Equal(2, db.GetTable<Source>().Single(c => c.ID == source.ID).RaitingOk);
+        }
+
+        /// <summary>
         /// An expert's rating of the annotation, with the properties the import stores with it.
         /// </summary>
         static Annotation Rated(Annotation annotation, string raiting)

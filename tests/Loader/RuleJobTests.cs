@@ -154,19 +154,30 @@ namespace MILENEX.Tests.Loader
         }
 
         [Fact]
-        public void MigrateToDownVersionMovesValuesBackByName()
+        public void MigrateToDownVersionRevertsTheConfigurationOntoTheOlderRule()
         {
             var rule1 = SampleRule(1);
             var rule2 = SampleRule(2);
-            var old = CreateConfig(rule2, "<rule class=\"SampleRules.SampleRule\"><title>Аренда</title><caption>аренда</caption></rule>");
+            var old = CreateConfig(rule2, "<rule class=\"SampleRules.SampleRule\"><title>Аренда</title><caption>аренда</caption><limit>3</limit><item>склад</item></rule>");
             Ok("LoadConfiguration", old.ID.ToString());
             var @new = CreateConfig(rule1, "<rule class=\"SampleRules.SampleRule\"/>", old.ProcessID);
 
             Ok("MigrateToDownVersion", old.ID.ToString(), @new.ID.ToString());
+            Ok("UpdateConfiguration", @new.ID.ToString());
 
-            Assert.Equal("\"Аренда\"", Value(old.ObjectID.Value, PropertyID(rule1, "Title")));
-            Assert.Null(Value(old.ObjectID.Value, PropertyID(rule2, "Title")));
-            Assert.Equal("\"аренда\"", Value(old.ObjectID.Value, PropertyID(rule2, "Caption")));
+            using (var db = TestSettings.Open())
+            {
+                var migrated = db.GetTable<RuleConfig>().LoadWith(c => c.Process).Single(c => c.ID == @new.ID);
+                Assert.Equal(1, migrated.LastMigrationVersion);
+                Assert.Equal(Statement(rule1.ID, @new.ID), migrated.Process.Statement);
+            }
+            // Version 2 reverts by renaming Caption back to Word and deleting Limit.
+            var xml = new XmlDocument();
+            xml.LoadXml(Encoding.UTF8.GetString(UserConfig(@new).Data).TrimStart('\uFEFF'));
+            Assert.Equal("аренда", xml.SelectSingleNode("rule/word").InnerText);
+            Assert.Equal("Аренда", xml.SelectSingleNode("rule/title").InnerText);
+            Assert.Equal("склад", xml.SelectSingleNode("rule/item").InnerText);
+            Assert.Null(Value(old.ObjectID.Value, PropertyID(rule2, "Limit")));
         }
     }
 }

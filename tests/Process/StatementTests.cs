@@ -5,6 +5,7 @@ using LinqToDB;
 using MILENEX.Data;
 using MILENEX.Process.Core.Statements;
 using MILENEX.Rule;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -42,16 +43,17 @@ namespace MILENEX.Tests.Process
 
         /// <summary>
         /// Rows of a rule of type AspectRule with one config; its aspect "aspect1" is linked to a
-        /// problem. Returns the RuleExecute node.
+        /// problem; a title given is stored in the config's object. Returns the RuleExecute node.
         /// </summary>
-        internal static JObject AddRule(RuleStatus status, out Guid ruleConfigId, out Guid aspectId, out Guid problemId)
+        internal static JObject AddRule(RuleStatus status, out Guid ruleConfigId, out Guid aspectId, out Guid problemId, string title = null)
         {
             var ruleType = new MILENEX.Data.Type { ID = Guid.NewGuid(), Name = "AspectRule", FullName = typeof(AspectRule).FullName };
             var configType = new MILENEX.Data.Type { ID = Guid.NewGuid(), Name = "RuleConfigBase", FullName = typeof(RuleConfigBase).FullName };
             var rule = new MILENEX.Data.Rule { ID = Guid.NewGuid(), Name = "Аспект", RuleTypeID = ruleType.ID, ConfigTypeID = configType.ID, Status = status };
             var link = new RuleEntityType { ID = Guid.NewGuid(), EntityTypeName = "aspect1", RuleID = rule.ID };
             var problem = new Problem { ID = Guid.NewGuid(), Name = "Проблема", RaitingResetDate = DateTimeOffset.UtcNow };
-            var config = new RuleConfig { ID = Guid.NewGuid(), RuleID = rule.ID, ProcessID = Guid.NewGuid(), RaitingResetDate = DateTimeOffset.UtcNow };
+            var obj = new MILENEX.Data.Object { ID = Guid.NewGuid(), TypeID = configType.ID };
+            var config = new RuleConfig { ID = Guid.NewGuid(), RuleID = rule.ID, ProcessID = Guid.NewGuid(), ObjectID = obj.ID, RaitingResetDate = DateTimeOffset.UtcNow };
             var aspect = new RuleConfigEntityType { ID = Guid.NewGuid(), RuleConfigID = config.ID, RuleEntityTypeID = link.ID, ProblemID = problem.ID };
             using (var db = TestSettings.Open())
             {
@@ -62,6 +64,13 @@ namespace MILENEX.Tests.Process
                 db.Insert(problem);
                 db.Insert(config);
                 db.Insert(aspect);
+                db.Insert(obj);
+                if (title != null)
+                {
+                    var property = new Property { ID = Guid.NewGuid(), Name = "Title", DisplayName = "Title", TypeID = configType.ID, TypeName = "System.String", IsList = false };
+                    db.Insert(property);
+                    db.Insert(new ObjectValue { ID = Guid.NewGuid(), ObjectID = obj.ID, PropertyID = property.ID, Value = JsonConvert.SerializeObject(title) });
+                }
             }
             (ruleConfigId, aspectId, problemId) = (config.ID, aspect.ID, problem.ID);
             return Node(new JProperty("rule", rule.ID), new JProperty("config", config.ID), new JProperty("next", Node(new JProperty("next", ""))));
@@ -103,6 +112,20 @@ namespace MILENEX.Tests.Process
                 new[] { "aspect", "problemId", "ruleConfigId" }.Select(sofa.Annotations[0].GetProperty));
             Assert.Equal(new[] { secondAspect, secondProblem, secondConfig }.Select(c => c.ToString()),
                 new[] { "aspect", "problemId", "ruleConfigId" }.Select(added.GetProperty));
+        }
+
+        [Fact]
+        public void RuleExecuteRunsItsRuleWithItsStoredConfiguration()
+        {
+            var sofa = new SourceOfAnalysis();
+            sofa.Documents.Add(new Document { Id = "d1", FileName = "d1.txt", PlainText = "Покупатель оплачивает товар." });
+            var statement = new RuleExecute();
+            statement.Init(AddRule(RuleStatus.Active, out _, out _, out _, "Покупатель"), TestSettings.Configuration);
+
+            statement.ExecuteStatement(sofa, new List<object>());
+
+            // AspectRule's default title is "Аспект"; the annotation carries the stored one.
+            Assert.Equal("Покупатель", sofa.Annotations.Single().RuleTitle);
         }
     }
 }

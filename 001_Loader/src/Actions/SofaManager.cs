@@ -226,17 +226,17 @@ namespace Loader.Actions
                                         ObjectValue objectValue = null;
 
                                         // When the source object's own type is a string and it has
-                                        // no string property, items are matched by object and text
+                                        // no string property, items are matched by parent object and text
                                         // alone.
                                         if (propertyText == null && sourceObject.Type.FullName == "System.String")
                                         {
-                                            objectValue = db.GetTable<ObjectValue>().Where(c => c.Object.ID == sourceObject.ID)
+                                            objectValue = db.GetTable<ObjectValue>().Where(c => c.Object.ParentID == sourceObject.ID)
                                                 .Where(c => c.Value == serText).FirstOrDefault();
                                         }
                                         else
                                         {
                                             objectValue = db.GetTable<ObjectValue>().Where(c => propertyText == null || c.PropertyID == propertyText.ID)
-                                                    .Where(c => c.Object.ID == sourceObject.ID).Where(c => c.Value == serText).FirstOrDefault();
+                                                    .Where(c => c.Object.ParentID == sourceObject.ID).Where(c => c.Value == serText).FirstOrDefault();
                                         }
 
                                         if (objectValue == null)
@@ -432,11 +432,11 @@ namespace Loader.Actions
             if (!sourceItemID.HasValue || !sourceID.HasValue)
                 return;
 
-            // If the id names a stored object, it is replaced by that object's id, which is the
-            // same value; otherwise it is kept as given.
-            var s = d.GetTable<MILENEX.Data.Object>().Where(c => c.ID == sourceID).FirstOrDefault();
+            // The tallies are keyed by the source's object (the Object association of
+            // SourceItemRaiting), so the source's id is replaced by its ObjectID.
+            var s = d.GetTable<MILENEX.Data.Source>().Where(c => c.ID == sourceID).FirstOrDefault();
             if (s != null)
-                sourceID = s.ID;
+                sourceID = s.ObjectID;
 
             SourceItemRaiting sourceItemRaiting = null;
 
@@ -473,7 +473,7 @@ namespace Loader.Actions
             // match exactly what is stored.
             var t = d.GetTable<SourceItemRaiting>().LoadWith(c => c.Object.Source).Where(c => c.SourceID == sourceID).ToList();
 
-            d.GetTable<MILENEX.Data.Source>().Where(c => c.ID == sourceID)
+            d.GetTable<MILENEX.Data.Source>().Where(c => c.ObjectID == sourceID)
                 .Set(c => c.RaitingOk, t.Where(g => g.Status == "OK").Count())
                 .Set(c => c.RaitingManyNegative, t.Where(g => g.Status == "Много негатива").Count())
                 .Set(c => c.RaitingOff, t.Where(g => g.Status == "Выкл").Count())

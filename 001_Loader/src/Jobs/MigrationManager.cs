@@ -58,7 +58,11 @@ namespace Loader.Jobs
                                         .LoadWith(c => c.Rule.EntityTypes[0].EntityType)
                                         .FirstOrDefault(x=>x.ID == newRuleConfigId);
                     
-                    var moduleId = newRuleConfig.Rule.RuleFile.FileName;
+                    // Going down, the migrations to revert are in the newer library: the old config's.
+                    var modulePath = System.IO.Path.Combine(Program.Configuration["ModulePath"], oldRuleConfig.Rule.RuleFile.ID.ToString() + ".dll");
+                    System.AppDomain.CurrentDomain.Load(System.IO.File.ReadAllBytes(modulePath));
+
+                    var moduleId = oldRuleConfig.Rule.RuleFile.FileName;
                     var ruleName = newRuleConfig.Rule.RuleType.FullName;
         			
                     // The range passed here is (new version, old version]. The result is then
@@ -68,10 +72,12 @@ namespace Loader.Jobs
 
                     FlipDataLinks(conn, newRuleConfig.Rule.ConfigType.Properties, oldRuleConfig.Object, oldRuleConfig.Rule.ConfigType.Properties);
                     newRuleConfig.ObjectID = oldRuleConfig.ObjectID;
+                    oldRuleConfig.Object.TypeID = newRuleConfig.Object.TypeID;
+                    newRuleConfig.Object = oldRuleConfig.Object;
 
                     foreach(var migration in migrations)
                     {
-                        var metas = migration.GetApplyMeta();
+                        var metas = migration.GetRevertMeta();
                         foreach (var meta in metas)
                         {
                             switch(meta.Type)
@@ -83,6 +89,15 @@ namespace Loader.Jobs
                                 case MigrationMetaType.AddSource : AddSource(conn, meta, newRuleConfig.Object, newRuleConfig.Rule.ConfigType.Properties); break;
                             };
                         }
+                    }
+
+                    newRuleConfig.LastMigrationVersion = newRuleConfig.Rule.MigrationVersion;
+                    conn.Update(oldRuleConfig.Object);
+                    conn.Update(newRuleConfig);
+
+                    if(newRuleConfig.Process != null)
+                    {
+                        Lib.UpdateStatement(conn, newRuleConfig.Process, oldRuleConfig.RuleID, newRuleConfig.RuleID, oldRuleConfig.ID, newRuleConfig.ID);
                     }
                 }
             }

@@ -47,6 +47,9 @@ namespace MILENEX.Process.Core.Statements
             // taken from the live instance, not from the database row.
             this.Rule = (RuleBase)Activator.CreateInstance(RuleType);
             RuleConfigType = this.Rule.Config.GetType();
+            // The stored configuration replaces the defaults, as the Loader does for configurations.
+            using (DataConnection d = new DataConnection(PostgreSQLTools.GetDataProvider(PostgreSQLVersion.v92), Configuration["ConnectionString"]))
+                Lib.SetObject(RuleConfigType, d, this.Rule.Config, RuleConfigData.Object, RuleData.ConfigType.Properties);
         }
         
         // выполнение правила
