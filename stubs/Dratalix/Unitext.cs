@@ -121,7 +121,7 @@ namespace Dratalix.Unitext
             res.Append("<span");
             if (Id != null)
                 res.AppendFormat(" id=\"{0}\"", Escape(Id));
-            if (pars.OutStyles && HtmlStyle != null)
+            if (HtmlStyle != null)
                 res.AppendFormat(" style=\"{0}\"", Escape(HtmlStyle));
             res.Append(">");
             base.AppendHtml(res, pars);
@@ -716,7 +716,7 @@ namespace Dratalix.Unitext
 
 namespace Dratalix.Unitext.Internal.Html
 {
-    /// <summary>MHT (MIME html) helpers: MHT is not read, the strings pass unchanged (quotes and ';' trimmed)</summary>
+    /// <summary>MHT (MIME html) helpers: the strings pass unchanged, not decoded (quotes and ';' trimmed)</summary>
     public static class MhtHelper
     {
         public static string _corrString(string str) => str?.Trim('"', '\'', ';');
@@ -730,7 +730,32 @@ namespace Dratalix.Unitext.Internal.Html
         /// <summary>Position of StringData in the parsed text</summary>
         public int StringDataPos { get; set; }
 
-        /// <summary>MIME parts are not read: none is found</summary>
-        public static EmlPart TryParse(string text, ref int pos) => null;
+        /// <summary>
+        /// Read the part at pos: its boundary line ("--..."), when it opens with one, and its headers
+        /// up to the blank line are passed over; the body runs to the line break before the next
+        /// line of the same boundary, else to the end of the text, and pos moves to that line (or
+        /// the end). The body is not decoded. Null when no blank line ends the headers.
+        /// </summary>
+        public static EmlPart TryParse(string text, ref int pos)
+        {
+            string boundary = null;
+            int i = pos;
+            for (bool first = true; ; first = false)
+            {
+                int eol = text.IndexOf('\n', i);
+                if (eol < 0)
+                    return null;
+                string line = text.Substring(i, eol - i).TrimEnd('\r');
+                i = eol + 1;
+                if (first && line.StartsWith("--"))
+                    boundary = line;
+                else if (line.Length == 0)
+                    break;
+            }
+            int next = boundary == null ? -1 : text.IndexOf("\n" + boundary, i - 1);
+            int end = next < 0 ? text.Length : (next > i && text[next - 1] == '\r' ? next - 1 : next);
+            pos = next < 0 ? text.Length : next + 1;
+            return new EmlPart() { StringData = text.Substring(i, Math.Max(end - i, 0)), StringDataPos = i };
+        }
     }
 }

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Dratalix.Npa.Compare;
+using Dratalix.Npa.Constructor.Internal;
 using Dratalix.Npa.Doc;
+using Dratalix.Npa.LawUnits;
 using Dratalix.Npa.Similar.Internal;
 using Dratalix.Util.Repository;
 using Xunit;
@@ -11,8 +14,9 @@ using Xunit;
 namespace MILENEX.Tests.Dratalix
 {
     /// <summary>
-    /// Document creation, its binary round trip and the file-backed id table, through 003's own
-    /// classes over the engine stand-in. DocCreateResult's switches are static, so these run in one
+    /// Document creation, its binary round trip, the file-backed id table, and what 003 writes
+    /// (sentence XML, MHT from a template, the HTML of a comparison), through 003's own classes
+    /// over the engine stand-in. DocCreateResult's switches are static, so these run in one
     /// collection.
     /// </summary>
     [Collection("Dratalix")]
@@ -122,6 +126,52 @@ namespace MILENEX.Tests.Dratalix
             Assert.Same(parts[1], parts[1].Parent.Children.Find(p => p.Number == "2"));
             foreach (DocPart p in parts.Where(p => p.ExtAnchor != null))
                 Assert.Equal(p.ExtAnchor, p.UniItem.Id);
+        }
+
+        /// <summary>
+        /// Sentences written by SerializeBin are read back by DeserializeBin.
+        /// </summary>
+        [Fact]
+        public void LawSentencesRoundTrip()
+        {
+            LawSentence s = new LawSentence() { Text = Items[1], DocId = 7, PartId = "п.2", BeginChar = 5, EndChar = 52 };
+            List<LawSentence> back = LawSentence.DeserializeBin(LawSentence.SerializeBin(new List<LawSentence> { s }));
+            Assert.Single(back);
+            Assert.Equal(s.SerializeString(), back[0].SerializeString());
+        }
+
+        /// <summary>
+        /// GenerateMht fills the placeholders of the template's html part and leaves the rest of
+        /// the message as it was.
+        /// </summary>
+        [Fact]
+        public void GenerateMhtFillsTemplate()
+        {
+            string templ = "MIME-Version: 1.0\r\nContent-Type: multipart/related; boundary=\"----=_NextPart_01\"\r\n\r\n" +
+                "------=_NextPart_01\r\nContent-Transfer-Encoding: 8bit\r\nContent-Type: text/html; charset=\"utf-8\"\r\n\r\n" +
+                "<html><body><p>Покупатель: [ПОКУПАТЕЛЬ], срок: [СРОК] дней.</p></body></html>\r\n\r\n------=_NextPart_01--\r\n";
+            byte[] res = TemplatesHelper.GenerateMht(Encoding.UTF8.GetBytes(templ),
+                new Dictionary<string, string>() { { "ПОКУПАТЕЛЬ", "ООО Ромашка" }, { "СРОК", "30" } });
+            Assert.Equal(templ.Replace("[ПОКУПАТЕЛЬ]", "ООО Ромашка").Replace("[СРОК]", "30"), Encoding.UTF8.GetString(res));
+        }
+
+        /// <summary>
+        /// The HTML of a comparison marks the changed run on both sides, with the other version's
+        /// text beside it.
+        /// </summary>
+        [Fact]
+        public void ComparatorHtmlMarksChangedRuns()
+        {
+            DocumentEx doc1 = CreateFromText().Doc;
+            DocCreateResult res2 = new DocCreateResult();
+            Assert.True(res2.CreateFromText(Text.Replace("пять", "три")), res2.ErrDescription);
+            DocComparator cmp = new DocComparator(doc1, res2.Doc);
+            Assert.NotEmpty(cmp.DifItems);
+            StringBuilder html = new StringBuilder();
+            cmp.GenerateHtmlTable(html);
+            Assert.Contains("<span id=\"diff1_1\" style=\"background:yellow;\">", html.ToString());
+            Assert.Contains("<span id=\"diff2_1\" style=\"background:yellow;\">", html.ToString());
+            Assert.Contains("<span style=\"background:cyan;\">☞три", html.ToString());
         }
 
         class Repository : IRepository
