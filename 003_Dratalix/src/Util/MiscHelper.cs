@@ -105,7 +105,7 @@ namespace Dratalix.Util
             string str = xml.ToString(0, Math.Min(xml.Length, 100));
             int i = str.IndexOf("encoding=\"utf-16\"", StringComparison.OrdinalIgnoreCase);
             if (str.StartsWith("<?xml") && i > 0 && i < str.IndexOf("?>"))
-                xml.Replace(str.Substring(i, 16), "encoding=\"utf-8\"", i, 16);
+                xml.Replace(str.Substring(i, 17), "encoding=\"utf-8\"", i, 17);
         }
 
         /// <summary>
