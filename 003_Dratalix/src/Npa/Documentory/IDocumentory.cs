@@ -11,5 +11,9 @@ namespace Dratalix.Npa.Documentory
         /// Дополнить сведения о документах (цели ссылок, URI) по хранилищу
         /// </summary>
         void GetDocumentsInfo(List<DocumentInfo> docs);
+        /// <summary>
+        /// Получить структуру разделов документа
+        /// </summary>
+        Dratalix.Npa.Doc.DocPart GetDocumentStructure(int docId, string repId);
     }
 }

@@ -9,14 +9,48 @@ namespace Dratalix.Npa.DocChange.Internal
     {
         public static DocChangesEx Create(DocChanges src, IDocumentory rep)
         {
-            
+            List<DocumentInfo> docs = new List<DocumentInfo>() { new DocumentInfo(src.TargetDoc) };
+            rep.GetDocumentsInfo(docs);
             DocumentEx bas = null;
+            if (docs[0].Target != null)
+            {
+                bas = new DocumentEx();
+                bas.Deserialize(docs[0].Target.Serialize(), false);
+                bas.Structure = rep.GetDocumentStructure(docs[0].Target.Id, docs[0].Target.RepId);
+            }
             DocChangesEx res = new DocChangesEx() { TargetDoc = bas };
             if (bas == null)
             {
                 res.ErrMessage = "В базе не найден документ " + src.TargetDoc.ToString(true);
                 return res;
             }
+            // The documents that changed the parts, one per act, with a change of each part they
+            // changed (the root part stands for the whole document), then looked up in the store.
+            List<DocPart> parts = new List<DocPart>();
+            DocChangesExHelper._getChangedParts(bas.Structure, parts);
+            docs.Clear();
+            foreach (DocPart p in parts)
+            {
+                foreach (Document d in p.EditDocs)
+                {
+                    DocumentInfo di = docs.Find(x => x.Source.CalcEqualCoef(d, false) >= 0);
+                    if (di == null)
+                        docs.Add(di = new DocumentInfo(d) { Tag = new DocSourceChangingEx() { SourceDoc = d } });
+                    DocSourceChangingEx dsx = di.Tag as DocSourceChangingEx;
+                    dsx.Changes.Add(new DocChangeEx() { Source = dsx, TargetItem = (p == bas.Structure ? null : p), Typ = DocChangeTyp.Modify });
+                }
+            }
+            rep.GetDocumentsInfo(docs);
+            foreach (DocumentInfo di in docs)
+            {
+                DocSourceChangingEx dsx = di.Tag as DocSourceChangingEx;
+                if (di.Target != null)
+                    dsx.SourceDoc = di.Target;
+                res.AllChangeDocs.Add(dsx);
+            }
+            res.AllChangeDocs.Sort();
+            foreach (DocChange ch in src.Changes)
+                res.Changes.Add(DocChangesExHelper._createChangingEx(ch, bas));
             return res;
         }
 
