@@ -80,9 +80,9 @@ namespace Loader.Actions
                         }
                     }
                 }
-                // The count also includes this record when its stored version already equals the
-                // one just read. Any match sends the record to deletion as a duplicate.
-                if (db.GetTable<SDKFile>().Where(c => c.Version == file.Version).Count() == 0)
+                // The count leaves out this record itself, whatever its stored version.
+                // Any match sends the record to deletion as a duplicate.
+                if (db.GetTable<SDKFile>().Where(c => c.Version == file.Version && c.ID != file.ID).Count() == 0)
                 {
                     db.GetTable<SDKFile>().Where(c => c.ID == file.ID).Set(c => c.Version, file.Version).Update();
                 }
