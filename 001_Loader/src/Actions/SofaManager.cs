@@ -212,11 +212,11 @@ namespace Loader.Actions
                                         // annotation is not stored yet. The row is inserted below,
                                         // so loading the same file again does not count it twice.
                                         // The new value is the in-memory count plus one.
-                                        if (annotation == null)
+                                        if (annotation == null && problem != null)
                                             db.GetTable<Problem>().Where(c => c.ID == problem.ID)
                                             .Set(c => c.RaitingManual, ++problem.RaitingManual).Update();
                                     }
-                                    else
+                                    else if (sourceObject != null)
                                     {
                                         var propertyText = sourceObject.Type.Properties.Where(c => c.TypeName == "System.String").FirstOrDefault();
                                         // Item text is stored as its JSON-serialized form, so
