@@ -142,6 +142,11 @@ namespace Loader.Jobs
                                     // string holding the Guid of the parent object whose children
                                     // hold the items. For example, "\"3f2a...\"" deserializes to
                                     // the string that is then parsed.
+                                    if (v == null)
+                                    {
+                                        _logger.LogInformation("v is null, list property skipped");
+                                        continue;
+                                    }
                                     Guid parentId = Guid.Parse((string)JsonConvert.DeserializeObject(v.Value));
                                     MILENEX.Data.Object source = db.GetTable<MILENEX.Data.Object>()
                                         .LoadWith(x => x.Values)
