@@ -127,7 +127,7 @@ namespace Loader.Jobs
                         var aspectsProperty = configType.GetProperty("Aspects");
                         if (aspectsProperty != null)
                         {
-                            aspects = (List<string>)aspectsProperty.GetValue(configObj);
+                            aspects = (List<string>)aspectsProperty.GetValue(configObj) ?? new List<string>();
                         }
                         // The rule is inserted before its links so RuleEntityType rows can refer
                         // to rule.ID.
