@@ -97,12 +97,12 @@ namespace Dratalix.Compare {
                 else 
                     break;
             }
-            // The gap step always spans from the original ends to fr's start, with a weight of
+            // The gap step spans from where the chained steps stopped to fr's start, with a weight of
             // minus half the skipped items. Gaps of 3 and 1 items give -2.
-            if ((((EndIndex1 + 1) < fr.BeginIndex1) || ((EndIndex2 + 1) < fr.BeginIndex2))) {
-                EqualPeace pe = new EqualPeace(Block1, Block2) { BeginIndex1 = (EndIndex1 + 1), BeginIndex2 = (EndIndex2 + 1) };
-                pe.NotEqCount1 = fr.BeginIndex1 - EndIndex1 - 1;
-                pe.NotEqCount2 = fr.BeginIndex2 - EndIndex2 - 1;
+            if (((i1 < fr.BeginIndex1) || (i2 < fr.BeginIndex2))) {
+                EqualPeace pe = new EqualPeace(Block1, Block2) { BeginIndex1 = i1, BeginIndex2 = i2 };
+                pe.NotEqCount1 = Math.Max(0, fr.BeginIndex1 - i1);
+                pe.NotEqCount2 = Math.Max(0, fr.BeginIndex2 - i2);
                 pe.Coef = -(double)(pe.NotEqCount1 + pe.NotEqCount2) / 2;
                 cf += pe.Coef;
                 Peaces.Add(pe);
