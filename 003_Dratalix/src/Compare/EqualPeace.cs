@@ -187,6 +187,8 @@ namespace Dratalix.Compare {
                     t2 = b2.Items[i2];
                     if (t1.Tag != null || t2.Tag != null) 
                         break;
+                    int p1 = i1;
+                    int p2 = i2;
                     if (!_checkEqu(b1, ref i1, b2, ref i2, true)) 
                         break;
                     res.EqCount++;
@@ -203,6 +205,14 @@ namespace Dratalix.Compare {
                         res.Coef += coef;
                     else 
                         res.Coef += (t1.Term.Length / 10.0) * coef;
+                    // A glued pair ends the run; its extra tokens count as unmatched on their side.
+                    if (i1 != p1 || i2 != p2) {
+                        res.NotEqCount1 += i1 - p1;
+                        res.NotEqCount2 += i2 - p2;
+                        i1++;
+                        i2++;
+                        break;
+                    }
                 }
                 // Here the flag requires every equal pair to cross alphabets.
                 if (dif == res.EqCount) 
