@@ -39,7 +39,7 @@ namespace Dratalix.Compare.Internal
             string text = doc.GetPlaintextString(pp);
             if (string.IsNullOrEmpty(text))
                 return null;
-            return DocAnalyzeHelper.Analyze2(doc, text, words, termins, canAddTermins, false);
+            return DocAnalyzeHelper.Analyze2(doc, text, words, termins, canAddTermins, noTerms);
         }
         /// <summary>
         /// Each pass below works on the token tags left by the pass before it, so their order
@@ -355,8 +355,8 @@ namespace Dratalix.Compare.Internal
                                     ps.Word = words.Add(norms, canAddTermins);
                                     if (ps.Word.Real != null)
                                         ps.Word = ps.Word.Real;
-                                    t.Tag = ps.Word;
                                 }
+                                t.Tag = ps.Word;
                             }
                         }
                     }
