@@ -69,7 +69,7 @@ namespace Dratalix.Compare
                     continue;
                 foreach (Termin t in li)
                 {
-                    if (t.LastReal.CanBeEquals(words)) 
+                    if (t.LastReal.CanBeEquals(words.ConvertAll(x => x.LastReal))) 
                         return t.LastReal;
                 }
             }
@@ -115,6 +115,8 @@ namespace Dratalix.Compare
                         ChangedTermins.Add(te);
                     foreach (Termin tt in li2)
                     {
+                        if (tt == te) 
+                            continue;
                         if (tt.Words.Count == te.Words.Count) 
                         {
                             if (tt.EqualCoef(te) == te.Words.Count) 
