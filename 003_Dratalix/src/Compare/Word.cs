@@ -32,7 +32,7 @@ namespace Dratalix.Compare
         /// </summary>
         public override string ToString()
         {
-            if (Real != null) 
+            if (Real != null && LastReal != this) 
                 return string.Format(" -> {0}", LastReal.ToString());
             else if (Normals.Count == 0) 
                 return "";
