@@ -44,7 +44,7 @@ namespace Dratalix.Compare
             {
                 if (id < 1 || id > m_Words.Count)
                     return null;
-                if (m_Words[id - 1].Id == id)
+                if (m_Words[id - 1] != null && m_Words[id - 1].Id == id)
                     return m_Words[id - 1].LastReal;
                 return null;
             }
@@ -320,6 +320,7 @@ namespace Dratalix.Compare
                 if (inus == 3)
                 {
                     // одного слова в словаре, другого - нет. Совместить нельзя.
+                    return null;
                 }
                 else if (ews.Count > 1 && (inus == 1 || inus == 2))
                 {
