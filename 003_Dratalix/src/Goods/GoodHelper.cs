@@ -307,7 +307,7 @@ namespace Dratalix.Goods
             else if (t.IsValue("ОБ", null) || t.IsValue("ОБЩ", null) || t.IsValue("НЕОБХ", null)) 
             {
                 if (t.Next != null && t.Next.IsChar('.')) 
-                    t = t.Next;
+                    t = t.Next.Next;
             }
             if (t == null) 
                 return false;
