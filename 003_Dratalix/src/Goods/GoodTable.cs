@@ -877,7 +877,10 @@ namespace Dratalix.Goods
                 {
                     GoodPosition p = res.Rows[ii].CreatePosition();
                     if (p == null)
+                    {
+                        counts.Add(0);
                         continue;
+                    }
                     double cnt = 0;
                     foreach (GoodItem it in p.Items)
                     {
