@@ -272,7 +272,7 @@ namespace Dratalix.Goods.Internal
                     char ch = '\u0027';
                     if (txt.IndexOf(ch) >= 0)
                         txt = txt.Replace(ch, ' ');
-                    AnalysisResult ar = m_ProcPrice.Process(new SourceOfAnalysis(r.SourceText), null, null);
+                    AnalysisResult ar = m_ProcPrice.Process(new SourceOfAnalysis(txt), null, null);
                     if (ar == null || ar.FirstToken == null)
                         return;
                     NumberExToken nnn = null;
@@ -360,7 +360,7 @@ namespace Dratalix.Goods.Internal
                                 {
                                     if (tt.Previous != null && tt.Previous.IsChar(','))
                                         tt = tt.Previous;
-                                    txt0 = txt0.Substring(0, tt.EndChar);
+                                    txt0 = txt0.Substring(0, tt.BeginChar);
                                     break;
                                 }
                                 if (tt.IsValue("ПРОИЗВОДИТЕЛЬ", null) || tt.IsValue("ПРОИЗВОДСТВО", null) || tt.IsValue("ПРОИСХОЖДЕНИЕ", null) || tt.IsValue("СТРАНА", null))
