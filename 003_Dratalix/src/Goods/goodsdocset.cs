@@ -251,7 +251,9 @@ namespace Dratalix.Goods
             {
                 if (d != Documents[0])
                     res.Append("\r\n\r\n<hr/>");
-                res.AppendFormat("<h1>Файл {0}: {1}</h1>\r\n", d.UDoc == null ? "?" : d.UDoc.SourceFormat.ToString().ToLower(), Path.GetFileName(d.FileName ?? "?"));
+                res.AppendFormat("<h1>Файл {0}: ", d.UDoc == null ? "?" : d.UDoc.SourceFormat.ToString().ToLower());
+                Dratalix.Util.MiscHelper.CorrectHtmlValue(res, Path.GetFileName(d.FileName ?? "?"), false, false);
+                res.Append("</h1>\r\n");
                 d.GenerateHtml(res, pars);
             }
             res.Append("\r\n</div>");
@@ -330,7 +332,11 @@ namespace Dratalix.Goods
             {
                 res.AppendFormat("<div style=\"border:2pt solid red\">");
                 if (FileName != null)
-                    res.AppendFormat("<b>Файл '{0}'</b>: ", Path.GetFileName(FileName));
+                {
+                    res.Append("<b>Файл '");
+                    Dratalix.Util.MiscHelper.CorrectHtmlValue(res, Path.GetFileName(FileName), false, false);
+                    res.Append("'</b>: ");
+                }
                 Dratalix.Util.MiscHelper.CorrectHtmlValue(res, ErrMessage, false, false);
                 res.Append("</div>");
             }
