@@ -491,7 +491,7 @@ namespace Dratalix.Ner.Doc.Internal
                     if ((line.Kind & LineKind.StartOfDoc) != LineKind.Undefined && !line.IsApp)
                     {
                         bool br = true;
-                        if (line.IsDocpart)
+                        if (line.IsDocpart && docPartHeadLines.Count == 0)
                         {
                             docPartHeadLines.Add(line);
                             for (int k = i + 1; k < lines.Count; k++)
