@@ -776,11 +776,11 @@ namespace Dratalix.Ner.Law.Internal
                         if (vrb2 != null && vrb2.Noun != null && ((vrb2.Noun.Preposition == null || vrb2.Noun.Preposition.Normal == "ПО")) && LawHelper.FindVerbForNoun(vrb2.Noun, res.Verb, Dratalix.Morph.MorphAspect.Undefined) != null) 
                         {
                             res.VerbModal = LawModalKind.Must;
-                            vrb2.VerbAgent = Dratalix.Semantic.Utils.ControlModelQuestion.FindBySpel("на что");
-                            vrb2.VerbAgentConv = Dratalix.Semantic.Utils.ControlModelQuestion.BaseNominative;
+                            res.VerbAgent = Dratalix.Semantic.Utils.ControlModelQuestion.FindBySpel("на что");
+                            res.VerbAgentConv = Dratalix.Semantic.Utils.ControlModelQuestion.BaseNominative;
                             res.VerbNoun = vrb2.Noun;
                             res.EndToken = vrb2.EndToken;
-                            vrb2.VerbAgentBeforeVerb = true;
+                            res.VerbAgentBeforeVerb = true;
                             return res;
                         }
                         res.NeedRealVerb = true;
