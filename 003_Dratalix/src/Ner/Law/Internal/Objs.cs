@@ -512,7 +512,7 @@ namespace Dratalix.Ner.Law.Internal
                         {
                             npt = (toks[k] as NounPhraseMultivarToken).Source;
                             plural = (npt.Morph.Number & MorphNumber.Plural) == MorphNumber.Plural;
-                            if (plural && npt.Morph.Number != MorphNumber.Plural && Ques.Case != null)
+                            if (plural && npt.Morph.Number != MorphNumber.Plural && Ques != null && Ques.Case != null)
                             {
                                 foreach (MorphBaseInfo wf in npt.Morph.Items)
                                 {
