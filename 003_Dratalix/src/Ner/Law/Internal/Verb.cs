@@ -61,7 +61,7 @@ namespace Dratalix.Ner.Law.Internal {
         }
         /// <summary>
         /// An explicitly set end wins. Otherwise the last chained verb with an end is used, then
-        /// the last act, and the root's end when nothing else supplied one.
+        /// the last act, and the root's end when nothing else supplied one or the root ends later.
         /// </summary>
         public override Dratalix.Ner.Token EndToken
         {
@@ -82,7 +82,7 @@ namespace Dratalix.Ner.Law.Internal {
                     res = Acts[Acts.Count - 1].EndToken;
                 if (this.Root != null) 
                 {
-                    if (res == null || (res.EndChar) > res.EndChar) 
+                    if (res == null || (this.Root.EndChar) > res.EndChar) 
                         res = this.Root.EndToken;
                 }
                 return res;
@@ -633,7 +633,6 @@ namespace Dratalix.Ner.Law.Internal {
                                 {
                                     if (!LawHelper.CheckIdiomLink(cur.Root.Verb, its[j].Noun)) 
                                     {
-                                        ii = j;
                                         break;
                                     }
                                 }
