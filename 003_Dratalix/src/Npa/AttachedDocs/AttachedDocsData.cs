@@ -142,6 +142,12 @@ namespace Dratalix.Npa.AttachedDocs
 				return str;
 		}
 		
+		static string _initial(string own, string ext)
+		{
+			string s = string.IsNullOrEmpty(own) ? ext : own;
+			return string.IsNullOrEmpty(s) ? "" : s.Substring(0, 1);
+		}
+		
 		/// <summary>
 		/// Генерация листа согласования. 
 		/// </summary>
@@ -177,9 +183,9 @@ namespace Dratalix.Npa.AttachedDocs
 			foreach (AttachedDocsPerson p in Persons)
 			{
 				AttachedDocument doc = new AttachedDocument();
-				// Unlike the substitutions, this uses p.Firstname and p.Middlename directly, with
-				// no "?" fallback, so both must be non-empty. Example: "Лист_согл_ИвановПС".
-				doc.FileName = string.Format("Лист_согл_{0}{1}{2}", p.Lastname, p.Firstname[0], p.Middlename[0]);
+				// Unlike the substitutions, this prefers p.Firstname and p.Middlename, with no "?"
+				// fallback; a missing initial is left out. Example: "Лист_согл_ИвановПС".
+				doc.FileName = string.Format("Лист_согл_{0}{1}{2}", p.Lastname, _initial(p.Firstname, p.ExternPerson != null ? p.ExternPerson.Firstname : null), _initial(p.Middlename, p.ExternPerson != null ? p.ExternPerson.Middlename : null));
 				Dictionary<string, string> substs = new Dictionary<string, string>();
 				// The dictionary is rebuilt for every person so that no values carry over from one
 				// document to the next.
@@ -206,9 +212,9 @@ namespace Dratalix.Npa.AttachedDocs
 			foreach (AttachedDocsPerson p in Persons)
 			{
 				AttachedDocument doc = new AttachedDocument();
-				// Same naming rule as the personal sheets: Firstname and Middlename must be
-				// non-empty.
-				doc.FileName = string.Format("Письмо_{0}{1}{2}", p.Lastname, p.Firstname[0], p.Middlename[0]);
+				// Same naming rule as the personal sheets: a missing initial is left
+				// out.
+				doc.FileName = string.Format("Письмо_{0}{1}{2}", p.Lastname, _initial(p.Firstname, p.ExternPerson != null ? p.ExternPerson.Firstname : null), _initial(p.Middlename, p.ExternPerson != null ? p.ExternPerson.Middlename : null));
 				Dictionary<string, string> substs = new Dictionary<string, string>();
 				_createSubsts(substs);
 				// Person tags go into the same dictionary as the common tags. Dictionary.Add
