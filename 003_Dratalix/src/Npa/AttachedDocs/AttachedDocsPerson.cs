@@ -82,11 +82,11 @@ namespace Dratalix.Npa.AttachedDocs
 			// Differing first or middle names still match when they begin with the same letter and
 			// at least one of them is a single letter, i.e. an initial.
 			if (Firstname == p.Firstname) { }
-			else if (Firstname == null && p.Firstname == null) { }
+			else if (Firstname == null || p.Firstname == null) { }
 			else if (Firstname[0] != p.Firstname[0]) return false;
 			else if (Firstname.Length > 1 && p.Firstname.Length > 1) return false;
 			if (Middlename == p.Middlename) { }
-			else if (Middlename == null && p.Middlename == null) { }
+			else if (Middlename == null || p.Middlename == null) { }
 			else if (Middlename[0] != p.Middlename[0]) return false;
 			else if (Middlename.Length > 1 && p.Middlename.Length > 1) return false;
 			// Different last names with the same first letter match only if mergeLastnames returns
