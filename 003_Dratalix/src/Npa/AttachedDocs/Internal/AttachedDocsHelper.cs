@@ -219,12 +219,12 @@ namespace Dratalix.Npa.AttachedDocs.Internal
 						break;
 				}
 				// A department is set only when the walk moved past tte. "РФ" is appended
-				// directly, with no separator, unless it ends in a geographic entity.
+				// after a space, unless it ends in a geographic entity.
 				if (te2 != tte)
 				{
 					pers.Department = MiscHelper.GetTextValue(te2, tte, GetTextAttr.KeepRegister | GetTextAttr.KeepQuotes);
 					if (!(tte.GetReferent() is GeoReferent))
-						pers.Department += "РФ";
+						pers.Department += " РФ";
 				}
 				if (pers.ExternPerson == null)
 				{
