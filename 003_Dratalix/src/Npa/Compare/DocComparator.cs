@@ -195,6 +195,23 @@ namespace Dratalix.Npa.Compare
                 if (j1 == 0 || it0 == null)
                     break;
             }
+            if (i1 >= txt1.Length || i2 >= txt2.Length)
+            {
+                int r1 = i1;
+                while (r1 < txt1.Length && (char.IsWhiteSpace(txt1[r1]) || txt1[r1] == (char)7)) r1++;
+                int r2 = i2;
+                while (r2 < txt2.Length && (char.IsWhiteSpace(txt2[r2]) || txt2[r2] == (char)7)) r2++;
+                if (r1 < txt1.Length || r2 < txt2.Length)
+                {
+                    DifItems.Add(new DocCompItem()
+                    {
+                        BeginChar1 = i1,
+                        EndChar1 = txt1.Length - 1,
+                        BeginChar2 = i2,
+                        EndChar2 = txt2.Length - 1
+                    });
+                }
+            }
             // Empty ranges give empty strings.
             foreach (DocCompItem it in DifItems)
             {
@@ -285,7 +302,11 @@ namespace Dratalix.Npa.Compare
         {
             res.Append("<table width=\"100%\"><colgroup><col width=\"50%\"/><col width=\"50%\"/></colgroup>");
             // Pages are shown when both come from the same source file and page numbers are known.
-            res.AppendFormat("\r\n<tr><th>{0}</th><th>{1}</th></tr>", (Doc1.UDoc.SourceFilePages != null && Doc1.UDoc.SourceFileName == Doc2.UDoc.SourceFileName ? string.Format("стр. {0}", Doc1.UDoc.SourceFilePages) : Doc1.UDoc.ToString()), (Doc2.UDoc.SourceFilePages != null && Doc1.UDoc.SourceFileName == Doc2.UDoc.SourceFileName ? string.Format("стр. {0}", Doc2.UDoc.SourceFilePages) : Doc2.UDoc.ToString()));
+            res.Append("\r\n<tr><th>");
+            MiscHelper.CorrectHtmlValue(res, (Doc1.UDoc.SourceFilePages != null && Doc1.UDoc.SourceFileName == Doc2.UDoc.SourceFileName ? string.Format("стр. {0}", Doc1.UDoc.SourceFilePages) : Doc1.UDoc.ToString()));
+            res.Append("</th><th>");
+            MiscHelper.CorrectHtmlValue(res, (Doc2.UDoc.SourceFilePages != null && Doc1.UDoc.SourceFileName == Doc2.UDoc.SourceFileName ? string.Format("стр. {0}", Doc2.UDoc.SourceFilePages) : Doc2.UDoc.ToString()));
+            res.Append("</th></tr>");
             UnitextDocument ud1 = Doc1.UDoc;
             UnitextDocument ud2 = null;
             if (Doc1.UDoc.Content != null)
@@ -414,7 +435,7 @@ namespace Dratalix.Npa.Compare
             HtmlGenPar gen2 = new HtmlGenPar(brs2);
             StringBuilder tmp1 = new StringBuilder();
             StringBuilder tmp2 = new StringBuilder();
-            if (ud1 != null)
+            if (ud1 != null && ud1.Content != null)
                 ud1.Content.GetHtml(tmp1, gen1);
             if (ud2 != null)
                 ud2.Content.GetHtml(tmp2, gen2);
