@@ -52,7 +52,7 @@ namespace Dratalix.Npa.Constructor
         {
             if (BeginChar < other.BeginChar)
                 return -1;
-            else if (BeginChar > other.EndChar)
+            else if (BeginChar > other.BeginChar)
                 return 1;
             if (EndChar < other.EndChar)
                 return -1;
@@ -700,7 +700,7 @@ namespace Dratalix.Npa.Constructor
                         continue;
                 }
                 ChangeNewEditionWords ch = new ChangeNewEditionWords(ConstrData);
-                ch.Target = Target.FindByPos(t.BeginChar);
+                ch.Target = Target.FindByPos(t.BeginChar + delta);
                 // Matches that resolve to no part, or to this replacement's own target, produce no
                 // sub-change.
                 if (ch.Target == null || ch.Target == this.Target)
