@@ -295,10 +295,8 @@ namespace Dratalix.Npa.Constructor
                 if (!sel.IsWhole) return "Заменять можно только в фрагменте целиком";
                 return null;
             }
-            // No conflict scan for a new wording of a whole fragment, because CreateChange drops
-            // every change on that part before adding it.
-            if (typ == ChangeTyp.NewEditionFragment)
-                return null;
+            // A new wording of a whole fragment skips changes on that same part, because
+            // CreateChange drops every change on that part before adding it.
             StringBuilder tmp = new StringBuilder();
 
             // Only the first conflicting change is reported. The message is cut to 300 characters
@@ -313,6 +311,7 @@ namespace Dratalix.Npa.Constructor
                     // the selected part is removed or given a new wording. Word ranges in the same
                     // part overlap.
                     if (ch.Target == sel.Part && ch.Typ == ChangeTyp.AppendFragments) continue;
+                    if (typ == ChangeTyp.NewEditionFragment && ch.Target == sel.Part) continue;
                     if ((sel.IsWhole && ((ch.Target == sel.Part) || _isParent(sel.Part, ch.Target)))
                         || (_isParent(ch.Target, sel.Part) && (ch.Typ == ChangeTyp.RemoveFragment || ch.Typ == ChangeTyp.NewEditionFragment))
                         || (ch.Target == sel.Part && !sel.IsWhole && _intersects(sel, ch)))
@@ -574,17 +573,20 @@ namespace Dratalix.Npa.Constructor
                                 if ((--kk) < 0) 
                                     break;
                         }
-                        // If the span kk1+1..pos1 holds two characters or fewer, the method
-                        // returns null. The change has already been added to the list by then.
-                        if (kk1 >= pos1 - 2) return null;
-                        tmp = PlainText.Substring(kk1 + 1, pos1 - kk1);
+                        // If the span kk1+1..pos1 holds two characters or fewer, no AfterText
+                        // is built.
+                        if (kk1 >= pos1 - 2) tmp = null;
+                        else tmp = PlainText.Substring(kk1 + 1, pos1 - kk1);
                     }
                     else
                         tmp = PlainText.Substring(pos0, pos1 + 1 - pos0);
 
                     StringBuilder ret = new StringBuilder();
-                    Internal.GenHelper.OutWords(ret, tmp, Morph.MorphCase.Genitive);
-                    ch.AfterText = ret.ToString();
+                    if (tmp != null)
+                    {
+                        Internal.GenHelper.OutWords(ret, tmp, Morph.MorphCase.Genitive);
+                        ch.AfterText = ret.ToString();
+                    }
                 }
                 if (ch.UnitextId != null && !m_IgnoreWordsChangesUnitext)
                 {
