@@ -408,8 +408,8 @@ namespace Dratalix.Npa.Constructor
                     {
                         tmp.Append("Внести изменения в нормативные правовые акты");
                         if (publisher != null)
-                            tmp.AppendFormat(" {0} ", publisher);
-                        tmp.Append("согласно прилагаемому Перечню");
+                            tmp.AppendFormat(" {0}", publisher);
+                        tmp.Append(" согласно прилагаемому Перечню");
                     }
                     if ((lost.Count + losters.Count) == 0)
                         tmp.Append(".");
@@ -433,8 +433,8 @@ namespace Dratalix.Npa.Constructor
                         else
                             tmp.Append(" отдельные предписания нормативных правовых актов");
                         if (publisher != null)
-                            tmp.AppendFormat(" {0} ", publisher);
-                        tmp.Append("согласно прилагаемому Перечню");
+                            tmp.AppendFormat(" {0}", publisher);
+                        tmp.Append(" согласно прилагаемому Перечню");
                         if (cols.Count > 0)
                             tmp.Append(" (Приложение №2)");
                         tmp.Append(".");
