@@ -218,7 +218,7 @@ namespace Dratalix.Npa.Constructor.Internal
                 return null;
             if (str[pos + 1] == 'i' && str[pos + 2] == 'f')
                 return null;
-            if ((str[pos + 1] == 'e' && str[pos + 2] == 'n') || str[pos + 3] == 'd')
+            if (str[pos + 1] == 'e' && str[pos + 2] == 'n' && str[pos + 3] == 'd')
                 return null;
             if (char.IsDigit(str[pos + 1]))
                 return null;
@@ -420,7 +420,7 @@ namespace Dratalix.Npa.Constructor.Internal
             }
             int pos = 0;
             Unitext.Internal.Html.EmlPart part = Unitext.Internal.Html.EmlPart.TryParse(mhtBody, ref pos);
-            string tmp = GenerateHtml(part.StringData, substs, dontCorrCharset: true);
+            string tmp = GenerateHtml(part.StringData, substs, tableRowSubsts, dontCorrCharset: true);
             tmp = Dratalix.Unitext.Internal.Html.MhtHelper._encodeString(tmp);
 
             // Keeps the part headers ahead of the rewritten content.
