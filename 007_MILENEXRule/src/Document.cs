@@ -65,7 +65,9 @@ namespace MILENEX.Rule
                 res.AppendFormat("<div style=\"border:2pt solid red\">", new object[0]);
                 if (FileName != null)
                 {
-                    res.AppendFormat("<b>Файл '{0}'", Path.GetFileName(FileName));
+                    res.Append("<b>Файл '");
+                    MiscHelper.CorrectHtmlValue(res, Path.GetFileName(FileName), false, false);
+                    res.Append("'");
                     if (UniText != null && UniText.SourceFilePages != null)
                         res.AppendFormat(" (стр.{0})", UniText.SourceFilePages);
                     res.Append("</b>: ");

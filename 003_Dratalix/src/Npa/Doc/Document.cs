@@ -429,9 +429,15 @@ namespace Dratalix.Npa.Doc
                         names.Add(li);
                     object rf = prop.GetSlotValue(Dratalix.Ner.Person.PersonPropertyReferent.ATTR_REF);
                     if (rf is Dratalix.Ner.Org.OrganizationReferent)
+                    {
                         org = rf as Dratalix.Ner.Org.OrganizationReferent;
+                        break;
+                    }
                     else if (rf is Dratalix.Ner.Geo.GeoReferent)
+                    {
                         geo = rf as Dratalix.Ner.Geo.GeoReferent;
+                        break;
+                    }
                     else if (prop.ParentReferent is Dratalix.Ner.Person.PersonPropertyReferent)
                     {
                         if (lr != null && lr.Contains(prop.ParentReferent))
