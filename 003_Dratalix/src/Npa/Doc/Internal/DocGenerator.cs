@@ -332,6 +332,8 @@ namespace Dratalix.Npa.Doc.Internal
                     {
                         if (!work.IsAlive) 
                         {
+                            if (tt.Err != null) 
+                                throw tt.Err;
                             ar = tt.Res;
                             break;
                         }
@@ -815,12 +817,20 @@ namespace Dratalix.Npa.Doc.Internal
             public Dratalix.Ner.Processor Proc;
             public string Text;
             public Dratalix.Ner.AnalysisResult Res;
+            public Exception Err;
         }
         
         static void _runProc(object par)
         {
             ProcWork tt = par as ProcWork;
-            tt.Res = tt.Proc.Process(new Dratalix.Ner.SourceOfAnalysis(tt.Text) { ClearDust = false }, null, null);
+            try
+            {
+                tt.Res = tt.Proc.Process(new Dratalix.Ner.SourceOfAnalysis(tt.Text) { ClearDust = false }, null, null);
+            }
+            catch(Exception ex)
+            {
+                tt.Err = ex;
+            }
         }
         
         /// <summary>
