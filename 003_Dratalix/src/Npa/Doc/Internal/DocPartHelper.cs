@@ -184,7 +184,7 @@ namespace Dratalix.Npa.Doc.Internal
             for (int i = 0; i < dp.Children.Count - 1; i++)
             {
                 if ((dp.Children[i].Typ == DocPartTyp.Content && dp.Children[i + 1].Typ == DocPartTyp.Content) || 
-                    (dp.Children[i].Typ == DocPartTyp.Preamble && (dp.Children[i + 1].Tag as InstrumentBlockReferent).Kind == InstrumentKind.Directive))
+                    (dp.Children[i].Typ == DocPartTyp.Preamble && dp.Children[i + 1].Tag is InstrumentBlockReferent && (dp.Children[i + 1].Tag as InstrumentBlockReferent).Kind == InstrumentKind.Directive))
                 {
                     dp.Children[i].EndChar = dp.Children[i + 1].EndChar;
                     dp.Children[i].TextPeaces.AddRange(dp.Children[i + 1].TextPeaces);
