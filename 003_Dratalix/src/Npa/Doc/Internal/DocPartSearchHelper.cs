@@ -216,7 +216,7 @@ namespace Dratalix.Npa.Doc.Internal
         }
         /// <summary>
         /// Descends bas one reference level at a time. Copies of tmp are made before removing
-        /// levels in most branches, so the caller's list is kept.
+        /// levels, so the caller's list is kept.
         /// </summary>
         static DocPart _find(DocPart bas, List<DocPartBase> tmp, string localTyp)
         {
@@ -408,8 +408,9 @@ namespace Dratalix.Npa.Doc.Internal
                         return ch0;
                     else
                     {
-                        tmp.RemoveAt(0);
-                        return _find(ch0, tmp, localTyp);
+                        List<DocPartBase> tmp0 = new List<DocPartBase>(tmp);
+                        tmp0.RemoveAt(0);
+                        return _find(ch0, tmp0, localTyp);
                     }
                 }
                 else
