@@ -195,6 +195,7 @@ namespace Dratalix.Npa.Doc
                 if (prevInd < 0 || (list[prevInd] as LawsCollection) == null)
                 {
                     tmp.Append(s);
+                    prevInd = i;
                     continue;
                 }
                 LawsCollection prevP = list[prevInd] as LawsCollection;
