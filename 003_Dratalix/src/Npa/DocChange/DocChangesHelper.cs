@@ -253,7 +253,7 @@ namespace Dratalix.Npa.DocChange
                     return null;
                 DocChange ch = new DocChange(res.TargetDoc) { Typ = DocChangeTyp.Modify };
                 ch.TargetItem = new DocStructItem() { Path = Dratalix.Npa.Doc.Internal.DocPartBaseHelper.CreateDocParts(dpr) };
-                if (ch.TargetItem.Path.Count == 0)
+                if (ch.TargetItem.Path == null || ch.TargetItem.Path.Count == 0)
                     return null;
                 res.Changes.Add(ch);
                 Token tt = tok;
@@ -268,7 +268,7 @@ namespace Dratalix.Npa.DocChange
                         break;
                     ch = new DocChange(res.TargetDoc) { Typ = DocChangeTyp.Modify };
                     ch.TargetItem = new DocStructItem() { Path = Dratalix.Npa.Doc.Internal.DocPartBaseHelper.CreateDocParts(dpr) };
-                    if (ch.TargetItem.Path.Count == 0)
+                    if (ch.TargetItem.Path == null || ch.TargetItem.Path.Count == 0)
                         break;
                     res.Changes.Add(ch);
                     tt = t;
