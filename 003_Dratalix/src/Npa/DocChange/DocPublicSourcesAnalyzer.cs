@@ -725,7 +725,8 @@ namespace Dratalix.Npa.DocChange
                             continue;
                         if (ch.TargetItem == src.TargetItem)
                         {
-                            res.PrevChanges.Add(ch, "Изменения");
+                            if (!res.PrevChanges.ContainsKey(ch))
+                                res.PrevChanges.Add(ch, "Изменения");
                             break;
                         }
                         bool ok = false;
