@@ -25,7 +25,7 @@ namespace Dratalix.Npa.Documentory
         WebClient m_Web;
         string m_Uri;
         /// <summary>
-        /// Set only by a successful probe in Enabled and never cleared.
+        /// Set only by a successful probe in Enabled and cleared when Uri is changed.
         /// </summary>
         string m_UriRest;
         string m_Id;
@@ -100,6 +100,7 @@ namespace Dratalix.Npa.Documentory
                 else m_Uri = value.ToString();
                 // Clears the cached id, so Id falls back to the URI until the id is read again.
                 m_Id = null;
+                m_UriRest = null;
             }
         }
 
@@ -645,7 +646,8 @@ namespace Dratalix.Npa.Documentory
         public void PutCorrectionData(string data)
         {
             _checkUri();
-            m_Web.UploadData(_corrUri(m_UriRest + "Oper=PutCorrectionData"), data == null ? null : Encoding.UTF8.GetBytes(data));
+            byte[] res = m_Web.UploadData(_corrUri(m_UriRest + "Oper=PutCorrectionData"), data == null ? null : Encoding.UTF8.GetBytes(data));
+            _checkResult(res);
         }
 
         /// <summary>
