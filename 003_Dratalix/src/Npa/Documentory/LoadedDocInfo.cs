@@ -99,7 +99,7 @@ namespace Dratalix.Npa.Documentory
         /// <returns>Результат</returns>
         public static List<LoadedDocInfo> Deserialize(byte[] arr)
         {
-            string str = Encoding.UTF8.GetString(arr);
+            string str = arr == null ? null : Encoding.UTF8.GetString(arr);
             // Empty text gives null rather than an empty list.
             if (string.IsNullOrEmpty(str)) return null;
             XmlDocument xml = new XmlDocument();
