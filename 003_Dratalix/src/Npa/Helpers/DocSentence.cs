@@ -35,6 +35,8 @@ namespace Dratalix.Npa.Helpers
             UnitextDocument ud = UnitextService.CreateDocumentFromText(txt);
             byte[] bits = new byte[txt.Length];
             List<DocSentence> res = new List<DocSentence>();
+            if (txt.Length == 0)
+                return res;
             DocPart p = new DocPart()
             {
                 Typ = DocPartTyp.Content,
