@@ -260,7 +260,7 @@ namespace Dratalix.Npa.LawUnits
                 foreach (string v in fo.Split(';'))
                 {
                     FormalItem fi = new FormalItem() { Word = v };
-                    if (v[0] == '[')
+                    if (v.Length > 0 && v[0] == '[')
                     {
                         int i = v.IndexOf(']');
                         if (i > 0)
