@@ -204,7 +204,9 @@ namespace Dratalix.Npa.Similar.Internal
             bool res = false;
             if (Texts != null && Texts.Contains(id))
             {
-                Texts.Remove(id);
+                int ii = Texts.IndexOf(id);
+                Texts.RemoveAt(ii);
+                Coefs.RemoveAt(ii);
                 res = true;
                 if (Texts.Count == 0) Texts = null;
             }
