@@ -82,13 +82,13 @@ public class ConsultantFile : IDisposable
         {
             long pos = m_Stream.Position;
             int cou2 = m_Stream.Read(buf, 0, buf.Length);
-            // Stop once a read returns no more than the marker length, because the overlap left
+            // Stop once a read returns no more than the overlap length, because the overlap left
             // after the step back cannot hold a new marker.
-            if (cou2 <= m_StartOfDoc.Length) 
+            if (cou2 <= m_StartOfDoc.Length + 4) 
                 break;
-            // Step back by the marker length so that a marker split across two reads is found
-            // whole in the next read.
-            m_Stream.Position -= (long)m_StartOfDoc.Length;
+            // Step back by the marker length plus four prefix bytes so that a marker split across
+            // two reads is found whole, with its prefix, in the next read.
+            m_Stream.Position -= (long)m_StartOfDoc.Length + 4;
             if (outPercentToConsole)
             {
                 // Progress is shown only for files of at least 10,000,000 bytes, so the divisor is
@@ -117,7 +117,7 @@ public class ConsultantFile : IDisposable
 					    throw new Exception("Многодокументный файл К+ был модифицирован MS Word и поэтому не может быть корректно загружен.");
                 }
             }
-            for (int i = 0; i < (cou2 - m_StartOfDoc.Length); i++)
+            for (int i = (pos == 0 ? 0 : 4); i < (cou2 - m_StartOfDoc.Length); i++)
             {
                 if (buf[i] == m_StartOfDoc[0] && buf[i + 1] == m_StartOfDoc[1])
                 {
@@ -316,7 +316,7 @@ public class ConsultantFile : IDisposable
 						break;
 				}
                 int i2 = buf.Length;
-                for (int i = buf.Length - 300; i < (buf.Length - m_Line.Length); i++)
+                for (int i = Math.Max(0, buf.Length - 300); i < (buf.Length - m_Line.Length); i++)
                 {
                     if (buf[i] == m_Line[0])
                     {
@@ -352,20 +352,21 @@ public class ConsultantFile : IDisposable
             }
             buf2.Clear();
             buf2.AddRange(m_Head);
-            // The result is the header plus the raw slice, limited to MaxRtfLength bytes of the
-            // slice.
-            if (MaxRtfLength > 0 && buf.Length < MaxRtfLength) 
+            // The result is the header plus the raw slice, limited to maxRtfLen bytes of the
+            // slice, or MaxRtfLength bytes when maxRtfLen is negative.
+            int lim = maxRtfLen > 0 ? maxRtfLen : MaxRtfLength;
+            if (lim > 0 && buf.Length < lim) 
                 buf2.AddRange(buf);
             else
             {
-                for (int i = 0; i < MaxRtfLength; i++)
+                for (int i = 0; i < lim; i++)
                 {
                     buf2.Add(buf[i]);
                 }
             }
             // If the last non-whitespace byte is not '}', a brace is appended to close the group
             // that was cut at the next document's start.
-            if (buf2.Count < MaxRtfLength)
+            if (buf2.Count < lim)
             {
                 for (int i = buf2.Count - 1; i > 0; i--)
                 {
