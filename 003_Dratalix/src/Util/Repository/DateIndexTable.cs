@@ -59,8 +59,8 @@ namespace Dratalix.Util.Repository
             return s_MinDate.Value.AddDays(id - 1);
         }
         /// <summary>
-        /// Static, so every table instance shares one minimum date.
+        /// Per table instance, so each table keeps its own stored minimum date.
         /// </summary>
-        static DateTime? s_MinDate = null;
+        DateTime? s_MinDate = null;
     }
 }
