@@ -52,15 +52,20 @@ namespace MILENEX.Data
         {
             get
             {
-                // Integer division truncates. For example, 30 accepted, 25 percent and a limit of
-                // 5 give 30*25/75 + 5 = 15, so up to 14 rejections still count as OK.
-                int max = (this.RaitingAccept * this.RuleConfigEntityType.RuleConfig.RaitingPercentNegative) / (100 - this.RuleConfigEntityType.RuleConfig.RaitingPercentNegative) + this.RuleConfigEntityType.RuleConfig.RaitingLimit;
-
                 // "Выкл" wins before any counts are compared. Past the threshold, "Вкл" reports
                 // "Много негатива" and every other mode reports "Остановлен".
                 if (this.WorkMode == "Выкл")
                     return "Выкл";
-                else if (this.RaitingNotAccept < max)
+
+                // At 100 percent the threshold is unbounded.
+                if (this.RuleConfigEntityType.RuleConfig.RaitingPercentNegative == 100)
+                    return "OK";
+
+                // Integer division truncates. For example, 30 accepted, 25 percent and a limit of
+                // 5 give 30*25/75 + 5 = 15, so up to 14 rejections still count as OK.
+                int max = (this.RaitingAccept * this.RuleConfigEntityType.RuleConfig.RaitingPercentNegative) / (100 - this.RuleConfigEntityType.RuleConfig.RaitingPercentNegative) + this.RuleConfigEntityType.RuleConfig.RaitingLimit;
+
+                if (this.RaitingNotAccept < max)
                     return "OK";
                 else if (this.WorkMode == "Вкл")
                     return "Много негатива";
