@@ -189,7 +189,9 @@ namespace MILENEX.Data
                 // "RaitingNotAccept < max" is false, so a non-"Выкл" mode always falls through to
                 // "Много негатива" or "Остановлен". For example, 40 accepted, 20 percent and a
                 // limit of 3 give 40*20/80 + 3 = 13: 12 rejections is OK, 13 is not.
-                var max = (this.RaitingAccept * this.Object.Source.RaitingPercentNegative) / (100 - this.Object.Source.RaitingPercentNegative) + this.Object.Source.RaitingLimit;
+                var max = this.Object.Source.RaitingPercentNegative == 100
+                    ? (this.Object.Source.RaitingLimit.HasValue ? int.MaxValue : (int?)null)
+                    : (this.RaitingAccept * this.Object.Source.RaitingPercentNegative) / (100 - this.Object.Source.RaitingPercentNegative) + this.Object.Source.RaitingLimit;
 
                 // Same order as the entity-type rating. An off mode is reported first, then the
                 // threshold is checked, then the mode decides which over-threshold status to show.
