@@ -328,14 +328,15 @@ namespace MILENEX.Rule.Autotests
                 throw new Exception("Rule not defined");
             if (fileName == null) 
                 fileName = this.FileName;
-            this.FileName = fileName;
-            // A test whose sofa is not in memory loads it from the existing file first.
-            // FileMode.Create below truncates that file, so skipping this step would lose the
+            string ownFile = this.FileName;
+            // A test whose sofa is not in memory loads it from its own file first.
+            // FileMode.Create below may truncate that file, so skipping this step would lose the
             // documents.
             if (!this.m_SofaLoaded) {
-                if (File.Exists(fileName)) 
-                    this.LoadDataFull(fileName);
+                if (ownFile != null && File.Exists(ownFile)) 
+                    this.LoadDataFull(ownFile);
             }
+            this.FileName = fileName;
             using (var fs = new FileStream(fileName, FileMode.Create, FileAccess.Write)) {
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Encoding = Encoding.UTF8;
