@@ -315,7 +315,7 @@ namespace MILENEX.Rule
             Entities = doc.Entities;
             // Restores the saved Id on the new UniText so the document keeps its identity after
             // the rebuild.
-            if (Id != null)
+            if (Id != null && UniText != null)
                 UniText.Id = Id;
         }
     }
