@@ -102,6 +102,7 @@ namespace MILENEX.Rule
 			while(str.Contains("  "))
 				str = str.Replace("  ", " ");
 			List<string> res = new List<string>();
+			string srcStr = str;
 			Dratalix.Ner.AnalysisResult ar = m_Proc0.Process(new Dratalix.Ner.SourceOfAnalysis(str));
 			if(ar == null) {
 				res.Add(str);
@@ -125,7 +126,7 @@ namespace MILENEX.Rule
 				string opsNrmStr = npt.GetNormalCaseText(null, Dratalix.Morph.MorphNumber.Singular);
 				if(opsNrmStr != null) {
 					string[] arr = opsNrmStr.Split(' ');
-					StringBuilder tmp = new StringBuilder();
+					StringBuilder tmp = new StringBuilder(sks ? str.Substring(0, t.BeginChar) : "");
 					Token tn = t;
 					// Rebuilds the noun phrase from its normalized singular words while keeping
 					// each source word's letter case; hyphenated words take two extra tokens.
@@ -172,7 +173,7 @@ namespace MILENEX.Rule
 					lem = lem.ToLower();
 				else if(ar.FirstToken.Chars.IsCapitalUpper)
 					lem = MiscHelper.ConvertFirstCharUpperAndOtherLower(lem);
-				if(ar.FirstToken.Next != null) opFull = string.Format("{0} {1}", lem, str.Substring(ar.FirstToken.Next.BeginChar));
+				if(ar.FirstToken.Next != null) opFull = string.Format("{0} {1}", lem, srcStr.Substring(ar.FirstToken.Next.BeginChar));
 				else opFull = lem;
 				if(!res.Contains(opFull)) res.Add(opFull);
 			}
