@@ -361,7 +361,7 @@ namespace MILENEX.Rule
             cont.Id = anno.Id;
             // Unlike EndProcess, this refreshes parents right away, because only a single note is
             // added.
-            if (doc.UniText.Implantate(cont, doc.PlainText))
+            if (doc.UniText != null && doc.UniText.Implantate(cont, doc.PlainText))
             {
                 doc.UniText.RefreshParents();
                 anno.Embedded = true;
@@ -381,7 +381,7 @@ namespace MILENEX.Rule
             // by the note's Id.
             if (!Annotations.Contains(anno)) return false;
             Annotations.Remove(anno);
-            if (anno.Doc is Document) (anno.Doc as Document).UniText.RemoveItemById(anno.Id);
+            if (anno.Doc is Document && (anno.Doc as Document).UniText != null) (anno.Doc as Document).UniText.RemoveItemById(anno.Id);
             return true;
         }
 
@@ -568,7 +568,8 @@ namespace MILENEX.Rule
 		        {
 			        if (!object.ReferenceEquals(doc, Documents[0])) res.Append("\r\n\r\n<hr/>");
 			        res.AppendFormat("<a name=\"{0}\"> </a>", doc.Id);
-			        res.AppendFormat("<h1>Файл {0}: {1}", (doc as Document).UniText == null ? "?" : (doc as Document).UniText.SourceFormat.ToString().ToLower(), Path.GetFileName(doc.FileName ?? "?"));
+			        res.AppendFormat("<h1>Файл {0}: ", (doc as Document).UniText == null ? "?" : (doc as Document).UniText.SourceFormat.ToString().ToLower());
+			        MiscHelper.CorrectHtmlValue(res, Path.GetFileName(doc.FileName ?? "?"), false, false);
 			        if ((doc as Document).UniText != null && (doc as Document).UniText.SourceFilePages != null)
 				        res.AppendFormat(" (стр.{0})", (doc as Document).UniText.SourceFilePages);
 			        res.Append("</h1>\r\n");
