@@ -111,8 +111,8 @@ namespace Evretix
                             Console.WriteLine("Привязываю документ в сущность");
                             entities_temp[anno.Entity].DocumentID = proxy.DocumentID;
                             // An entity is attached to a document's attribute list only once. Its
-                            // first area is recorded here, and areas from repeated annotations are
-                            // added in the else branch below.
+                            // first area is recorded here, and areas from later annotations in the
+                            // same document are added in the else branch that follows.
                             if (!docs_temp[anno.Doc].Attributes.Contains(entities_temp[anno.Entity]))
                             {
                                 var s = entities_temp[anno.Entity];
@@ -131,6 +131,14 @@ namespace Evretix
                                 {
                                 }
                                 docs_temp[anno.Doc].Attributes.Add(s);
+                            }
+                            else
+                            {
+                                entities_temp[anno.Entity].Areas.Add(new EntityArea()
+                                {
+                                    From = anno.BeginChar,
+                                    To = anno.EndChar
+                                });
                             }
 
 
