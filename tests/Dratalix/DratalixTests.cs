@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Dratalix.Goods;
 using Dratalix.Npa.Compare;
 using Dratalix.Npa.Constructor.Internal;
 using Dratalix.Npa.Doc;
 using Dratalix.Npa.LawUnits;
 using Dratalix.Npa.Similar.Internal;
+using Dratalix.Util;
 using Dratalix.Util.Repository;
 using Xunit;
 
@@ -104,6 +106,21 @@ namespace MILENEX.Tests.Dratalix
         }
 
         /// <summary>
+        /// A multi-document file whose second document starts right after a newline, just past
+        /// the first 100,000-byte read, gives both documents.
+        /// </summary>
+        [Fact]
+        public void ConsultantFileFindsDocumentAtReadBoundary()
+        {
+            string text = "{\\rtf1\\ansi\\titlepg\nНазвание документа\\par\nПервый\\par\n";
+            text += new string(' ', 100000 - "Название документа".Length - 1 - text.Length) + "\nНазвание документа\\par\nВторой\\par\n}";
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            ConsultantFile cf = new ConsultantFile();
+            Assert.True(cf.Open(new MemoryStream(Encoding.GetEncoding(1251).GetBytes(text))));
+            Assert.Equal(2, cf.DocumentsCount);
+        }
+
+        /// <summary>
         /// SerializeToBin and DeseralizeBin give back the text, the structure with its anchors
         /// linked again to the Unitext items, the Unitext tree and the creation result.
         /// </summary>
@@ -156,6 +173,20 @@ namespace MILENEX.Tests.Dratalix
         }
 
         /// <summary>
+        /// GenerateMht repeats a numbered table row once per row of data.
+        /// </summary>
+        [Fact]
+        public void GenerateMhtFillsTableRows()
+        {
+            string templ = "MIME-Version: 1.0\r\nContent-Type: multipart/related; boundary=\"----=_NextPart_01\"\r\n\r\n" +
+                "------=_NextPart_01\r\nContent-Transfer-Encoding: 8bit\r\nContent-Type: text/html; charset=\"utf-8\"\r\n\r\n" +
+                "<html><body><table><tr><td>[НОМЕР]</td><td>[ТОВАР]</td></tr></table></body></html>\r\n\r\n------=_NextPart_01--\r\n";
+            byte[] res = TemplatesHelper.GenerateMht(Encoding.UTF8.GetBytes(templ), new Dictionary<string, string>(),
+                new List<Dictionary<string, string>>() { new Dictionary<string, string>() { { "ТОВАР", "Стол" } }, new Dictionary<string, string>() { { "ТОВАР", "Стул" } } });
+            Assert.Equal(templ.Replace("<tr><td>[НОМЕР]</td><td>[ТОВАР]</td></tr>", "<tr><td>1</td><td>Стол</td></tr>\r\n<tr><td>2</td><td>Стул</td></tr>"), Encoding.UTF8.GetString(res));
+        }
+
+        /// <summary>
         /// The HTML of a comparison marks the changed run on both sides, with the other version's
         /// text beside it.
         /// </summary>
@@ -172,6 +203,34 @@ namespace MILENEX.Tests.Dratalix
             Assert.Contains("<span id=\"diff1_1\" style=\"background:yellow;\">", html.ToString());
             Assert.Contains("<span id=\"diff2_1\" style=\"background:yellow;\">", html.ToString());
             Assert.Contains("<span style=\"background:cyan;\">☞три", html.ToString());
+        }
+
+        /// <summary>
+        /// The HTML of a goods set shows each file's name as text, in its heading and in its error
+        /// box.
+        /// </summary>
+        [Fact]
+        public void GoodsHtmlShowsFileNamesAsText()
+        {
+            GoodDocsSet set = GoodDocsSet.Create(new Dictionary<string, byte[]>() {
+                { "Рога & копыта.txt", Encoding.UTF8.GetBytes(Text) }, { "счёт & акт.bin", new byte[] { 0, 1, 2 } } });
+            StringBuilder html = new StringBuilder();
+            set.GenerateHtml(html);
+            Assert.Contains(": Рога &amp; копыта.txt</h1>", html.ToString());
+            Assert.Contains("<b>Файл 'счёт &amp; акт.bin'</b>", html.ToString());
+        }
+
+        /// <summary>
+        /// Text added at the end of the second version is a difference too.
+        /// </summary>
+        [Fact]
+        public void ComparatorFindsTextAddedAtEnd()
+        {
+            DocumentEx doc1 = CreateFromText().Doc;
+            DocCreateResult res2 = new DocCreateResult();
+            Assert.True(res2.CreateFromText(Text + "\n4. Акт хранится в деле."), res2.ErrDescription);
+            DocComparator cmp = new DocComparator(doc1, res2.Doc);
+            Assert.Contains(cmp.DifItems, d => d.Text1 == "" && d.Text2.Trim() == "4. Акт хранится в деле.");
         }
 
         class Repository : IRepository
@@ -206,6 +265,50 @@ namespace MILENEX.Tests.Dratalix
                 Assert.Null(ids.GetExtIdByIntId(2));
                 Assert.Equal(4, ids.GetIntIdByExtId("док-2", true));
                 ids._Close();
+            }
+            finally
+            {
+                Directory.Delete(rep.BaseDir, true);
+            }
+        }
+
+        /// <summary>
+        /// After an id is deleted from an entry, the ids left and the one added later keep their
+        /// own coefficients.
+        /// </summary>
+        [Fact]
+        public void SimDictKeepsCoefficientsAfterDelete()
+        {
+            SimDict dict = new SimDict();
+            dict.AddItem("закон", 1, 0.5f);
+            dict.AddItem("закон", 2, 0.25f);
+            dict.Del(1);
+            dict.AddItem("закон", 3, 0.75f);
+            SimDictNode node = dict.Find("закон");
+            Assert.Equal(new[] { 2, 3 }, node.Texts);
+            Assert.Equal(new[] { 0.25f, 0.75f }, node.Coefs);
+        }
+
+        class DateTable : DateIndexTable
+        {
+            public DateTable(IRepository rep, string name) : base(rep, name) { }
+            public int Key(DateTime dt) { return CalcKey(dt, false); }
+        }
+
+        /// <summary>
+        /// Two date tables each key from their own first date.
+        /// </summary>
+        [Fact]
+        public void DateTablesKeyFromOwnMinimumDate()
+        {
+            Repository rep = new Repository() { BaseDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) };
+            Directory.CreateDirectory(rep.BaseDir);
+            try
+            {
+                Assert.Equal(1, new DateTable(rep, "a").Key(new DateTime(2020, 1, 10)));
+                DateTable b = new DateTable(rep, "b");
+                Assert.Equal(1, b.Key(new DateTime(2021, 5, 1)));
+                Assert.Equal(new DateTime(2021, 5, 1), b.GetDateById(1));
             }
             finally
             {

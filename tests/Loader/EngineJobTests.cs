@@ -61,6 +61,8 @@ namespace MILENEX.Tests.Loader
 
             Ok("LoadSDK", first.ID.ToString());
             Ok("LoadSDK", second.ID.ToString());
+            // A reload of the kept record finds only its own version and keeps it.
+            Ok("LoadSDK", first.ID.ToString());
 
             using (var db = TestSettings.Open())
             {
@@ -135,6 +137,27 @@ namespace MILENEX.Tests.Loader
             }
         }
 
+        [Fact]
+        public void ExecuteSofaStoresManualAnnotationsOfNoKnownProblemOrSource()
+        {
+            var doc = new Document { Id = "doc" + Guid.NewGuid() };
+            var sofa = new SourceOfAnalysis();
+            sofa.Documents.Add(doc);
+            var noProblem = Rated(new Annotation(null, doc) { Typ = AnnotationType.Manual, Text = "склад" }, "1");
+            var noSource = Rated(new Annotation(null, doc) { Typ = AnnotationType.Manual, Text = "офис" }, "1");
+            noSource.Properties["sourceid"] = Guid.NewGuid().ToString();
+            sofa.Annotations.Add(noProblem);
+            sofa.Annotations.Add(noSource);
+            var name = Guid.NewGuid() + ".sofa";
+            System.IO.File.WriteAllBytes(Path.Combine(FilePath, name), sofa.SerializeBin());
+
+            Ok("ExecuteSofa", name);
+
+            var ids = sofa.Annotations.Select(c => Guid.Parse(c.Id.Replace("anno", ""))).ToList();
+            using (var db = TestSettings.Open())
+                Assert.Equal(2, db.GetTable<MILENEX.Data.Annotation>().Count(c => ids.Contains(c.ID)));
+        }
+
         /// <summary>
         /// A source of string items (limit 3, 20 percent negative) and an analysis file in which an
         /// expert accepts a manual annotation of each text as an item of that source.
@@ -185,6 +208,19 @@ namespace MILENEX.Tests.Loader
 
             using (var db = TestSettings.Open())
                 Assert.Equal(2, db.GetTable<Source>().Single(c => c.ID == source.ID).RaitingOk);
+        }
+
+        [Fact]
+        public void ExecuteSofaTalliesTheItemsOfASourceAtOneHundredPercentNegative()
+        {
+            var (source, name) = SofaOfAcceptedItems("склад");
+            using (var db = TestSettings.Open())
+                db.GetTable<Source>().Where(c => c.ID == source.ID).Set(c => c.RaitingPercentNegative, 100).Update();
+
+            Ok("ExecuteSofa", name);
+
+            using (var db = TestSettings.Open())
+                Assert.Equal(1, db.GetTable<Source>().Single(c => c.ID == source.ID).RaitingOk);
         }
 
         /// <summary>

@@ -84,6 +84,21 @@ namespace MILENEX.Tests.Loader
             Assert.Null(UserConfig(config).InfoMessage);
         }
 
+        [Fact]
+        public void LoadConfigurationWithoutARowOfTheListStillFinishes()
+        {
+            var rule = SampleRule(1);
+            var config = CreateConfig(rule, Xml1);
+            var words = PropertyID(rule, "Words");
+            using (var db = TestSettings.Open())
+                db.GetTable<ObjectValue>().Where(c => c.ObjectID == config.ObjectID && c.PropertyID == words).Delete();
+
+            Ok("LoadConfiguration", config.ID.ToString());
+
+            Assert.Equal("\"аренда\"", Value(config.ObjectID.Value, PropertyID(rule, "Word")));
+            Assert.Equal("finish", UserConfig(config).Status);
+        }
+
         [Theory]
         [InlineData("<rule class=\"Other.Rule\"><word>x</word></rule>", "Загружаемая конфигурация не соответствует правилу")]
         [InlineData("<rule><word>x</word></rule>", "Не найден атрибут class узла rule")]
