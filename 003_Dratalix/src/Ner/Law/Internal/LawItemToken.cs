@@ -1159,10 +1159,10 @@ namespace Dratalix.Ner.Law.Internal
                         // Undefined are always skipped, through the check that follows.
                         if (n.Morph.Number != Dratalix.Morph.MorphNumber.Undefined) 
                         {
-                            if ((i0.Noun.Anafor.Morph.Number & n.Morph.Number) == (Dratalix.Morph.MorphNumber)0) 
+                            if ((i0.Noun.Anafor.Morph.Number & n.Morph.Number) == Dratalix.Morph.MorphNumber.Undefined) 
                                 continue;
                             number = true;
-                            if (n.Morph.Number != Dratalix.Morph.MorphNumber.Plural && (i0.Noun.Anafor.Morph.Gender & n.Morph.Gender) == (Dratalix.Morph.MorphGender)0) 
+                            if (n.Morph.Number != Dratalix.Morph.MorphNumber.Plural && (i0.Noun.Anafor.Morph.Gender & n.Morph.Gender) == Dratalix.Morph.MorphGender.Undefined) 
                                 continue;
                         }
                         if (!number) 
@@ -1218,12 +1218,12 @@ namespace Dratalix.Ner.Law.Internal
                     NounPhraseToken n = items[1].Noun;
                     if (n.Morph.Number != Dratalix.Morph.MorphNumber.Undefined) 
                     {
-                        if ((items[0].Noun.Anafor.Morph.Number & n.Morph.Number) != (Dratalix.Morph.MorphNumber)0) 
+                        if ((items[0].Noun.Anafor.Morph.Number & n.Morph.Number) != Dratalix.Morph.MorphNumber.Undefined) 
                         {
                             ok = true;
                             if (n.Morph.Number != Dratalix.Morph.MorphNumber.Plural) 
                             {
-                                if ((items[0].Noun.Anafor.Morph.Gender & n.Morph.Gender) == (Dratalix.Morph.MorphGender)0) 
+                                if ((items[0].Noun.Anafor.Morph.Gender & n.Morph.Gender) == Dratalix.Morph.MorphGender.Undefined) 
                                     ok = false;
                             }
                         }
@@ -1375,9 +1375,9 @@ namespace Dratalix.Ner.Law.Internal
                 }
                 Dratalix.Morph.MorphWordForm m1 = this.Verb.FirstVerb.VerbMorph;
                 Dratalix.Morph.MorphWordForm m2 = v.Verb.FirstVerb.VerbMorph;
-                if ((m1.Number & m2.Number) == (Dratalix.Morph.MorphNumber)0) 
+                if ((m1.Number & m2.Number) == Dratalix.Morph.MorphNumber.Undefined) 
                     return false;
-                if ((m1.Gender & m2.Gender) == (Dratalix.Morph.MorphGender)0) 
+                if ((m1.Gender & m2.Gender) == Dratalix.Morph.MorphGender.Undefined) 
                 {
                     if (m1.Gender != Dratalix.Morph.MorphGender.Undefined || m2.Gender != Dratalix.Morph.MorphGender.Undefined) 
                         return false;
