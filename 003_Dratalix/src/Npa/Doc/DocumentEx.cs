@@ -131,7 +131,7 @@ namespace Dratalix.Npa.Doc
         void _writeDat(byte[] dat, List<byte> res, bool zip = true)
         {
             if (dat == null)
-                res.AddRange(BitConverter.GetBytes((int)0));
+                res.AddRange(BitConverter.GetBytes(0));
             else
             {
                 if (zip) dat = ArchiveHelper.CompressGZip(dat);

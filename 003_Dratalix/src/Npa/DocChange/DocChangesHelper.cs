@@ -311,7 +311,7 @@ namespace Dratalix.Npa.DocChange
                     bool ok = true;
                     foreach (Referent r in ch.Owners)
                     {
-                        if (r is DecreeReferent && r != (Referent)dec)
+                        if (r is DecreeReferent && r != dec)
                         {
                             ok = false;
                             break;

@@ -1048,7 +1048,7 @@ namespace Dratalix.Ner.Law.Internal {
             {
                 foreach (Objs p in paciens) 
                 {
-                    if (p != (Objs)a) 
+                    if (p != a) 
                     {
                         double d = a.Agent.Rank + p.Pacient.Rank;
                         if (d > rnk) 
@@ -1084,7 +1084,7 @@ namespace Dratalix.Ner.Law.Internal {
             {
                 foreach (Objs p in paciens) 
                 {
-                    if (p != (Objs)agent) 
+                    if (p != agent) 
                     {
                         if (p.Pacient.Rank > rnk) 
                         {
@@ -1222,7 +1222,7 @@ namespace Dratalix.Ner.Law.Internal {
                 {
                     if (o.Pacient != null) 
                     {
-                        if (o != (Objs)agent && o != (Objs)paci) 
+                        if (o != agent && o != paci) 
                         {
                             // Truncation keeps the Strong link and drops the other links,
                             // including the pacient one.

@@ -37,10 +37,10 @@ namespace Dratalix.Npa.Doc.Internal
         }
         static int m_DocCount = 0;
         static int m_TextLen = 0;
-        static float m_ExtractTextSec = (float)0;
-        static float m_ConsultSec = (float)0;
-        static float m_ProcSec = (float)0;
-        static float m_PostSec = (float)0;
+        static float m_ExtractTextSec = 0;
+        static float m_ConsultSec = 0;
+        static float m_ProcSec = 0;
+        static float m_PostSec = 0;
         static DocGeneratorContext m_DefContext = new DocGeneratorContext();
         internal static Dratalix.Ner.Processor m_ProcessorSimple;
         
