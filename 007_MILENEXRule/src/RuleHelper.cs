@@ -256,8 +256,7 @@ namespace MILENEX.Rule
 
 		public static string GetLemma(Token t) {
 			if(t == null) return null;
-			string s = NormString(t.GetNormalCaseText());
-			return s;
+			return NormString(t.GetNormalCaseText());
 		}
 
 		public static string GetLemma(string word) {

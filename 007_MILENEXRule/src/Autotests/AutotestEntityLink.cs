@@ -33,8 +33,7 @@ namespace MILENEX.Rule.Autotests
         /// </summary>
         public int CompareTo(AutotestEntityLink other)
         {
-            int res = string.Compare(this.ToString(), other.ToString());
-            return res;
+            return string.Compare(this.ToString(), other.ToString());
         }
         public string ErrorDescription
         {

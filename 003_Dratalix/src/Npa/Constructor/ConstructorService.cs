@@ -55,14 +55,13 @@ namespace Dratalix.Npa.Constructor
         public static ConstructorData Create(string fileName, byte[] content)
         {
             Doc.DocCreateResult docRes = new Doc.DocCreateResult();
-            docRes.Create(fileName, content, false, (Doc.IDocGeneratorContext)null, false);
+            docRes.Create(fileName, content, false, null, false);
             // Fails when either the document or its content could not be built. The message
             // carries the error text from whichever layer failed.
             if (docRes.Doc == null || docRes.Doc.UDoc == null) throw new Exception(string.Format("Не удалось создать документ: {0}", docRes.ErrDescription));
             if (docRes.Doc.UDoc.Content == null) throw new Exception(string.Format("Не удалось создать документ: {0}", docRes.Doc.UDoc.ErrorMessage));
             docRes.Doc.Body = null;
-            ConstructorData res = new ConstructorData(docRes.Doc, false);
-            return res;
+            return new ConstructorData(docRes.Doc, false);
         }
         static bool m_Inited = false;
         static object m_Lock = new object();

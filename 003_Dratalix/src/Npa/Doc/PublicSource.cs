@@ -261,8 +261,7 @@ namespace Dratalix.Npa.Doc
                     tmp.Length--;
                 prevInd = i;
             }
-            string res = tmp.ToString();
-            return res;
+            return tmp.ToString();
         }
 
         /// <summary>

@@ -16,8 +16,7 @@ namespace Dratalix.Npa.DocChange
         /// </summary>
         public int CompareTo(DocSourceChangingEx other)
         {
-            int res = SourceDoc.CompareTo(other.SourceDoc);
-            return res;
+            return SourceDoc.CompareTo(other.SourceDoc);
         }
 
         public override string ToString()
