@@ -17,7 +17,7 @@ namespace MILENEX.Tests.Loader
     [Collection("Loader")]
     public class RuleJobTests
     {
-        const string Xml1 = "<rule class=\"SampleRules.SampleRule\"><title>Аренда</title><word>аренда</word><item>склад</item><item>офис</item></rule>";
+        const string ConfigXml = "<rule class=\"SampleRules.SampleRule\"><title>Аренда</title><word>аренда</word><item>склад</item><item>офис</item></rule>";
 
         /// <summary>
         /// The items of the list Words: the child objects of the source object that its value names.
@@ -73,7 +73,7 @@ namespace MILENEX.Tests.Loader
         public void LoadConfigurationWritesTheXmlIntoRows()
         {
             var rule = SampleRule(1);
-            var config = CreateConfig(rule, Xml1);
+            var config = CreateConfig(rule, ConfigXml);
 
             Ok("LoadConfiguration", config.ID.ToString());
 
@@ -88,7 +88,7 @@ namespace MILENEX.Tests.Loader
         public void LoadConfigurationWithoutARowOfTheListStillFinishes()
         {
             var rule = SampleRule(1);
-            var config = CreateConfig(rule, Xml1);
+            var config = CreateConfig(rule, ConfigXml);
             var words = PropertyID(rule, "Words");
             using (var db = TestSettings.Open())
                 db.GetTable<ObjectValue>().Where(c => c.ObjectID == config.ObjectID && c.PropertyID == words).Delete();
@@ -118,7 +118,7 @@ namespace MILENEX.Tests.Loader
         public void UpdateConfigurationWritesEditedRowsBackAsXmlThatLoadReads()
         {
             var rule = SampleRule(1);
-            var config = CreateConfig(rule, Xml1);
+            var config = CreateConfig(rule, ConfigXml);
             Ok("LoadConfiguration", config.ID.ToString());
             using (var db = TestSettings.Open())
                 db.GetTable<ObjectValue>().Where(c => c.ObjectID == config.ObjectID && c.PropertyID == PropertyID(rule, "Word"))
@@ -143,7 +143,7 @@ namespace MILENEX.Tests.Loader
         {
             var rule1 = SampleRule(1);
             var rule2 = SampleRule(2);
-            var old = CreateConfig(rule1, Xml1);
+            var old = CreateConfig(rule1, ConfigXml);
             Ok("LoadConfiguration", old.ID.ToString());
             var @new = CreateConfig(rule2, "<rule class=\"SampleRules.SampleRule\"/>", old.ProcessID);
             var blocker = new BlockerTask { ID = Guid.NewGuid(), BlockingItemID = old.ID, State = BlockerTaskState.Created };
