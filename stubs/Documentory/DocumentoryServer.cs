@@ -1,7 +1,7 @@
 // Stand-in for the document store that Dratalix.Npa.Documentory.DocumentoryRestClient talks to (a
 // server that this repository does not hold). An HttpListener on a prefix answers, on any path
 // under it, the client's requests "Oper=...&Id=...": from an in-memory store that LoadDocument
-// fills, in the client's own formats, read and written with 003's serializers. It holds no law
+// fills, in the client's own formats, read and written with Dratalix's serializers. It holds no law
 // sentences, termins, index files or document changes (SupportLawStorage and
 // SupportLawTerminStorage answer "false", those operations answer as an empty store); the
 // correction data is what PutCorrectionData gave; GetDocUnitext gives the whole document also when

@@ -1,5 +1,5 @@
-// Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Morph: morphology);
-// not rebuilt here. Only the members that 003 and 007 call. There is no dictionary: a word is its
+// Stand-in for the text-analysis engine that Dratalix is built on (Dratalix.Morph: morphology);
+// not rebuilt here. Only the members that Dratalix and MILENEX.Logic.Core call. There is no dictionary: a word is its
 // upper-cased term, with one word form outside the dictionary (a noun) and no lemma beyond the term.
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,6 @@
-// Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Core: noun,
+// Stand-in for the text-analysis engine that Dratalix is built on (Dratalix.Ner.Core: noun,
 // verb and bracket phrases, numbers, termins, ontology); not rebuilt here. Only the members that
-// 003 and 007 call. Phrase parsers (noun, verb, preposition, conjunction, bracket sequences, units)
+// Dratalix and MILENEX.Logic.Core call. Phrase parsers (noun, verb, preposition, conjunction, bracket sequences, units)
 // find nothing; texts, termins, real numbers and sentence starts are read from the tokens.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
-// Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Instrument:
-// structure of normative acts); not rebuilt here. Only the members that 003 and 007 call. The
+// Stand-in for the text-analysis engine that Dratalix is built on (Dratalix.Ner.Instrument:
+// structure of normative acts); not rebuilt here. Only the members that Dratalix and MILENEX.Logic.Core call. The
 // analyzer finds no headings, names, dates or requisites: for a text of two or more paragraphs it
 // gives one InstrumentReferent over the whole text with one block per paragraph (a line of text).
 using System;

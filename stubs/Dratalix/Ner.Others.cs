@@ -1,7 +1,7 @@
-// Stand-in for the text-analysis engine that 003_Dratalix is built on: the named-entity analyzers
+// Stand-in for the text-analysis engine that Dratalix is built on: the named-entity analyzers
 // that find nothing (their Initialize registers nothing, their helpers answer "nothing found") and
-// their referents, with the namespaces that 003's using lines name; not rebuilt here. Only the
-// members that 003 and 007 call.
+// their referents, with the namespaces that Dratalix's using lines name; not rebuilt here. Only the
+// members that Dratalix and MILENEX.Logic.Core call.
 
 namespace Dratalix.Ner.Address
 {

@@ -1,5 +1,5 @@
-// Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner.Person: persons and their properties); not rebuilt here.
-// Only the members that 003 and 007 call. The analyzer finds nothing (its
+// Stand-in for the text-analysis engine that Dratalix is built on (Dratalix.Ner.Person: persons and their properties); not rebuilt here.
+// Only the members that Dratalix and MILENEX.Logic.Core call. The analyzer finds nothing (its
 // Initialize registers nothing) and the helpers answer "nothing found".
 using System;
 using System.Collections.Generic;

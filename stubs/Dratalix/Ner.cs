@@ -1,5 +1,5 @@
-// Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Ner: tokens,
-// entities, processor); not rebuilt here. Only the members that 003 and 007 call. The processor
+// Stand-in for the text-analysis engine that Dratalix is built on (Dratalix.Ner: tokens,
+// entities, processor); not rebuilt here. Only the members that Dratalix and MILENEX.Logic.Core call. The processor
 // splits the real text into tokens (runs of letters, runs of digits, single other characters);
 // only the INSTRUMENT analyzer finds anything (see Ner.Instrument.cs), the others find nothing.
 using System;

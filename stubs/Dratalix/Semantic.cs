@@ -1,5 +1,5 @@
-// Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Semantic: semantic
-// links and control models); not rebuilt here. Only the members that 003 and 007 call. No link, no
+// Stand-in for the text-analysis engine that Dratalix is built on (Dratalix.Semantic: semantic
+// links and control models); not rebuilt here. Only the members that Dratalix and MILENEX.Logic.Core call. No link, no
 // derivative and no morphological accord is found; the control-model questions are the base cases.
 using System.Collections.Generic;
 using Dratalix.Morph;

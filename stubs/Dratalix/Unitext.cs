@@ -1,5 +1,5 @@
-// Stand-in for the text-analysis engine that 003_Dratalix is built on (Dratalix.Unitext: the
-// document tree and the file-format readers); not rebuilt here. Only the members that 003 and 007
+// Stand-in for the text-analysis engine that Dratalix is built on (Dratalix.Unitext: the
+// document tree and the file-format readers); not rebuilt here. Only the members that Dratalix and MILENEX.Logic.Core
 // call. Text files (UTF-8, else code page 1251; UTF-16 with its mark) and texts become a container
 // of plaintext and newline items; other file formats (binary, RTF, HTML, XML) are not read (the
 // document comes back with ErrorMessage and no Content).

@@ -16,8 +16,8 @@ using Xunit;
 namespace MILENEX.Tests.Dratalix
 {
     /// <summary>
-    /// Document creation, its binary round trip, the file-backed id table, and what 003 writes
-    /// (sentence XML, MHT from a template, the HTML of a comparison), through 003's own classes
+    /// Document creation, its binary round trip, the file-backed id table, and what Dratalix writes
+    /// (sentence XML, MHT from a template, the HTML of a comparison), through Dratalix's own classes
     /// over the engine stand-in. DocCreateResult's switches are static, so these run in one
     /// collection.
     /// </summary>

@@ -22,7 +22,7 @@ namespace MILENEX.Tests.Manager
     {
         const string Url = "http://127.0.0.1:5089";
 
-        static readonly string Program = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("002_Manager", "bin")), "Manager");
+        static readonly string Program = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("Manager", "bin")), "Manager");
 
         [DllImport("libc")]
         static extern int kill(int pid, int signal);

@@ -43,8 +43,8 @@ namespace MILENEX.Tests.Sdk
     }
 
     /// <summary>
-    /// The SDK's engine jobs, through 007's own classes with the engine set as the Loader sets it.
-    /// Documents are built by 003, whose switches are static, so these run in its collection.
+    /// The SDK's engine jobs, through MILENEX.Logic.Core's own classes with the engine set as the Loader sets it.
+    /// Documents are built by Dratalix, whose switches are static, so these run in its collection.
     /// </summary>
     [Collection("Dratalix")]
     public class SdkTests
