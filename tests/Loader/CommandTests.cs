@@ -51,7 +51,7 @@ namespace MILENEX.Tests.Loader
             using (var db = TestSettings.Open())
             {
                 var task = db.GetTable<BlockerTask>().Single(c => c.ID == blocker.ID);
-                Assert.Equal(BlockerTaskState.Success, task.State);
+                Assert.Equal(BlockerTaskState.Error, task.State);
                 Assert.NotNull(task.Error);
             }
         }

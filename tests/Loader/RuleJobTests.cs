@@ -41,10 +41,7 @@ namespace MILENEX.Tests.Loader
         [Fact]
         public void AddRuleRegistersRuleTypesAspectsPostProcessingAndMigrations()
         {
-            long history;
-            using (var db = TestSettings.Open())
-                history = db.GetTable<MigrationMetaHistory>().Count(c => c.RuleFullName == "SampleRules.SampleRule" && c.Version == 1);
-
+            AddSampleRule(1);
             var rule = AddSampleRule(1);
 
             using (var db = TestSettings.Open())
@@ -64,8 +61,9 @@ namespace MILENEX.Tests.Loader
                 var post = db.GetTable<PostProcessing>().LoadWith(c => c.Type).Single(c => c.RuleFileID == rule.RuleFileID);
                 Assert.Equal("SampleRules.SamplePostProcessing", post.Type.FullName);
 
-                // Version 1 adds Word and the source Words, and reverts by deleting both.
-                Assert.Equal(history + 4, db.GetTable<MigrationMetaHistory>().Count(c => c.RuleFullName == "SampleRules.SampleRule" && c.Version == 1));
+                // Version 1 adds Word and the source Words, and reverts by deleting both; a
+                // library uploaded again records them no more.
+                Assert.Equal(4, db.GetTable<MigrationMetaHistory>().Count(c => c.RuleFullName == "SampleRules.SampleRule" && c.Version == 1));
             }
         }
 

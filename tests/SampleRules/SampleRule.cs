@@ -31,6 +31,13 @@ namespace SampleRules
         public RuleBase CreateRuleInstance() => new SampleRule();
     }
 
+    /// <summary>
+    /// An interface, which a rule library may hold beside its classes.
+    /// </summary>
+    public interface ISampleWords
+    {
+    }
+
     public class SampleConfig : RuleConfigBase
     {
 #if V2

@@ -219,7 +219,7 @@ namespace Loader.Jobs
                 {
                     using (var conn = new DataConnection(PostgreSQLTools.GetDataProvider(PostgreSQLVersion.v92), Program.Configuration["ConnectionString"]))
                     {
-                        blockerTask.State = BlockerTaskState.Success;
+                        blockerTask.State = BlockerTaskState.Error;
                         blockerTask.Error = e.Message;
                         conn.Update(blockerTask);
                     }
@@ -243,12 +243,11 @@ namespace Loader.Jobs
                     .OrderByDescending(x => x)
                     .FirstOrDefault();
 
-                maxVersion = 0;
-                // The version range starts above maxVersion, so every migration above that version
-                // is recorded.
-                var migrations = MigrationManager.GetMigrations(moduleId, ruleName, maxVersion);
+                // Only the migrations above maxVersion are recorded; those at or below it are
+                // in the history already.
+                var migrations = MigrationManager.GetMigrations(moduleId, ruleName);
 
-                foreach (var migration in migrations)
+                foreach (var migration in migrations.Where(x => x.GetVersion() > maxVersion))
                 {
                     var metasApply = migration.GetApplyMeta();
                     // Each apply and revert meta becomes one history row. The rows are told apart
@@ -439,9 +438,9 @@ namespace Loader.Jobs
             {
                 // The base type is compared by full name rather than by type identity, so a
                 // migration type still matches when the same base class is loaded through a
-                // separate assembly load.
+                // separate assembly load. An interface has no base type.
                 var migrations = module.GetTypes()
-                                    .Where(p => p.BaseType.FullName == typeof(BaseMigration).FullName)
+                                    .Where(p => p.BaseType?.FullName == typeof(BaseMigration).FullName)
                                     .Select(x => (IMigration)Activator.CreateInstance(x))
                                     .Where(x => x.GetRuleName() == ruleName)
                                     .Where(x => x.GetVersion() > fromVersion && x.GetVersion() <= toVersion)
