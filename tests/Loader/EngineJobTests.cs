@@ -195,8 +195,37 @@ namespace MILENEX.Tests.Loader
             Ok("ExecuteSofa", name);
             Ok("ExecuteSofa", name);
 
+            // The expert's one acceptance of the item is counted once.
             using (var db = TestSettings.Open())
+            {
                 Assert.Single(db.GetTable<MILENEX.Data.Object>().Where(c => c.ParentID == source.ObjectID));
+                Assert.Equal(1, db.GetTable<SourceItemRaiting>().Single(c => c.SourceID == source.ObjectID).RaitingAccept);
+            }
+        }
+
+        [Fact]
+        public void ExecuteSofaCountsTheRatingOfAnAspectOnce()
+        {
+            var aspect = new RuleConfigEntityType { ID = Guid.NewGuid(), RuleConfigID = Guid.NewGuid(), RuleEntityTypeID = Guid.NewGuid() };
+            var doc = new Document { Id = "doc" + Guid.NewGuid() };
+            var sofa = new SourceOfAnalysis();
+            sofa.Documents.Add(doc);
+            var rated = Rated(new Annotation(null, doc) { Typ = AnnotationType.Error, Text = "аренды" }, "-1");
+            rated.Properties["aspect"] = aspect.ID.ToString();
+            sofa.Annotations.Add(rated);
+            using (var db = TestSettings.Open())
+            {
+                db.Insert(aspect);
+                db.Insert(new MILENEX.Data.Annotation { ID = Guid.Parse(rated.Id.Replace("anno", "")), AspectID = aspect.ID, Path = "", Create = DateTimeOffset.Now });
+            }
+            var name = Guid.NewGuid() + ".sofa";
+            System.IO.File.WriteAllBytes(Path.Combine(FilePath, name), sofa.SerializeBin());
+
+            Ok("ExecuteSofa", name);
+            Ok("ExecuteSofa", name);
+
+            using (var db = TestSettings.Open())
+                Assert.Equal(1, db.GetTable<RuleConfigEntityTypeRaiting>().Single(c => c.ID == aspect.ID).RaitingNotAccept);
         }
 
         [Fact]

@@ -254,7 +254,10 @@ namespace Loader.Actions
                                         // the child object.
                                         sourceItemID = objectValue.ID;
 
-                                        AddRaitingSourceItem(db, sourceid, sourceItemID, 1);
+                                        // A manual hit counts once, as an acceptance of the item,
+                                        // when the annotation is new; a rating of 1 counts it below.
+                                        if (annotation == null && raiting != 1)
+                                            AddRaitingSourceItem(db, sourceid, sourceItemID, 1);
 
                                         var props = channel.CreateBasicProperties();
                                         props.ContentType = "text/plain";
@@ -314,7 +317,10 @@ namespace Loader.Actions
 
                             if (raiting != 0)
                             {
-                                if (annotation != null && annotation.AspectID.HasValue && !annotation.SourceID.HasValue)
+                                // The expert's rating is counted once: loading the same file again
+                                // finds it stored with the same value.
+                                var counted = db.GetTable<Raiting>().Any(c => c.Expert == expertText && c.AnnotationID == annoID && c.Value == raiting);
+                                if (!counted && annotation != null && annotation.AspectID.HasValue && !annotation.SourceID.HasValue)
                                 {
                                     // This starts as Guid.Empty, not null, so HasValue is already
                                     // true. The "not linked" branch below runs only when a found
@@ -392,7 +398,7 @@ namespace Loader.Actions
                                     db.GetTable<Raiting>().Where(c => c.ID == record.ID).Delete();
                                 }
 
-                                if (annotation != null)
+                                if (!counted && annotation != null)
                                     AddRaitingSourceItem(db, annotation.SourceID, annotation.SourceItemID, raiting);
                             }
 
