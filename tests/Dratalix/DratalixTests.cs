@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Dratalix.Compare;
 using Dratalix.Goods;
 using Dratalix.Npa.Compare;
 using Dratalix.Npa.Constructor.Internal;
@@ -231,6 +232,31 @@ namespace MILENEX.Tests.Dratalix
             Assert.True(res2.CreateFromText(Text + "\n4. Акт хранится в деле."), res2.ErrDescription);
             DocComparator cmp = new DocComparator(doc1, res2.Doc);
             Assert.Contains(cmp.DifItems, d => d.Text1 == "" && d.Text2.Trim() == "4. Акт хранится в деле.");
+        }
+
+        /// <summary>
+        /// A block whose items skip a page keeps the items' pages through its serialization.
+        /// </summary>
+        [Fact]
+        public void TextBlocksKeepPagesThatAreSkipped()
+        {
+            TextBlock block = new TextBlock(null);
+            block.Items.Add(new TextItem() { Term = "СРОК", Page = 1 });
+            block.Items.Add(new TextItem() { Term = "ХРАНЕНИЯ", Page = 3 });
+            TextBlock back = TextBlock.Deserialize(TextBlock.Serialize(new List<TextBlock> { block }), null, null).Single();
+            Assert.Equal(new[] { 1, 3 }, back.Items.Select(i => i.Page));
+            Assert.Equal(3, back.PageEnd);
+        }
+
+        /// <summary>
+        /// A publication that was not found is listed with what is known of it.
+        /// </summary>
+        [Fact]
+        public void PublicSourcesListShowsSourceNotFound()
+        {
+            NotfoundPublicSources src = new NotfoundPublicSources();
+            Assert.Equal(src.ToString(), PublicSource.ToStringList(new List<PublicSource> { src }, false));
+            Assert.StartsWith("Не найден - ", src.ToString());
         }
 
         class Repository : IRepository

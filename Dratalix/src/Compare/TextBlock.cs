@@ -136,13 +136,14 @@ namespace Dratalix.Compare
                 foreach (TextItem ti in b.Items)
                 {
                     // Before must fit in bits 0-1. Bit 8 marks a citation, and 0x10 marks a page
-                    // greater than the last one marked.
+                    // greater than the last one marked; the bits from 0x20 up hold how many pages
+                    // more than one it is ahead.
                     int val = (int)ti.Before;
                     if (ti.IsCitation) 
                         val |= 8;
                     if (ti.Page > 0 && ti.Page > prevPage) 
                     {
-                        val |= 0x10;
+                        val |= 0x10 | ((ti.Page - prevPage - 1) << 5);
                         prevPage = ti.Page;
                     }
                     _outInt(res, val);
@@ -325,7 +326,7 @@ namespace Dratalix.Compare
                     if ((((val & 8))) != 0) 
                         ti.IsCitation = true;
                     if ((((val & 0x10))) != 0) 
-                        page++;
+                        page += 1 + (val >> 5);
                     ti.Page = page;
                     val = _getInt(data, ref ind);
                     // An index of 0, or one outside the table, leaves the field null.

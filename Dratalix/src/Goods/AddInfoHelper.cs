@@ -195,12 +195,13 @@ namespace Dratalix.Goods
 					{
 						GoodItem rec = new GoodItem() { Typ = GoodItemType.Totalprice, TableTitle = "Цена контракта" };
 						var pr = new TotalPrice() { RecValue = rec };
-						if (pr.Value < 200) continue;
 						rec.Locations.Add(it);
 						rec.SourceText = (cnt.Children[i + 1] as UnitextPlaintext).Text;
 						GoodService.ProcessRecord(rec, cash, null, null);
 						if (rec.Molecule.Count > 0)
 						{
+							// Amounts below 200 are not taken as a total price.
+							if (pr.Value < 200) continue;
 							rec.Locations.Add(cnt.Children[i + 1]);
 							res.TotalPrice.Add(new TotalPrice() { RecValue = rec });
 							_processNDS(res.TotalPrice[res.TotalPrice.Count - 1], rec.SourceText);

@@ -8,7 +8,7 @@ namespace Dratalix.Npa.Doc
     /// </summary>
     public class NotfoundPublicSources : PublicSource
     {
-        public override string ToString()
+        public override string ToString(string prefNum, bool shortVar = false)
         {
             return string.Format("Не найден - {0}", this.Info.ToString());
         }
